@@ -5,6 +5,10 @@ using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Media;
 using Syncfusion.UI.Xaml.Scheduler;
+using Brush = System.Windows.Media.Brush;
+using Brushes = System.Windows.Media.Brushes;
+using Binding = System.Windows.Data.Binding;
+using Control = System.Windows.Controls.Control;
 
 namespace ZalriTix.Commun;
 

@@ -12,6 +12,7 @@ for (int i = 0; i < c.Length; i++)
 c[i] = huit[c.Length - 1 - i];
 return new string(c);
 }
+protected override string MessageIndisponible { get { return "Aucun code admin n'est disponible : aucune licence n'est chargée."; } }
 public static bool Ouvre(IWin32Window parent) {
 return FenetreAccesParam.Ouvre(parent, new Fen_AccesParamPA());
 }

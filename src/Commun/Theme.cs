@@ -1,3 +1,5 @@
+using Syncfusion.WinForms.DataGrid;
+
 namespace ZalriTix.Commun;
 
 /// <summary>Polices, couleurs et habillage communs des fenêtres Windows Forms.</summary>
@@ -33,6 +35,17 @@ public static class Theme
         t.DefaultCellStyle.ForeColor = Texte;
         t.DefaultCellStyle.SelectionBackColor = Bordeaux;
         t.DefaultCellStyle.SelectionForeColor = Color.White;
+    }
+
+    /// <summary>Table Syncfusion : police du thème, listes, dates et totaux dessinés en GDI
+    /// (Renderers.cs), cases à cocher arrondies une fois CasesTelralor activées.</summary>
+    public static void StyleTable(SfDataGrid t, bool multiselection = true)
+    {
+        t.Font = Police;
+        t.CellRenderers["ComboBox"] = new ComboGdi(t);
+        t.CellRenderers["DateTime"] = new DateGdi(t);
+        t.CellRenderers["TableSummary"] = new TotalGdi(t);
+        if (CasesTelralor.Actives) t.CellRenderers["CheckBox"] = new CaseArrondie(t);
     }
 
     /// <summary>Bouton de la barre de titre : plat sur le bordeaux, l'image ou à défaut un signe.</summary>

@@ -311,7 +311,8 @@ namespace PasserellePwa
                 throw new MessageException("Cet appareil n'est plus autorisé sur le PC serveur (il a été retiré dans le logiciel).\n\nIl faut refaire l'appairage.");
             // The reply is encrypted with a key derived, as the session key is, from the device
             // key and this request's random value. Its lines are licence, database password,
-            // database path and folder name; extra lines are ignored.
+            // database path and folder name; the sixth, when there, is the server's Firebird port;
+            // extra lines are ignored.
             string[] morceaux = ProtocoleTelephone.Dechiffre(ProtocoleTelephone.CleConnexion(cleAppareil, alea), division).Split('\n');
             if (morceaux.Length < 4)
                 throw new MessageException("Réponse incomplète du PC serveur.");
@@ -327,7 +328,7 @@ namespace PasserellePwa
             var cnx = new FbConnection(new FbConnectionStringBuilder
             {
                 DataSource = "localhost",
-                Port = 3080,
+                Port = morceaux.Length > 5 && int.TryParse(morceaux[5], out int port) ? port : 3080,
                 Database = base_,
                 UserID = "SYSDBA",
                 Password = mdp,

@@ -11,8 +11,8 @@ public static class AccesDistant
 {
   private const string NomFichier = "ACCESDISTANT.dat";
 
-  /// <summary>Pour essayer : forcer le relais même au bureau.</summary>
-  public static bool ForcerRelais => false;
+  /// <summary>Pour essayer : forcer le relais même au bureau (connexion.ini, [RELAIS] Forcer=1).</summary>
+  public static bool ForcerRelais => Outils.IniLit("RELAIS", "Forcer", "0", Parametres.Fichier) == "1";
 
   public static bool Actif { get; private set; }
 
@@ -57,7 +57,7 @@ public static class AccesDistant
   /// <summary>Autoriser ce PC sur le dossier chargé, auprès du service de licence du PC serveur.</summary>
   public static string AppaireCePC()
    {
-     string hote = Parametres.Serveur;
+     string hote = Globales.gsAdresseServeur.Trim() == "" ? "localhost" : Globales.gsAdresseServeur.Trim();
      string code = Telephones.CreeCode().Item2;
      string alea = ProtocoleTelephone.NouvelAlea(), aleaSrv = ProtocoleTelephone.NouvelAlea();
      byte[] cle = ProtocoleTelephone.CleAppairage(code, aleaSrv);
@@ -99,7 +99,7 @@ public static class AccesDistant
      string idRelais, rep;
      using (TcpClient tcp = new TcpClient())
       {
-        if (!tcp.ConnectAsync("203.0.113.7", 443).Wait(10000))
+        if (!tcp.ConnectAsync(TunnelTelephone.Relais.hote, TunnelTelephone.Relais.port).Wait(10000))
           throw new InvalidOperationException("Impossible de joindre le relais d'BELVIDEX. Vérifiez la connexion Internet de ce PC.");
         tcp.ReceiveTimeout = 20000;
         tcp.SendTimeout = 10000;
@@ -141,7 +141,7 @@ public static class AccesDistant
        throw new InvalidOperationException("Le PC serveur ne reconnaît pas ce PC.");
      string[] infos = ProtocoleTelephone.Dechiffre(ProtocoleTelephone.CleConnexion(cleSecrete, aleaMdp), repMdp).Split('\n');
      // The base path is the third line. When it is empty, the path is built from the server folder
-     // name.
+     // name. The sixth, when there, is the server's Firebird port.
      string chemin = infos.Length > 2 ? infos[2].Trim() : "";
 
      string nom = nomServeur;
@@ -153,7 +153,7 @@ public static class AccesDistant
 
      Dossiers.Cree(nom, "CS");
      Globales.gsAdresseServeur = hote != "" ? hote : "localhost";
-     Globales.gnPort = 3080;
+     Globales.gnPort = infos.Length > 5 && int.TryParse(infos[5], out int port) ? port : 3080;
      Globales.gsCheminBaseServeur = chemin != "" ? chemin : Dossiers.BaseSurServeur(nomServeur);
      Dossiers.EnregistreConnexionClientServeur(nom);
      Enregistre(nom, alea, cleSecrete, idRelais);

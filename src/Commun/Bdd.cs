@@ -34,7 +34,7 @@ public static class Bdd
     /// <summary>Dossier monoposte ouvert par le Firebird embarqué, quand il est livré.</summary>
     public static bool Embarque => Globales.ModeFonctionnement == "MN" && File.Exists(BibliothequeEmbarquee);
 
-    private static bool EstCePC(string adresse)
+    internal static bool EstCePC(string adresse)
     {
         adresse = (adresse ?? "").Trim();
         if (adresse == "" || adresse.Equals("localhost", StringComparison.OrdinalIgnoreCase)
@@ -51,6 +51,8 @@ public static class Bdd
             Password = Parametres.MotDePasse,
             Charset = "UTF8",
             Dialect = 3,
+            // Les licences flottantes reconnaissent les postes du programme à ce nom (MON$ATTACHMENTS).
+            ApplicationName = Licence.Programme,
         };
         if (Embarque)
         {

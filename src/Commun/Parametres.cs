@@ -14,6 +14,16 @@ public static class Parametres
     /// <summary>Port du serveur Firebird.</summary>
     public static int Port { get; private set; } = 3080;
 
+    /// <summary>Répertoire des bases des dossiers, tel que le serveur Firebird le voit : il doit
+    /// pouvoir y écrire (sous Linux, le serveur tourne sous l'utilisateur firebird).</summary>
+    public static string DossierBases { get; private set; } = BasesParDefaut;
+
+    private static string BasesParDefaut => Environment.OSVersion.Platform == PlatformID.Unix
+        ? "/var/lib/firebird/3.0/data" : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Bases");
+
+    /// <summary>Où sont publiées les mises à jour (adresse web ou répertoire) ; vide : aucune.</summary>
+    public static string MiseAJour { get; private set; } = "";
+
     public static string DossierImages { get; private set; } = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Images");
 
     public static bool NePasUtiliserClavierVirtuel { get; private set; }
@@ -34,6 +44,9 @@ public static class Parametres
         Serveur = Outils.IniLit("FIREBIRD", "Serveur", "localhost", Fichier).Trim();
         Port = (int)Outils.Val(Outils.IniLit("FIREBIRD", "Port", "3080", Fichier));
         if (Port <= 0) Port = 3080;
+        string bases = Outils.IniLit("FIREBIRD", "DossierBases", "", Fichier).Trim();
+        DossierBases = bases != "" ? bases : BasesParDefaut;
+        MiseAJour = Outils.IniLit("POSTE", "MiseAJour", "", Fichier).Trim();
         string images = Outils.IniLit("POSTE", "DossierImages", "", Fichier).Trim();
         if (images != "") DossierImages = images;
         NePasUtiliserClavierVirtuel = Outils.IniLit("POSTE", "NePasUtiliserClavierVirtuel", "0", Fichier).Trim() == "1";

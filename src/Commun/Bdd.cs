@@ -52,7 +52,7 @@ public static class Bdd
             Charset = "UTF8",
             Dialect = 3,
             // Les licences flottantes reconnaissent les postes du programme à ce nom (MON$ATTACHMENTS).
-            ApplicationName = Licence.Programme,
+            ApplicationName = AccesDistant.NomProgramme ?? Licence.Programme,
         };
         if (Embarque)
         {
@@ -61,8 +61,9 @@ public static class Bdd
         }
         else
         {
-            b.DataSource = Globales.gsAdresseServeur.Trim() == "" ? "localhost" : Globales.gsAdresseServeur.Trim();
-            b.Port = Globales.gnPort > 0 ? Globales.gnPort : Parametres.Port;
+            // Par le relais, vers la porte locale de l'accès à distance.
+            (b.DataSource, b.Port) = AccesDistant.Cible(Globales.gsAdresseServeur.Trim() == "" ? "localhost" : Globales.gsAdresseServeur.Trim(),
+                Globales.gnPort > 0 ? Globales.gnPort : Parametres.Port);
         }
         return b.ToString();
     }

@@ -22,6 +22,8 @@ public class ChampCombo : UserControl
 
     public string Libelle { get => _libelle.Text; set => _libelle.Text = value ?? ""; }
 
+    public bool LectureSeule { get => !Combo.Enabled; set => Combo.Enabled = !value; }
+
     public int LargeurLibelle { get => _largeurLibelle; set { _largeurLibelle = value; Place(); } }
 
     /// <summary>Une ligne par enregistrement ; premiere, si donnée, ajoute en tête une ligne

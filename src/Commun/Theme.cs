@@ -12,6 +12,7 @@ public static class Theme
     public static readonly Color Bordure = Color.FromArgb(184, 196, 210);
     public static readonly Color BordureChamp = Color.FromArgb(166, 166, 166);
     public static readonly Color Texte = Color.FromArgb(51, 51, 51);
+    public static readonly Color Separateur = Color.FromArgb(220, 220, 220);
     public static readonly Color Gris = Color.FromArgb(102, 102, 102);
 
     /// <summary>Table en lecture seule, une ligne entière sélectionnée à la fois, sans ligne

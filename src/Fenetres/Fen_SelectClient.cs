@@ -16,7 +16,7 @@ public class Fen_SelectClient : FenetreTitre
 
     public Fen_SelectClient() : base("Recherche et sélection : " + TermeAffaire.Min, 1026, 540, false)
     {
-        BoutonsTitre(croix: false, aide: true);
+        BoutonsTitre(false, true);
         StartPosition = FormStartPosition.CenterParent;
 
         Sai_RechTexte = new ChampSaisie { Libelle = "Recherche sur le nom ou le code ou le téléphone", LargeurLibelle = 290, Location = new Point(10, 36), Size = new Size(712, 30) };

@@ -23,7 +23,7 @@ public class Fiche_CRV : FicheSimple
         Ajoute(new Label { Text = "Date", Location = new Point(15, 46), AutoSize = true, ForeColor = Theme.Gris, Font = Theme.Police });
         // The date cannot be edited. It is today on creation and the stored date on modification.
         SAI_Date = Ajoute(new DateTimePicker { Format = DateTimePickerFormat.Short, Location = new Point(55, 42), Enabled = false });
-        OutilsAnalyse.Habille(SAI_Date, opaque: 112);
+        OutilsAnalyse.Habille(SAI_Date, largeur: 112);
 
         COMBO_PECLEUNIK = Ajoute(new ChampCombo { Libelle = "Créé par", LargeurLibelle = 60, Location = new Point(176, 42), Size = new Size(266, 26) });
         COMBO_PECLEUNIK.Remplit(Bdd.Requete("SELECT PECLEUNIK, NOMPRENOM FROM PERSONNE ORDER BY NOMPRENOM"), "NOMPRENOM", "PECLEUNIK");

@@ -22,8 +22,8 @@ public class PanneauDocuments : UserControl
         // Sur un rendez-vous, tous les documents sont les siens : pas de colonne Rendez-vous.
         var colonnes = new List<(string, string, int, string)> { ("TYPE", "Type", 50, null), ("NOMFICHIER", "Document", 0, null), ("TAILLETXT", "Taille", 70, null) };
         if (!pourRdv) colonnes.Add(("RDV", "Rendez-vous", 170, null));
-        colonnes.AddRange([("AJOUTPARNOM", "Ajouté par", 120, null), ("DATEAJOUT", "le", 110, "dd/MM/yyyy HH:mm"),
-                           ("MODIFPARNOM", "Modifié par", 120, null), ("DATEMODIF", "le", 110, "dd/MM/yyyy HH:mm")]);
+        colonnes.AddRange([("AJOUTPARNOM", "Ajouté par", 120, null), ("DATEAJOUT", "le", 120, "dd/MM/yyyy HH:mm"),
+                           ("MODIFPARNOM", "Modifié par", 120, null), ("DATEMODIF", "le", 120, "dd/MM/yyyy HH:mm")]);
         TABLE = TablesSP.Table(this, 0, 30, Width, Height - 30, AnchorStyles.Top | AnchorStyles.Left, colonnes.ToArray());
         TABLE.Dock = DockStyle.Fill;
         TABLE.CellDoubleClick += (s, e) => { if (e.DataRow.RowType == RowType.DefaultRow) TablesSP.Protege(() => DocumentsSP.Ouvre(IdChoisi)); };

@@ -34,7 +34,7 @@ public static class Bdd
     /// <summary>Dossier monoposte ouvert par le Firebird embarqué, quand il est livré.</summary>
     public static bool Embarque => Globales.ModeFonctionnement == "MN" && File.Exists(BibliothequeEmbarquee);
 
-    private static bool EstCePC(string adresse)
+    internal static bool EstCePC(string adresse)
     {
         adresse = (adresse ?? "").Trim();
         if (adresse == "" || adresse.Equals("localhost", StringComparison.OrdinalIgnoreCase)
@@ -51,6 +51,8 @@ public static class Bdd
             Password = Parametres.MotDePasse,
             Charset = "UTF8",
             Dialect = 3,
+            // Les licences flottantes reconnaissent les postes du programme à ce nom (MON$ATTACHMENTS).
+            ApplicationName = AccesDistant.NomProgramme ?? Licence.Programme,
         };
         if (Embarque)
         {
@@ -59,8 +61,9 @@ public static class Bdd
         }
         else
         {
-            b.DataSource = Globales.gsAdresseServeur.Trim() == "" ? "localhost" : Globales.gsAdresseServeur.Trim();
-            b.Port = Globales.gnPort > 0 ? Globales.gnPort : Parametres.Port;
+            // Par le relais, vers la porte locale de l'accès à distance.
+            (b.DataSource, b.Port) = AccesDistant.Cible(Globales.gsAdresseServeur.Trim() == "" ? "localhost" : Globales.gsAdresseServeur.Trim(),
+                Globales.gnPort > 0 ? Globales.gnPort : Parametres.Port);
         }
         return b.ToString();
     }

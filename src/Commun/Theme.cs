@@ -13,6 +13,7 @@ public static class Theme
     public static readonly Color BordureChamp = Color.FromArgb(166, 166, 166);
     public static readonly Color Texte = Color.FromArgb(51, 51, 51);
     public static readonly Color Gris = Color.FromArgb(102, 102, 102);
+    public static readonly Color GrisClair = Color.FromArgb(230, 230, 230);
 
     /// <summary>Table en lecture seule, une ligne entière sélectionnée à la fois, sans ligne
     /// d'ajout ; l'appelant rétablit ce qu'il veut autrement.</summary>
@@ -79,6 +80,13 @@ public static class Theme
         b.Image = ImagesCampinGest.Charge(png);
         b.ImageAlign = ContentAlignment.MiddleLeft;
         b.TextImageRelation = b.Image == null ? TextImageRelation.Overlay : TextImageRelation.ImageBeforeText;
+    }
+
+    /// <summary>Bouton à image seule (choix d'un fichier...) : comme un bouton d'action, « ... » sans l'image.</summary>
+    public static void StyleBoutonImage(Button b, string png)
+    {
+        StyleBoutonAction(b, png, 0);
+        if (b.Image == null) b.Text = "...";
     }
 
     /// <summary>Couleur réellement visible derrière le contrôle : celle du premier parent non transparent.</summary>

@@ -1,4 +1,5 @@
 using System.Data;
+using System.IO.Compression;
 using ZalriTix.Commun;
 
 namespace ZalriTix.Fenetres;
@@ -51,24 +52,72 @@ public static class SauvegardeAuto
     /// <summary>
     /// Avant l'ouverture du dossier : refusée pendant la sauvegarde automatique d'un autre poste ;
     /// sur le poste réglé, une sauvegarde restée marquée en cours (programme arrêté pendant la
-    /// sauvegarde) est signalée et sera refaite à la prochaine fermeture.
+    /// sauvegarde) est signalée et sera refaite à la prochaine fermeture, et un répertoire devenu
+    /// introuvable (disque débranché...) est à régler à nouveau.
     /// </summary>
     public static bool ControleOuverture()
     {
         DataRow? r = Reglage();
-        if (r == null || r["SAUVEENCOURS"] is DBNull) return true;
-        var debut = (DateTime)r["SAUVEENCOURS"];
-        string poste = Texte(r, "SAUVEPOSTE");
-        if (!poste.Equals(Poste, StringComparison.OrdinalIgnoreCase))
+        if (r != null && r["SAUVEENCOURS"] is DateTime debut)
         {
-            if (DateTime.Now - debut > DureeMaxSauvegarde) return true;
-            Outils.Info("Une sauvegarde automatique des données est en cours sur le poste " + poste + " (depuis " + debut.ToString("HH:mm") + ")." + RC + RC
-                        + "Relancez le logiciel dans quelques minutes.");
-            return false;
+            string poste = Texte(r, "SAUVEPOSTE");
+            if (!poste.Equals(Poste, StringComparison.OrdinalIgnoreCase))
+            {
+                if (DateTime.Now - debut <= DureeMaxSauvegarde)
+                {
+                    Outils.Info("Une sauvegarde automatique des données est en cours sur le poste " + poste + " (depuis " + debut.ToString("HH:mm") + ")." + RC + RC
+                                + "Relancez le logiciel dans quelques minutes.");
+                    return false;
+                }
+            }
+            else
+            {
+                Ecrit(new Dictionary<string, object> { ["SAUVEENCOURS"] = DBNull.Value });
+                Outils.Info("La dernière sauvegarde automatique des données (" + debut.ToString("dd/MM/yyyy HH:mm") + ") ne s'est pas terminée." + RC + RC
+                            + "Elle sera refaite à la prochaine fermeture du logiciel.");
+            }
         }
-        Ecrit(new Dictionary<string, object> { ["SAUVEENCOURS"] = DBNull.Value });
-        Outils.Info("La dernière sauvegarde automatique des données (" + debut.ToString("dd/MM/yyyy HH:mm") + ") ne s'est pas terminée." + RC + RC
-                    + "Elle sera refaite à la prochaine fermeture du logiciel.");
+        if (Concerne && Dossier() != "" && !Directory.Exists(Dossier()))
+        {
+            using var f = new FEN_SauvegardeAuto(true);
+            f.ShowDialog();
+        }
         return true;
+    }
+
+    /// <summary>
+    /// À la fermeture du logiciel sur le poste réglé : la sauvegarde automatique est faite quand
+    /// la dernière date d'au moins SAUVEJOURS jours, puis le logiciel s'arrête.
+    /// </summary>
+    public static void Fermeture(Form fenetre)
+    {
+        DataRow? r = Reglage();
+        int jours = r == null || r["SAUVEJOURS"] is DBNull ? 1 : Math.Max(1, Convert.ToInt32(r["SAUVEJOURS"]));
+        if (r != null && r["SAUVEDATE"] is DateTime derniere && (DateTime.Today - derniere.Date).Days < jours) return;
+        string fichier = Path.Combine(Dossier(), SauvegardeFirebird.NomArchive());
+        Ecrit(new Dictionary<string, object> { ["SAUVEENCOURS"] = DateTime.Now });
+        var attente = FEN_AttenteSauvegarde.OuvreFille(fenetre);
+        try
+        {
+            using (var flux = new FileStream(fichier, FileMode.Create, FileAccess.ReadWrite))
+            using (var zip = new ZipArchive(flux, ZipArchiveMode.Create))
+            {
+                SauvegardeFirebird.Sauvegarde(zip);
+                IniDossier.Ajoute(zip);
+            }
+            NoteSauvegarde();
+        }
+        catch (Exception ex)
+        {
+            // Archive incomplète : pas de sauvegarde datée d'aujourd'hui.
+            try { File.Delete(fichier); } catch (Exception) { }
+            attente.Close();
+            Outils.Erreur("La sauvegarde automatique des bases de données dans " + Dossier() + " n'a pas pu se faire." + RC + RC + ex.Message);
+        }
+        finally
+        {
+            attente.Dispose();
+            Ecrit(new Dictionary<string, object> { ["SAUVEENCOURS"] = DBNull.Value });
+        }
     }
 }

@@ -1,4 +1,6 @@
 using System.Text;
+using FirebirdSql.Data.FirebirdClient;
+using ZalriTix.Fenetres;
 
 namespace ZalriTix.Tests;
 
@@ -28,13 +30,20 @@ public class ImportTests : BaseDeTest
         base.Dispose();
     }
 
+    private static string Importe(Pilote p)
+    {
+        using (p)
+        using (var f = new Fen_ImportWinDev()) f.ShowDialog();
+        return p.Tout;
+    }
+
     [Fact]
     public void Import_remplit_les_tables_repare_les_liens_et_recale_les_compteurs()
     {
         Bdd.Execute("INSERT INTO GROUPE (GROUPE_RESSOURCE) VALUES ('effacé')");
-        var res = ImportWinDev.Importe(Bdd.ChaineConnexion(), _dossier);
+        string vus = Importe(new Pilote().Fait(SauvegardeTests.Remplit(("SAI_Dossier", _dossier))).Bouton("Oui").Bouton("Non").Bouton("OK"));
 
-        Assert.True(res.Reussi, res.Erreur);
+        Assert.Contains("L'import est terminé : 5 lignes importées, 0 refusées.", vus);
         Assert.Equal("Équipe \"A\"; nord", Bdd.Valeur("SELECT GROUPE_RESSOURCE FROM GROUPE"));
         var personnes = Bdd.Requete("SELECT NOMPRENOM, GRCLEUNIK, LOGIN FROM PERSONNE ORDER BY PECLEUNIK");
         Assert.Equal(new object[] { "Hélène", 5L, "" }, personnes.Rows[0].ItemArray);
@@ -43,21 +52,30 @@ public class ImportTests : BaseDeTest
         Assert.Equal(new DateTime(2024, 3, 5, 9, 30, 0), Bdd.Valeur("SELECT DATEDEBUT FROM TACHE WHERE IDTACHE = 40"));
         // Compteur recalé après le plus grand identifiant repris (8) : Firebird 3 donne 10 après RESTART WITH 9.
         Assert.InRange(Bdd.AjouteId("PERSONNE", new Dictionary<string, object> { ["NOMPRENOM"] = "Nouveau" }, "PECLEUNIK"), 9L, 10L);
-
-        Assert.Equal(Path.Combine(_dossier, ImportWinDev.NomCompteRendu), res.FichierCompteRendu);
-        Assert.Contains("ligne 3 : GRCLEUNIK = « 99 » absent de GROUPE, lien vidé", File.ReadAllText(res.FichierCompteRendu));
+        Assert.Contains("ligne 3 : GRCLEUNIK = « 99 » absent de GROUPE, lien vidé",
+            File.ReadAllText(Path.Combine(_dossier, ImportWinDev.NomCompteRendu)));
     }
 
     [Fact]
-    public void Import_refuse_une_base_avec_des_taches_puis_un_fichier_manquant()
+    public void Import_refuse_une_base_avec_des_taches_un_fichier_manquant_et_d_autres_postes()
     {
+        Func<Form, bool> ok = SauvegardeTests.Remplit(("SAI_Dossier", _dossier));
+        Bdd.Execute("INSERT INTO GROUPE (GROUPE_RESSOURCE) VALUES ('gardé')");
         Bdd.Execute("INSERT INTO TACHE (LIBTACHE) VALUES ('RDV')");
-        Assert.Equal(ImportWinDev.MessageBaseNonVide, ImportWinDev.Importe(Bdd.ChaineConnexion(), _dossier).Erreur);
-        Assert.Equal(1, Convert.ToInt32(Bdd.Valeur("SELECT COUNT(*) FROM TACHE")));
-
+        Assert.Contains(ImportWinDev.MessageBaseNonVide, Importe(new Pilote().Fait(ok).Bouton("OK").Bouton("Annuler")));
         Bdd.Execute("DELETE FROM TACHE");
+
+        // Un téléphone connecté à la base est un autre poste.
+        var cs = new FbConnectionStringBuilder(Bdd.ChaineConnexion()) { ApplicationName = Licence.Programme + "-ANDROID-0123456789ABCDEF0123456789ABCDEF" };
+        using (var telephone = new FbConnection(cs.ToString()))
+        {
+            telephone.Open();
+            Assert.Contains("D'autres postes sont connectés à ce dossier :", Importe(new Pilote().Fait(ok).Bouton("OK").Bouton("Annuler")));
+        }
+
         File.Delete(Path.Combine(_dossier, "FERIE.csv"));
-        Assert.Equal("Fichiers absents du dossier : FERIE.csv", ImportWinDev.Importe(Bdd.ChaineConnexion(), _dossier).Erreur);
+        Assert.Contains("Fichiers absents : FERIE.csv", Importe(new Pilote().Fait(ok).Bouton("OK").Bouton("Annuler")));
+        Assert.Equal("gardé", Bdd.Valeur("SELECT GROUPE_RESSOURCE FROM GROUPE"));
         Assert.False(File.Exists(Path.Combine(_dossier, ImportWinDev.NomCompteRendu)));
     }
 }

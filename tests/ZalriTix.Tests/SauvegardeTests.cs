@@ -1,4 +1,5 @@
 using System.IO.Compression;
+using FirebirdSql.Data.FirebirdClient;
 using ZalriTix.Fenetres;
 
 namespace ZalriTix.Tests;
@@ -88,9 +89,19 @@ public class SauvegardeTests : BaseDeTest
             using (var f = new FEN_Restaure()) f.ShowDialog();
             Assert.Contains("Ce fichier ne contient pas de sauvegarde des bases de données.", p.Tout);
         }
+
+        // Un autre poste connecté : Firebird refuse de remplacer la base, laissée telle quelle.
+        string sauvegarde = Directory.GetFiles(_dest).Single();
+        using (var autre = new FbConnection(Bdd.ChaineConnexion()))
+        using (var p = new Pilote().Fait(Remplit(("SAI_FICHIER", sauvegarde))).Bouton("Oui").Bouton("OK").Bouton("Annuler"))
+        {
+            autre.Open();
+            using (var f = new FEN_Restaure()) f.ShowDialog();
+            Assert.Contains("La restauration de la sauvegarde n'a pas pu se faire.", p.Tout);
+        }
         Assert.Null(Bdd.Valeur("SELECT NOM FROM CLIENT"));
 
-        using (var p = new Pilote().Fait(Remplit(("SAI_FICHIER", Directory.GetFiles(_dest).Single()))).Bouton("Oui").Bouton("OK"))
+        using (var p = new Pilote().Fait(Remplit(("SAI_FICHIER", sauvegarde))).Bouton("Oui").Bouton("OK"))
         using (var f = new FEN_Restaure()) f.ShowDialog();
         Assert.Equal("Dupont", Bdd.Valeur("SELECT NOM FROM CLIENT WHERE NUMCLIENT = @I", ("@I", id)));
     }

@@ -74,3 +74,42 @@ public class DessinEtatTests
         }
     }
 }
+
+public class EtatsPdfTests
+{
+    /// <summary>Sortie d'un outil de poppler-utils sur un PDF.</summary>
+    public static string Poppler(string outil, string arguments)
+    {
+        var p = Process.Start(new ProcessStartInfo(outil, arguments) { RedirectStandardOutput = true, UseShellExecute = false })!;
+        string sortie = p.StandardOutput.ReadToEnd();
+        p.WaitForExit();
+        return sortie;
+    }
+
+    /// <summary>L'aperçu du titre donné : le plus récent PDF écrit par Impression.Apercu.</summary>
+    public static string DernierPdf(string titre)
+        => new DirectoryInfo(Path.Combine(Path.GetTempPath(), "ZalriTix")).GetFiles(titre + " *.pdf").OrderBy(f => f.LastWriteTimeUtc).Last().FullName;
+
+    [Fact]
+    public void Le_planning_graphique_tient_sur_une_page_paysage_avec_son_image()
+    {
+        byte[] png;
+        using (var b = new Bitmap(600, 200))
+        using (var flux = new MemoryStream())
+        {
+            using (var g = Graphics.FromImage(b)) { g.Clear(Color.White); g.FillRectangle(Brushes.SteelBlue, 50, 40, 300, 60); }
+            b.Save(flux, ImageFormat.Png);
+            png = flux.ToArray();
+        }
+        using (new Pilote().Bouton("OK"))
+            Impression.Apercu(null, new Etats.EtatPlanningGraphique(png, new DateTime(2026, 5, 4), new DateTime(2026, 5, 10)), "Planning graphique");
+        string pdf = "\"" + DernierPdf("Planning graphique") + "\"";
+
+        string info = Poppler("pdfinfo", pdf);
+        Assert.Matches(@"Pages:\s+1\n", info);
+        var taille = System.Text.RegularExpressions.Regex.Match(info, @"Page size:\s+([\d.]+) x ([\d.]+)");
+        Assert.True(double.Parse(taille.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture) > double.Parse(taille.Groups[2].Value, System.Globalization.CultureInfo.InvariantCulture));
+        Assert.Matches(@"\n\s*1\s+0\s+image\s+600\s+200\s", Poppler("pdfimages", "-list " + pdf));
+        Assert.Contains("période du 04/05/2026 au 10/05/2026", Poppler("pdftotext", pdf + " -"));
+    }
+}

@@ -113,3 +113,94 @@ public class EtatsPdfTests
         Assert.Contains("période du 04/05/2026 au 10/05/2026", Poppler("pdftotext", pdf + " -"));
     }
 }
+
+public class ImpressionsAnalysesTests : BaseDeTest
+{
+    static long Personne(string nom, long groupe = 0)
+    {
+        var v = new Dictionary<string, object> { ["NOMPRENOM"] = nom };
+        if (groupe != 0) v["GRCLEUNIK"] = groupe;
+        return Bdd.AjouteId("PERSONNE", v, "PECLEUNIK");
+    }
+    static long Type(string lib) => Bdd.AjouteId("TYPETACHE", new Dictionary<string, object> { ["LIBTACHE"] = lib }, "IDTYPETACHE");
+    static void Tache(long personne, long type, string lib, DateTime du, DateTime au)
+        => Bdd.AjouteId("TACHE", new Dictionary<string, object> { ["LIBTACHE"] = lib, ["PECLEUNIK"] = personne, ["IDTYPETACHE"] = type, ["DATEDEBUT"] = du, ["DATEFIN"] = au }, "IDTACHE");
+    static DateTime J(int jour, int heure, int minute = 0) => new DateTime(2026, 5, jour, heure, minute, 0);
+
+    static T[] Ctrl<T>(Form f) => Pilote.Controles(f).OfType<T>().ToArray();
+    static void Periode(Form f, int du, int au)
+    {
+        var dates = Ctrl<DateTimePicker>(f).OrderBy(d => d.Parent!.Left).ToArray();
+        dates[0].Value = J(du, 0); dates[1].Value = J(au, 0);
+    }
+    static void Clic(DataGridView t, string libelle)
+        => typeof(DataGridView).GetMethod("OnCellClick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
+            .Invoke(t, [new DataGridViewCellEventArgs(0, t.Rows.Cast<DataGridViewRow>().First(r => (string)r.Cells[1].Value == libelle).Index)]);
+    static string Imprime(Form f, string titre)
+    {
+        using (new Pilote().Bouton("OK")) Assert.True(Pilote.Clique(f, "Aperçu avant impression"));
+        return EtatsPdfTests.Poppler("pdftotext", "-layout \"" + EtatsPdfTests.DernierPdf(titre) + "\" -");
+    }
+
+    [Fact]
+    public void Le_planning_texte_imprime_les_taches_cochees_de_la_periode_une_ressource_par_page()
+    {
+        long atelier = Bdd.AjouteId("GROUPE", new Dictionary<string, object> { ["GROUPE_RESSOURCE"] = "Atelier" }, "GRCLEUNIK");
+        long bureau = Bdd.AjouteId("GROUPE", new Dictionary<string, object> { ["GROUPE_RESSOURCE"] = "Bureau" }, "GRCLEUNIK");
+        long a = Personne("Alain", atelier), b = Personne("Bruno", atelier), c = Personne("Claire", bureau);
+        long pose = Type("Pose"), visite = Type("Visite");
+        Tache(a, pose, "Pose cuisine", J(5, 8), J(5, 12));
+        Tache(a, pose, "Pose longue", J(1, 8), J(4, 12));
+        Tache(a, pose, "Pose ancienne", J(1, 8), J(1, 12));
+        Tache(b, pose, "Pose parquet", J(8, 14), J(8, 18));
+        Tache(b, visite, "Visite client", J(6, 8), J(6, 9));
+        Tache(c, pose, "Pose bureau", J(6, 8), J(6, 9));
+
+        using var f = new Fenetres.Fen_PlanningTexte();
+        f.Show();
+        Periode(f, 4, 8);
+        var tables = Ctrl<DataGridView>(f).OrderBy(t => t.Left).ToArray();
+        Ctrl<Button>(f).Where(x => x.Text == "Aucun").OrderBy(x => x.Left).First().PerformClick();
+        Clic(tables[0], "Atelier");
+        Clic(tables[2], "Visite");
+        Ctrl<CheckBox>(f).Single(x => x.Text.StartsWith("Saut de page")).Checked = true;
+        string[] pages = Imprime(f, "Planning").Split('\f');
+
+        Assert.Contains("Pose cuisine", pages[0]); Assert.Contains("Pose longue", pages[0]); Assert.DoesNotContain("Pose parquet", pages[0]);
+        Assert.Contains("Bruno", pages[1]); Assert.Contains("Pose parquet", pages[1]);
+        foreach (string absente in new[] { "Pose ancienne", "Visite client", "Pose bureau", "Claire" })
+            Assert.DoesNotContain(absente, string.Join("", pages));
+    }
+
+    [Fact]
+    public void Les_temps_passes_par_ressource_et_type_sont_ceux_des_taches_de_la_periode()
+    {
+        long a = Personne("Alain"), b = Personne("Bruno");
+        long pose = Type("Pose"), visite = Type("Visite");
+        Tache(a, pose, "p1", J(5, 8), J(5, 12));
+        Tache(a, pose, "p2", J(6, 13, 30), J(6, 15));
+        Tache(a, visite, "v1", J(6, 9), J(6, 9, 45));
+        Tache(b, visite, "v2", J(3, 20), J(4, 2));
+        Tache(b, pose, "p3", J(9, 8), J(9, 12));
+
+        using var f = new Fenetres.Fen_TempsPasse();
+        f.Show();
+        Periode(f, 4, 8);
+        Pilote.Clique(f, "Calculer");
+        var lignes = Ctrl<DataGridView>(f).OrderBy(t => t.Left).Last().Rows.Cast<DataGridViewRow>()
+            .Select(r => string.Join("|", r.Cells.Cast<DataGridViewCell>().Select(c => c.Value))).ToArray();
+        Assert.Equal(new[] { "Alain|Pose|2|5 h 30", "Alain|Visite|1|0 h 45", "Alain|Total|3|6 h 15", "Bruno|Visite|1|2 h 00", "Bruno|Total|1|2 h 00" }, lignes);
+        string texte = Imprime(f, "Temps passés");
+        Assert.Matches(@"Pose\s+2\s+5 h 30", texte);
+        Assert.Matches(@"Total\s+3\s+6 h 15", texte);
+        Assert.Matches(@"Bruno[\s\S]*Visite\s+1\s+2 h 00", texte);
+
+        // Sans le droit I_TEMPSPASSE, l'impression est refusée.
+        long gw = Bdd.AjouteId("GROUPWARE", new Dictionary<string, object> { ["NOMGROUPWARE"] = "Analyse", ["P_ANALYSE"] = 1 }, "IDGROUPWARE");
+        Bdd.Execute("UPDATE PERSONNE SET IDGROUPWARE = @G WHERE PECLEUNIK = @P", ("@G", gw), ("@P", a));
+        Globales.gnUtilisateur = a;
+        using var p = new Pilote().Bouton("OK");
+        Pilote.Clique(f, "Aperçu avant impression");
+        Assert.Contains(Droits.MessageRefus, p.Tout);
+    }
+}

@@ -73,7 +73,7 @@ public class Fen_TempsPasse : FenetreTitre
             }
             string[] total = ["Total", g.Count().ToString(), Heures(new TimeSpan(g.Sum(r => Duree(r).Ticks)))];
             gr.Lignes.Add((total, true));
-            TABLE_TEMPS.Rows[TABLE_TEMPS.Rows.Add(nom, total[0], total[1], total[2])].DefaultCellStyle.Font = new Font(TABLE_TEMPS.Font, FontStyle.Bold);
+            TABLE_TEMPS.Rows[TABLE_TEMPS.Rows.Add(nom, total[0], total[1], total[2])].DefaultCellStyle.Font = new Font(TABLE_TEMPS.DefaultCellStyle.Font ?? TABLE_TEMPS.Font, FontStyle.Bold);
             _groupes.Add(gr);
         }
         if (_groupes.Count == 0) { Outils.Info("Aucune tâche ne correspond à vos critères."); return false; }

@@ -11,8 +11,8 @@ public static class AccesDistant
 {
   private const string NomFichier = "ACCESDISTANT.dat";
 
-  /// <summary>Pour essayer : forcer le relais même au bureau (connexion.ini, [RELAIS] Forcer=1).</summary>
-  public static bool ForcerRelais => Outils.IniLit("RELAIS", "Forcer", "0", Parametres.Fichier) == "1";
+  /// <summary>Pour essayer : forcer le relais même au bureau.</summary>
+  public static bool ForcerRelais => false;
 
   public static bool Actif { get; private set; }
 
@@ -200,7 +200,7 @@ public static class AccesDistant
      return rr.Length >= 5 ? rr[4].Trim() : "";
    }
 
-  private static string Demande(string hote, int port, string ligne, int delai = 5000)
+  internal static string Demande(string hote, int port, string ligne, int delai = 5000)
    {
      using (TcpClient tcp = new TcpClient())
       {

@@ -96,8 +96,8 @@ public static class Licence
         try
         {
             using var tcp = new TcpClient();
-            string hote = Globales.ModeFonctionnement == "CS" && Globales.gsAdresseServeur.Trim() != "" ? Globales.gsAdresseServeur.Trim() : "localhost";
-            if (!tcp.ConnectAsync(hote, 3085).Wait(1500))
+            var (hote, port) = AccesDistant.Cible(Globales.ModeFonctionnement == "CS" && Globales.gsAdresseServeur.Trim() != "" ? Globales.gsAdresseServeur.Trim() : "localhost", 3085);
+            if (!tcp.ConnectAsync(hote, port).Wait(1500))
                 return null;
             tcp.ReceiveTimeout = 5000;
             using var flux = new StreamReader(tcp.GetStream(), new UTF8Encoding(false));

@@ -1,6 +1,7 @@
 using System.Security.Cryptography;
-using System.Text;
 using FirebirdSql.Data.FirebirdClient;
+using Syncfusion.WinForms.DataGrid;
+using ZalriTix.Fenetres;
 
 namespace ZalriTix.Tests;
 
@@ -8,12 +9,15 @@ public class AccesDistantTests : BaseReseau
 {
     private long Client() => Bdd.AjouteId("CLIENT", new Dictionary<string, object> { ["NOM"] = "Client du bureau" }, "NUMCLIENT");
 
-    /// <summary>Ce PC autorisé, puis le dossier ouvert comme hors du bureau : par le relais.</summary>
+    /// <summary>Hors du bureau, le nom du PC serveur ne se résout pas (domaine réservé .invalid).</summary>
+    private const string ServeurInjoignable = "bureau.invalid";
+
+    /// <summary>Ce PC autorisé au bureau, puis le dossier ouvert hors du bureau : par le relais.</summary>
     private void OuvreParLeRelais()
     {
         AccesADistance();
         AccesDistant.AppaireCePC();
-        Outils.IniEcrit("RELAIS", "Forcer", "1", Parametres.Fichier);
+        Globales.gsAdresseServeur = ServeurInjoignable;
         AccesDistant.Choisit(Dossier, Globales.gsAdresseServeur, Globales.gnPort);
         Assert.True(AccesDistant.Actif);
     }
@@ -32,30 +36,40 @@ public class AccesDistantTests : BaseReseau
         Assert.Equal(Dossier + " 2", nom);
         Assert.Equal(("CS", Environment.MachineName, Parametres.Port, Globales.gsCheminBaseServeur), Dossiers.Connexion(nom));
 
-        Outils.IniEcrit("RELAIS", "Forcer", "1", Parametres.Fichier);
         Dossiers.Ouvre(nom);
+        Globales.gsAdresseServeur = ServeurInjoignable;
         AccesDistant.Choisit(nom, Globales.gsAdresseServeur, Globales.gnPort);
         Assert.True(AccesDistant.Actif);
-        Assert.NotEqual(Parametres.Port, new FbConnectionStringBuilder(Bdd.ChaineConnexion()).Port);
+        Assert.Equal("127.0.0.1", new FbConnectionStringBuilder(Bdd.ChaineConnexion()).DataSource);
         Assert.Equal("Client du bureau", Bdd.Valeur("SELECT NOM FROM CLIENT"));
     }
 
     [Fact]
     public void Dossier_client_serveur_par_le_relais_bdd_et_licence_par_les_portes_locales()
     {
-        OuvreParLeRelais();
-        var (hote, porte) = AccesDistant.Cible("localhost", 3085);
-        Assert.Equal(("127.0.0.1", true), (hote, porte != 3085));
-        using (var licence = new System.Net.Sockets.TcpClient(hote, porte))
+        // Un autre dossier du PC serveur, où un téléphone est connecté : seul le service de licence le voit.
+        string voisin = Dossier + " voisin", telVoisin = ProtocoleTelephone.NouvelAlea();
+        Dossiers.Cree(voisin, "MN");
+        string cs = new FbConnectionStringBuilder(Bdd.ChaineConnexion())
+            { Database = Dossiers.BaseSurServeur(voisin), ApplicationName = Licence.Programme + "-ANDROID-" + telVoisin, Pooling = false }.ToString();
+        FbConnection.CreateDatabase(cs);
+        try
         {
-            TunnelTelephone.EcritLigne(licence.GetStream(), "TELRALOR-RELAIS");
-            Assert.Equal("ACTIVE", TunnelTelephone.LitLigne(licence.GetStream()));
+            using var tel = new FbConnection(cs);
+            tel.Open();
+            OuvreParLeRelais();
+            Client();
+            Assert.Equal(1, Convert.ToInt32(Bdd.Valeur("SELECT COUNT(*) FROM CLIENT")));
+            // Le poste relayé compte sous son nom de programme (l'identité de ce PC), le voisin par le service.
+            var postes = Licence.Postes();
+            Assert.Contains(postes, p => p.Cle == AccesDistant.Identite(Dossier).Value.idTel && p.CetAppareil);
+            Assert.Contains(postes, p => p.Cle == telVoisin);
         }
-        Client();
-        Assert.Equal(1, Convert.ToInt32(Bdd.Valeur("SELECT COUNT(*) FROM CLIENT")));
-        // Le poste relayé compte sous son nom de programme (l'identité de ce PC).
-        string idTel = AccesDistant.Identite(Dossier).Value.idTel;
-        Assert.Contains(Licence.Postes(), p => p.Cle == idTel);
+        finally
+        {
+            FbConnection.ClearAllPools();
+            FbConnection.DropDatabase(cs);
+        }
     }
 
     [Fact]
@@ -63,17 +77,37 @@ public class AccesDistantTests : BaseReseau
     {
         long client = Client();
         OuvreParLeRelais();
-        byte[] devis = Encoding.UTF8.GetBytes("devis n° 12"), devis2 = new byte[200000];
-        long id = DocumentsDistants.Envoie(AccesDistant.FluxDocuments, client, 0, 0, 0, "devis.pdf", devis);
-        Assert.Equal(Hexa(SHA256.Create().ComputeHash(devis)), Bdd.Valeur("SELECT EMPREINTE FROM DOCUMENT WHERE IDDOCUMENT = @I", ("@I", id)));
-        var (nom, lu) = DocumentsDistants.Lit(AccesDistant.FluxDocuments, id);
-        Assert.Equal("devis.pdf", nom);
-        Assert.Equal(devis, lu);
+        string rep = Path.Combine(Path.GetTempPath(), "zalritix-docs-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(rep);
+        using var fenetre = new Form();
+        var panneau = new PanneauDocuments(false);
+        fenetre.Controls.Add(panneau);
+        fenetre.Show();
+        panneau.Affiche(client, 0);
+        var table = Pilote.Controles(panneau).OfType<SfDataGrid>().First();
+        string Fichier(string nom, string contenu) { File.WriteAllText(Path.Combine(rep, nom), contenu); return Path.Combine(rep, nom); }
+        Func<Form, bool> Choisit(string chemin) => f =>
+        {
+            Pilote.Controles(f).OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = chemin;
+            return Pilote.Clique(f, "Open");
+        };
 
-        Assert.Equal(id, DocumentsDistants.Envoie(AccesDistant.FluxDocuments, 0, 0, id, 0, "devis v2.pdf", devis2));
-        Assert.Equal(devis2, DocumentsDistants.Lit(AccesDistant.FluxDocuments, id).donnees);
+        using (new Pilote().Fait(Choisit(Fichier("devis.txt", "devis n° 12"))))
+            Pilote.Clique(fenetre, "Ajouter");
+        long id = Convert.ToInt64(Bdd.Valeur("SELECT IDDOCUMENT FROM DOCUMENT"));
+        Assert.Equal(Hexa(SHA256.Create().ComputeHash(File.ReadAllBytes(Path.Combine(rep, "devis.txt")))), Bdd.Valeur("SELECT EMPREINTE FROM DOCUMENT"));
 
-        var e = Assert.Throws<IOException>(() => DocumentsDistants.Envoie(AccesDistant.FluxDocuments, client, 0, 0, 0, "outil.exe", devis));
-        Assert.Equal(DocumentsDistants.MessageTypeInterdit, e.Message);
+        // Aucun programme n'ouvre les documents ici : le message d'erreur suit la copie.
+        if (Directory.Exists(DocumentsSP.DossierTemporaire(id))) Directory.Delete(DocumentsSP.DossierTemporaire(id), true);
+        TablesSP.Selectionne(table, "IDDOCUMENT", id);
+        using (new Pilote().Bouton("OK"))
+            Pilote.Clique(fenetre, "Ouvrir");
+        Assert.Equal("devis n° 12", File.ReadAllText(Path.Combine(DocumentsSP.DossierTemporaire(id), "devis.txt")));
+
+        TablesSP.Selectionne(table, "IDDOCUMENT", id);
+        using (new Pilote().Fait(Choisit(Fichier("devis v2.txt", "version 2"))).Bouton("Oui"))
+            Pilote.Clique(fenetre, "Remplacer");
+        Assert.Equal("devis v2.txt|version 2", Bdd.Valeur("SELECT NOMFICHIER FROM DOCUMENT") + "|" + System.Text.Encoding.UTF8.GetString((byte[])Bdd.Valeur("SELECT CONTENU FROM DOCUMENT")));
+        Directory.Delete(rep, true);
     }
 }

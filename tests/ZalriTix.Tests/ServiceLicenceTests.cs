@@ -1,3 +1,5 @@
+using Syncfusion.WinForms.DataGrid;
+using ZalriTix.Fenetres;
 using static ZalriTix.Commun.ProtocoleTelephone;
 
 namespace ZalriTix.Tests;
@@ -29,9 +31,42 @@ public class ServiceLicenceTests : BaseReseau
     }
 
     [Fact]
+    public void Fen_Telephones_donne_un_code_qui_appaire_un_telephone_le_retire_et_coche_l_acces_a_distance()
+    {
+        Procedures.CreationBases();
+        using var f = new Fen_Telephones();
+        f.Show();
+        var liste = Pilote.Controles(f).OfType<SfDataGrid>().Single();
+        Pilote.Clique(f, "Nouveau code");
+        string code = (string)Bdd.Valeur("SELECT CODEAPPAIRAGE FROM TELEPHONE");
+        Assert.Contains(Pilote.Controles(f).OfType<Label>(), l => l.Text == code);
+        Assert.NotEqual("REFUS", Appaire(code, NouvelAlea()));
+        Pilote.Clique(f, "Actualiser");
+        long id = Convert.ToInt64(((DataTable)liste.DataSource).Rows.Cast<DataRow>().Single(r => (string)r["NOM"] == "Tél Paul")["IDTELEPHONE"]);
+
+        TablesSP.Selectionne(liste, "IDTELEPHONE", id);
+        using (new Pilote().Bouton("Oui"))
+            Pilote.Clique(f, "Retirer");
+        Assert.Empty(((DataTable)liste.DataSource).Rows);
+        Assert.Equal(0, Convert.ToInt32(Bdd.Valeur("SELECT COUNT(*) FROM TELEPHONE WHERE CODETEL IS NOT NULL")));
+
+        Pilote.Controles(f).OfType<CheckBox>().Single().Checked = true;
+        Assert.Equal(1, Convert.ToInt32(Bdd.Valeur("SELECT DISTANCE FROM PARAMTEL")));
+        Attends(() => Lignes("TELRALOR-RELAIS")[0] == "ACTIVE");
+        Pilote.Clique(f, "Actualiser");
+        Assert.Contains(Pilote.Controles(f).OfType<Label>(), l => l.Text.StartsWith("Relais : active"));
+    }
+
+    [Fact]
     public void AppaireCePC_autorise_ce_PC_puis_l_ouverture_au_bureau_donne_le_relais()
     {
-        Assert.Contains("pas encore coché", AccesDistant.AppaireCePC());
+        using (var f = new Fen_Telephones())
+        using (var p = new Pilote().Bouton("OK"))
+        {
+            f.Show();
+            Pilote.Clique(f, "Autoriser ce PC à distance");
+            Assert.Contains("pas encore coché", p.Tout);
+        }
         var (idTel, cle, idRelais) = AccesDistant.Identite(Dossier).Value;
         Assert.Equal("", idRelais);
         Assert.Equal(Hexa(cle), Bdd.Valeur("SELECT CLE FROM TELEPHONE WHERE CODETEL = @T AND NOM = @N", ("@T", idTel), ("@N", "PC " + Environment.MachineName)));

@@ -18,7 +18,6 @@ public abstract class BaseReseau : BaseDeTest
             new ServiceLicence().Demarre();
         }
         Outils.IniEcrit("RELAIS", "Adresse", "127.0.0.1:" + _relais.Port, Parametres.Fichier);
-        Outils.IniEcrit("RELAIS", "Forcer", "0", Parametres.Fichier);
         Globales.ModeFonctionnement = "CS";
         Dossiers.Cree(Dossier, "CS");
         Dossiers.EnregistreConnexionClientServeur(Dossier);

@@ -17,7 +17,7 @@ public class Fiche_Groupe : FicheSimple
     /// </summary>
     public Fiche_Groupe(string mode = "Création", long id = 0) : base("Fiche Groupe des ressources", 366, 119, mode, id, 273, 39)
     {
-        SAI_GROUPE_RESSOURCE = Saisie("Groupe", 12, 45, 250);
+        SAI_GROUPE_RESSOURCE = Saisie("Groupe", 12, 45, 250, 29, 60, 50);
     }
 
     protected override bool Lit()

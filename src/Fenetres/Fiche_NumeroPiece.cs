@@ -23,15 +23,15 @@ public class Fiche_NumeroPiece : Commun.FenetreTitre
 
         Libelle("Saisissez les numéros avec un maximum de 10 chiffres." + Environment.NewLine +
             "Exemple de numérotation : Année + Chiffre = 20080001",
-            12, 35, 548, 52, align: ContentAlignment.TopLeft).Name = "LIB_Libellé6";
+            12, 35, 548, 52, alignement: ContentAlignment.TopLeft).Name = "LIB_Libellé6";
 
         SAI_NUMERODEVIS = new Commun.ChampSaisie { Name = "SAI_NUMERODEVIS", Libelle = "Prochain Numéro Devis",
             LargeurLibelle = 190, Location = new Point(12, 88), Size = new Size(341, 30), MaxLength = 10 };
         SAI_NUMEROFACTURE = new Commun.ChampSaisie { Name = "SAI_NUMEROFACTURE", Libelle = "Prochain Numéro Facture",
             LargeurLibelle = 190, Location = new Point(12, 117), Size = new Size(341, 30), MaxLength = 10 };
 
-        LIB_DEVIS = Libelle("", 359, 95, 200, 20, align: ContentAlignment.TopLeft); LIB_DEVIS.Name = "LIB_DEVIS";
-        LIB_FACTURE = Libelle("", 359, 124, 200, 20, align: ContentAlignment.TopLeft); LIB_FACTURE.Name = "LIB_FACTURE";
+        LIB_DEVIS = Libelle("", 359, 95, 200, 20, alignement: ContentAlignment.TopLeft); LIB_DEVIS.Name = "LIB_DEVIS";
+        LIB_FACTURE = Libelle("", 359, 124, 200, 20, alignement: ContentAlignment.TopLeft); LIB_FACTURE.Name = "LIB_FACTURE";
 
         var BTN_OK = new Commun.BoutonCampinGest { Name = "BTN_OK", Text = "OK", Principal = true,
             Location = new Point(575, 39), Size = new Size(80, 24) };

@@ -18,10 +18,10 @@ namespace ZalriTix.Fenetres
 
         private readonly string _cle;
 
-        protected TableauTarif(string titre, int largeur, int hauteur, string cle) : base(titre, largeur, hauteur, withCloseButtons: false)
+        protected TableauTarif(string titre, int largeur, int hauteur, string cle) : base(titre, largeur, hauteur, titreCentre: false)
         {
             _cle = cle;
-            BoutonsTitre(Agrandir: true, Fermer: true);
+            BoutonsTitre(reduire: false, agrandir: true);
         }
 
         /// <summary>
@@ -30,7 +30,7 @@ namespace ZalriTix.Fenetres
         protected Syncfusion.WinForms.DataGrid.SfDataGrid TableTarif(
             int x, int y, int l, int h, params (string Header, string Column, int Width, string? Format, HorizontalAlignment Align)[] colonnes)
         {
-            var grille = Table("TABLE", x, y, l, h, colonnes);
+            var grille = Table("TABLE", x, y, l, h, colonnes.Select(c => (c.Column, c.Header, c.Width, c.Format, c.Align)).ToArray());
             grille.HeaderRowHeight = EchelleEcran.Px(42);
             return grille;
         }

@@ -16,9 +16,13 @@ public class ChampCombo : UserControl
         BackColor = Color.Transparent;
         Controls.Add(Combo);
         Controls.Add(_libelle);
+        Combo.SelectionChangeCommitted += (_, _) => SelectionLigne?.Invoke(this, EventArgs.Empty);
         Resize += (_, _) => Place();
         Place();
     }
+
+    /// <summary>Choix d'une ligne par l'utilisateur (pas pendant Remplit).</summary>
+    public event EventHandler? SelectionLigne;
 
     public string Libelle { get => _libelle.Text; set => _libelle.Text = value ?? ""; }
 
@@ -48,6 +52,9 @@ public class ChampCombo : UserControl
 
     /// <summary>Identifiant numérique de la ligne choisie, 0 sans choix.</summary>
     public long ValeurId => Valeur is null or DBNull ? 0 : (long)Outils.Val(Convert.ToString(Valeur, CultureInfo.InvariantCulture));
+
+    /// <summary>Vrai sans ligne choisie.</summary>
+    public bool EstVide => Valeur is null or DBNull;
 
     private void Place()
     {

@@ -24,6 +24,9 @@ public class ChampSaisie : UserControl
 
     public bool LibelleEnHaut { get => _enHaut; set { _enHaut = value; Place(); } }
 
+    /// <summary>Saisie sur plusieurs lignes (Entrée passe à la ligne) ; réglable après la création.</summary>
+    public bool Multiligne { get => Saisie.Multiline; set { Saisie.Multiline = Saisie.AcceptsReturn = value; Place(); } }
+
     /// <summary>Nombre de caractères permis ; 0 : sans limite.</summary>
     public int MaxLength { get => Saisie.MaxLength == 32767 ? 0 : Saisie.MaxLength; set => Saisie.MaxLength = value > 0 ? value : 32767; }
 

@@ -57,7 +57,12 @@ namespace ZalriTix.Fenetres
             try
             {
                 if (ModeOuverture == "Création") Bdd.Ajoute(_table, donnees);
-                else Bdd.Modifie(_table, donnees, _colCle, _ancienneCle);
+                else
+                {
+                    Bdd.Modifie(_table, donnees, _colCle, _ancienneCle);
+                    // Bdd.Modifie ne réécrit pas la colonne clé : la clé saisie remplace ici l'ancienne.
+                    Bdd.Execute("UPDATE " + _table + " SET " + _colCle + " = @N WHERE " + _colCle + " = @A", ("@N", donnees[_colCle]), ("@A", _ancienneCle));
+                }
             }
             catch (Exception ex)
             {

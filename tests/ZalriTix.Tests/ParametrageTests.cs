@@ -8,6 +8,27 @@ namespace ZalriTix.Tests;
 /// champs, appuie sur leurs boutons et relit la base.</summary>
 public class ParametrageTests : BaseDeTest
 {
+    // Une fenêtre modale encore ouverte 5 s plus tard est fermée : un test en faute échoue au lieu de bloquer.
+    readonly System.Windows.Forms.Timer _garde = new() { Interval = 5000 };
+    Form _vue;
+
+    public ParametrageTests()
+    {
+        _garde.Tick += (_, _) =>
+        {
+            var f = Application.OpenForms.Cast<Form>().LastOrDefault(x => x.Modal && x.Visible);
+            if (f != null && f == _vue) f.Close();
+            _vue = f;
+        };
+        _garde.Start();
+    }
+
+    public override void Dispose()
+    {
+        _garde.Dispose();
+        base.Dispose();
+    }
+
     static ChampSaisie Champ(Control f, string libelle) => Pilote.Controles(f).OfType<ChampSaisie>().First(c => c.Libelle == libelle);
     static ChampCombo Liste(Control f, string libelle) => Pilote.Controles(f).OfType<ChampCombo>().First(c => c.Libelle == libelle);
     static void Clic(Form f, string bouton) => Assert.True(Pilote.Clique(f, bouton), bouton);

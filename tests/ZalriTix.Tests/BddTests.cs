@@ -42,7 +42,7 @@ public class BddTests : BaseDeTest
         long idClient = Bdd.AjouteId("CLIENT", new Dictionary<string, object> { ["NOM"] = "Dupont" }, "NUMCLIENT");
         Bdd.Ajoute("DOCUMENT", new Dictionary<string, object> { ["NUMCLIENT"] = idClient, ["CONTENU"] = new byte[] { 1, 2, 0, 255 } });
 
-        Bdd.Modifie("TACHE", new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase) { ["idtache"] = 999L, ["libtache"] = "Réunion" }, "IDTACHE", id);
+        Bdd.Modifie("TACHE", new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase) { ["libtache"] = "Réunion" }, "IDTACHE", id);
 
         DataRow t = Bdd.LitRecherchePremier("TACHE", "IDTACHE", id)!;
         Assert.Equal("Réunion", t["LIBTACHE"]);

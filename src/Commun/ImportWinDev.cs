@@ -90,7 +90,7 @@ public static class ImportWinDev
     /// <summary>Tables propres à la version C# : ni effacées ni importées.</summary>
     public static readonly HashSet<string> TablesCSharpSeul = new(StringComparer.OrdinalIgnoreCase)
     {
-        "VERROU", "TELEPHONE", "PARAMTEL", "DOCUMENT", "PARAMDOSSIER", "POSTECONNECTE"
+        "VERROU", "TELEPHONE", "PARAMTEL", "DOCUMENT", "PARAMDOSSIER", "POSTECONNECTE", "NUMEROPIECE"
     };
 
     /// <summary>Tables propres à Telralor : leurs fichiers ne sont exigés que si le dossier en contient au moins un.</summary>

@@ -27,6 +27,9 @@ public class ChampSaisie : UserControl
     /// <summary>Nombre de caractères permis ; 0 : sans limite.</summary>
     public int MaxLength { get => Saisie.MaxLength == 32767 ? 0 : Saisie.MaxLength; set => Saisie.MaxLength = value > 0 ? value : 32767; }
 
+    /// <summary>Zone sur plusieurs lignes (Entrée y passe à la ligne), réglable après la création.</summary>
+    public bool Multiligne { get => Saisie.Multiline; set { Saisie.Multiline = Saisie.AcceptsReturn = value; Saisie.ScrollBars = value ? ScrollBars.Vertical : ScrollBars.None; Place(); } }
+
     public bool LectureSeule { get => Saisie.ReadOnly; set => Saisie.ReadOnly = value; }
 
     public bool AlignementDroite { get => Saisie.TextAlign == HorizontalAlignment.Right; set => Saisie.TextAlign = value ? HorizontalAlignment.Right : HorizontalAlignment.Left; }

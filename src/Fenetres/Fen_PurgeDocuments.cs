@@ -22,11 +22,11 @@ public class Fen_PurgeDocuments : FenetreTitre
 
     public Fen_PurgeDocuments() : base("Purge des documents joints", 900, 600)
     {
-        BoutonsTitre(aide: false, plein: true);
+        BoutonsTitre(agrandir: true);
 
         _avecDate = new CheckBox { Text = "Documents ajoutés avant le", Location = new Point(16, 44), AutoSize = true, ForeColor = Theme.Texte, Checked = true };
         Controls.Add(_avecDate);
-        _date = OutilsAnalyse.Date(this, "", 210, 42);
+        _date = OutilsAnalyse.Date(this, "", 210, 42, 0);
         _date.Value = DateTime.Today.AddYears(-2);
         _avecDate.CheckedChanged += (_, _) => _date.Enabled = _avecDate.Checked;
 

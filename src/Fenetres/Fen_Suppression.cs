@@ -22,7 +22,7 @@ namespace ZalriTix.Fenetres
 
         public Fen_Suppression() : base("Traitement des Tâches selon différents critères", 1000, 600, false)
         {
-            BoutonsTitre(Agrandir: false, Fermer: true);
+            BoutonsTitre(agrandir: false);
             StartPosition = FormStartPosition.CenterParent;
 
             var periode = new BoutonCampinGest { Text = "Période prédéfinie", Location = new Point(16, 53), Size = new Size(140, 24) };
@@ -46,8 +46,8 @@ namespace ZalriTix.Fenetres
             Table_Req_Suppression = new DataGridView { Location = new Point(16, 100), Size = new Size(967, 437), MultiSelect = true, Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right | AnchorStyles.Bottom };
             Theme.StyleTable(Table_Req_Suppression);
             Table_Req_Suppression.MultiSelect = true;
-            oe("", 10); oe("", 130); oe("Du", 110, "dd/MM/yyyy HH:mm"); oe("au", 110, "dd/MM/yyyy HH:mm");
-            oe("", 150); oe("", 120); oe("", 0); oe("", 70); oe("", 120);
+            oe("", 10); oe("Ressource", 130); oe("Du", 110, "dd/MM/yyyy HH:mm"); oe("au", 110, "dd/MM/yyyy HH:mm");
+            oe("Libellé", 150); oe("Type de Tâche", 120); oe("Descriptif", 0); oe("Importante", 70); oe("Verrouillée par", 120);
             Controls.Add(Table_Req_Suppression);
 
             Controls.Add(new Label { Text = "Sélectionnez à l'aide de la touche Ctrl (une par une) ou Shift (plusieurs lignes à la suite) les tâches à traiter.", Location = new Point(14, 543), Size = new Size(270, 48), ForeColor = Theme.Gris, Font = Theme.Police, Anchor = AnchorStyles.Bottom | AnchorStyles.Left });

@@ -134,7 +134,7 @@ namespace ZalriTix.Fenetres
             DateTime fin = maDate.Date.AddDays(decalage) + heureFin.TimeOfDay;
             long client = t["NUMCLIENT"] is DBNull ? 0 : Convert.ToInt64(t["NUMCLIENT"]);
             long type = Convert.ToInt64(t["IDTYPETACHE"]);
-            string bulle = Bulle(maDate.Date + heureDeb.TimeOfDay, maDate.Date + heureFin.TimeOfDay,
+            string bulle = Bulle(debut, fin,
                 Globales.gsGPWPersonne, Convert.ToString(t["LIBTACHE"]), LibelleType(type),
                 Convert.ToString(t["DESCRIPTIF"]), client);
 

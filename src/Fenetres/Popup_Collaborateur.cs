@@ -34,8 +34,8 @@ namespace ZalriTix.Fenetres
             StartPosition = FormStartPosition.CenterParent;
             // Owner of the task, or 0 if the task is not found. It keeps the owner out of the list
             // and gives the author name at the head of the description.
-            _pecleunikTache = Convert.ToInt64(Bdd.Valeur(
-                "SELECT PECLEUNIK FROM TACHE WHERE IDTACHE = @I", ("@I", idTache)) ?? 0L);
+            _pecleunikTache = Bdd.Valeur(
+                "SELECT PECLEUNIK FROM TACHE WHERE IDTACHE = @I", ("@I", idTache)) is object p and not DBNull ? Convert.ToInt64(p) : 0L;
 
             Controls.Add(new Label
             {

@@ -248,4 +248,35 @@ public class OperationsTachesTests : BaseDeTest
         Ops.Deverrouiller();
         Assert.Equal(DBNull.Value, Lit(t)["VERROUILLEPAR"]);
     }
+
+    [Fact]
+    public void Les_ressources_libres_et_competentes_recoivent_la_tache_creee()
+    {
+        long marc = TachesTests.Personne("Marc");
+        long soudure = Bdd.AjouteId("COMPETENCE", new Dictionary<string, object> { ["COMPETENCE"] = "Soudure" }, "IDCOMPETENCE");
+        foreach (long r in new[] { _paul, marc }) Bdd.Ajoute("RESSOURCECOMPETENCE", new Dictionary<string, object> { ["IDCOMPETENCE"] = soudure, ["PECLEUNIK"] = r });
+        Tache(Lundi.AddHours(17), marc, heures: 3);
+        Tache(Lundi.AddHours(18), _paul);
+        string libres = "";
+        using var p = new Pilote().Fait(Remplit(f =>
+        {
+            var dates = Pilote.Controles(f).OfType<DateTimePicker>().ToList();
+            dates[0].Value = Lundi.AddHours(8);
+            dates[1].Value = Lundi.AddHours(18);
+            Champ<ChampCombo>(f, c => c.Libelle == "Compétence").Valeur = soudure;
+            Pilote.Clique(f, "Rechercher les ressources disponibles");
+            var g = Champ<DataGridView>(f);
+            libres = string.Join(",", g.Rows.Cast<DataGridViewRow>().Select(r => r.Cells[1].Value));
+            foreach (DataGridViewRow r in g.Rows) r.Selected = true;
+            Champ<ChampCombo>(f, c => c.Libelle == "Type tâche").Valeur = _type;
+            Champ<ChampSaisie>(f, c => c.Libelle == "Descriptif").Valeur = "Cuve";
+            Coche(f, "Tâche importante");
+        }, "Créer la tâche pour les ressources sélectionnées")).Bouton("OK").Bouton("OK").Fait(f => { f.Close(); return true; });
+        using (Fen_Disponibilite f = new()) f.ShowDialog();
+
+        Assert.Equal("Paul", libres);
+        Assert.Contains("Aucune ressource disponible", p.Tout);
+        var t = Bdd.Requete("SELECT * FROM TACHE WHERE PECLEUNIK = @P ORDER BY DATEDEBUT", ("@P", _paul)).Rows[0];
+        Assert.Equal(new object[] { Lundi.AddHours(8), Lundi.AddHours(18), _type, "Visite", "Cuve", 1 }, new[] { "DATEDEBUT", "DATEFIN", "IDTYPETACHE", "LIBTACHE", "DESCRIPTIF", "IMPORTANCE" }.Select(c => t[c]));
+    }
 }

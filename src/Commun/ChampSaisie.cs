@@ -37,6 +37,9 @@ public class ChampSaisie : UserControl
     /// <summary>Le texte saisi, jamais null.</summary>
     public string Valeur { get => Saisie.Text; set => Saisie.Text = value ?? ""; }
 
+    /// <summary>Tout changement du texte.</summary>
+    public event EventHandler Modification { add => Saisie.TextChanged += value; remove => Saisie.TextChanged -= value; }
+
     protected override void OnGotFocus(EventArgs e)
     {
         base.OnGotFocus(e);

@@ -279,4 +279,61 @@ public class OperationsTachesTests : BaseDeTest
         var t = Bdd.Requete("SELECT * FROM TACHE WHERE PECLEUNIK = @P ORDER BY DATEDEBUT", ("@P", _paul)).Rows[0];
         Assert.Equal(new object[] { Lundi.AddHours(8), Lundi.AddHours(18), _type, "Visite", "Cuve", 1 }, new[] { "DATEDEBUT", "DATEFIN", "IDTYPETACHE", "LIBTACHE", "DESCRIPTIF", "IMPORTANCE" }.Select(c => t[c]));
     }
+
+    private static ChampSaisie Saisie(Form f, string libelle) => Champ<ChampSaisie>(f, c => c.Libelle == libelle);
+
+    [Fact]
+    public void Creer_une_tache_en_journee_entiere_depuis_le_planning()
+    {
+        long id;
+        using (var p = new Pilote().Fait(Remplit(f =>
+        {
+            Pilote.Clique(f, "J");
+            Coche(f, "Affichage Journée entière", "Tâche importante", "Tâche réalisée");
+            Saisie(f, "Descriptif").Valeur = "Cuve";
+        }, "OK")).Bouton("OK"))
+        using (var f = new Fiche_TACHE("Création", 0, Lundi.AddHours(10), Lundi.AddHours(11), _paul, _type, new List<string> { "Livraison" }))
+        {
+            Assert.Equal(DialogResult.OK, f.ShowDialog());
+            id = f.IdTache;
+            Assert.Contains("ne sera donc pas affiché", p.Tout);
+        }
+        var t = Lit(id);
+        Assert.Equal(new object[] { "Visite", Lundi, Lundi.AddHours(23).AddMinutes(59), _paul, _type, "Anne", "Cuve", (short)1, 1, "Coche16.png" },
+            new[] { "LIBTACHE", "DATEDEBUT", "DATEFIN", "PECLEUNIK", "IDTYPETACHE", "AUTEUR", "DESCRIPTIF", "JE", "IMPORTANCE", "IMAGES" }.Select(c => t[c]));
+        Assert.StartsWith("Tâche du 04/05/2026 à 00:00 au 04/05/2026 à 23:59", (string)t["BULLE"]);
+    }
+
+    [Fact]
+    public void Modifier_une_tache_et_ses_dupliquees_ou_la_detacher()
+    {
+        long t = Tache(Lundi.AddHours(9), _anne, liaison: "L"), jumelle = Tache(Lundi.AddHours(9), _paul, "Paul", liaison: "L");
+        Func<Form, bool> Libelle(string l) => Remplit(f => { Saisie(f, "Libellé").Valeur = l; Coche(f, "Tâche réalisée"); }, "OK");
+        using (new Pilote().Fait(Libelle("Révision")).Bouton("Oui"))
+        using (var f = new Fiche_TACHE("Modif", t)) Assert.Equal(DialogResult.OK, f.ShowDialog());
+        Assert.Equal(new object[] { "Révision", "Coche16.png" }, new[] { "LIBTACHE", "IMAGES" }.Select(c => Lit(jumelle)[c]));
+        Assert.Contains("Créée par : Paul", (string)Lit(jumelle)["BULLE"]);
+
+        using (new Pilote().Fait(Libelle("Contrôle")).Bouton("Non"))
+        using (var f = new Fiche_TACHE("Modif", t)) f.ShowDialog();
+        Assert.Equal(new object[] { "Contrôle", "" }, new[] { "LIBTACHE", "NUMTACHELIAISON" }.Select(c => Lit(t)[c]));
+        Assert.Equal("Révision", Lit(jumelle)["LIBTACHE"]);
+    }
+
+    [Fact]
+    public void Une_tache_changee_par_un_autre_poste_se_recharge_ou_s_ecrase()
+    {
+        long t = Tache(Lundi.AddHours(9), _anne);
+        string vu = "";
+        Action<Form> AutrePoste(string l) => f =>
+        {
+            vu = Saisie(f, "Libellé").Valeur;
+            Bdd.Execute("UPDATE TACHE SET LIBTACHE = @L, DATEMODIF = @D WHERE IDTACHE = @I", ("@L", l), ("@D", DateTime.Now.AddMinutes(1)), ("@I", t));
+            Saisie(f, "Libellé").Valeur = "Moi";
+        };
+        using var p = new Pilote().Fait(Remplit(AutrePoste("Autre"), "OK")).Bouton("Recharger").Fait(Remplit(AutrePoste("Encore"), "OK")).Bouton("Enregistrer quand même");
+        using (var f = new Fiche_TACHE("Modif", t)) Assert.Equal(DialogResult.OK, f.ShowDialog());
+        Assert.Equal("Autre", vu);
+        Assert.Equal("Moi", Lit(t)["LIBTACHE"]);
+    }
 }

@@ -5,46 +5,12 @@ namespace ZalriTix.Tests;
 
 /// <summary>Les opérations du menu du planning : la case survolée et la tâche sélectionnée posées
 /// comme le planning les pose, puis l'opération appelée ; Pilote répond aux fenêtres.</summary>
-public class OperationsTachesTests : BaseDeTest
+public class OperationsTachesTests : BaseTaches
 {
-    private static readonly DateTime Lundi = new DateTime(2026, 5, 4);
-    private readonly long _anne, _paul, _type;
     private long _selection;
     private readonly OperationsTaches Ops;
 
-    public OperationsTachesTests()
-    {
-        _anne = TachesTests.Personne("Anne");
-        _paul = TachesTests.Personne("Paul");
-        Globales.gnUtilisateur = _anne;
-        Globales.gsGPWPersonne = "Anne";
-        _type = Bdd.AjouteId("TYPETACHE", new Dictionary<string, object> { ["LIBTACHE"] = "Visite" }, "IDTYPETACHE");
-        Ops = new OperationsTaches(null, () => _selection, () => { });
-    }
-
-    private long Tache(DateTime debut, long personne, string auteur = "Anne", string liaison = "", string serie = "", object verrou = null, double heures = 1)
-        => Bdd.AjouteId("TACHE", new Dictionary<string, object>
-        {
-            ["LIBTACHE"] = "Pose", ["DATEDEBUT"] = debut, ["DATEFIN"] = debut.AddHours(heures), ["PECLEUNIK"] = personne,
-            ["AUTEUR"] = auteur, ["IDTYPETACHE"] = _type, ["NUMTACHELIAISON"] = liaison, ["NUMTACHEREPETEE"] = serie,
-            ["VERROUILLEPAR"] = verrou, ["IMPORTANCE"] = 0, ["JE"] = 0,
-        }, "IDTACHE");
-
-    private static DataRow Lit(long id) => Bdd.LitRecherchePremier("TACHE", "IDTACHE", id);
-
-    /// <summary>Débuts des tâches d'une ressource, dans l'ordre.</summary>
-    private static List<DateTime> Debuts(long personne) => Bdd.Requete("SELECT DATEDEBUT FROM TACHE WHERE PECLEUNIK = @P ORDER BY DATEDEBUT", ("@P", personne))
-        .Rows.Cast<DataRow>().Select(r => (DateTime)r[0]).ToList();
-
-    private static T Champ<T>(Form f, Func<T, bool> filtre = null) where T : Control => Pilote.Controles(f).OfType<T>().First(filtre ?? (_ => true));
-
-    /// <summary>Remplit la fenêtre puis appuie sur le bouton, hors de la minuterie (le bouton peut ouvrir un message).</summary>
-    internal static Func<Form, bool> Remplit(Action<Form> remplir, string bouton) => f =>
-    {
-        remplir(f);
-        f.BeginInvoke(new Action(() => Pilote.Clique(f, bouton)));
-        return true;
-    };
+    public OperationsTachesTests() => Ops = new OperationsTaches(null, () => _selection, () => { });
 
     [Fact]
     public void Copier_couper_et_coller_a_la_case_survolee()
@@ -83,7 +49,7 @@ public class OperationsTachesTests : BaseDeTest
     [Fact]
     public void Dupliquer_aux_collegues_cochees_avec_la_serie()
     {
-        long marc = TachesTests.Personne("Marc");
+        long marc = Personne("Marc");
         long t = Tache(Lundi.AddHours(9), _anne, serie: "R1"), suivante = Tache(Lundi.AddDays(7).AddHours(9), _anne, serie: "R1");
         _selection = t;
         using var p = new Pilote().Fait(Remplit(f =>
@@ -176,12 +142,6 @@ public class OperationsTachesTests : BaseDeTest
         Assert.NotNull(Lit(verrouillee));
     }
 
-    /// <summary>Coche les cases de ces libellés.</summary>
-    private static void Coche(Form f, params string[] textes)
-    {
-        foreach (var c in Pilote.Controles(f).OfType<CheckBox>().Where(c => textes.Contains(c.Text))) c.Checked = true;
-    }
-
     [Fact]
     public void Repeter_toutes_les_deux_semaines_puis_sortir_une_tache_et_annuler_la_serie()
     {
@@ -247,93 +207,5 @@ public class OperationsTachesTests : BaseDeTest
         Globales.gnUtilisateur = _anne;
         Ops.Deverrouiller();
         Assert.Equal(DBNull.Value, Lit(t)["VERROUILLEPAR"]);
-    }
-
-    [Fact]
-    public void Les_ressources_libres_et_competentes_recoivent_la_tache_creee()
-    {
-        long marc = TachesTests.Personne("Marc");
-        long soudure = Bdd.AjouteId("COMPETENCE", new Dictionary<string, object> { ["COMPETENCE"] = "Soudure" }, "IDCOMPETENCE");
-        foreach (long r in new[] { _paul, marc }) Bdd.Ajoute("RESSOURCECOMPETENCE", new Dictionary<string, object> { ["IDCOMPETENCE"] = soudure, ["PECLEUNIK"] = r });
-        Tache(Lundi.AddHours(17), marc, heures: 3);
-        Tache(Lundi.AddHours(18), _paul);
-        string libres = "";
-        using var p = new Pilote().Fait(Remplit(f =>
-        {
-            var dates = Pilote.Controles(f).OfType<DateTimePicker>().ToList();
-            dates[0].Value = Lundi.AddHours(8);
-            dates[1].Value = Lundi.AddHours(18);
-            Champ<ChampCombo>(f, c => c.Libelle == "Compétence").Valeur = soudure;
-            Pilote.Clique(f, "Rechercher les ressources disponibles");
-            var g = Champ<DataGridView>(f);
-            libres = string.Join(",", g.Rows.Cast<DataGridViewRow>().Select(r => r.Cells[1].Value));
-            foreach (DataGridViewRow r in g.Rows) r.Selected = true;
-            Champ<ChampCombo>(f, c => c.Libelle == "Type tâche").Valeur = _type;
-            Champ<ChampSaisie>(f, c => c.Libelle == "Descriptif").Valeur = "Cuve";
-            Coche(f, "Tâche importante");
-        }, "Créer la tâche pour les ressources sélectionnées")).Bouton("OK").Bouton("OK").Fait(f => { f.Close(); return true; });
-        using (Fen_Disponibilite f = new()) f.ShowDialog();
-
-        Assert.Equal("Paul", libres);
-        Assert.Contains("Aucune ressource disponible", p.Tout);
-        var t = Bdd.Requete("SELECT * FROM TACHE WHERE PECLEUNIK = @P ORDER BY DATEDEBUT", ("@P", _paul)).Rows[0];
-        Assert.Equal(new object[] { Lundi.AddHours(8), Lundi.AddHours(18), _type, "Visite", "Cuve", 1 }, new[] { "DATEDEBUT", "DATEFIN", "IDTYPETACHE", "LIBTACHE", "DESCRIPTIF", "IMPORTANCE" }.Select(c => t[c]));
-    }
-
-    private static ChampSaisie Saisie(Form f, string libelle) => Champ<ChampSaisie>(f, c => c.Libelle == libelle);
-
-    [Fact]
-    public void Creer_une_tache_en_journee_entiere_depuis_le_planning()
-    {
-        long id;
-        using (var p = new Pilote().Fait(Remplit(f =>
-        {
-            Pilote.Clique(f, "J");
-            Coche(f, "Affichage Journée entière", "Tâche importante", "Tâche réalisée");
-            Saisie(f, "Descriptif").Valeur = "Cuve";
-        }, "OK")).Bouton("OK"))
-        using (var f = new Fiche_TACHE("Création", 0, Lundi.AddHours(10), Lundi.AddHours(11), _paul, _type, new List<string> { "Livraison" }))
-        {
-            Assert.Equal(DialogResult.OK, f.ShowDialog());
-            id = f.IdTache;
-            Assert.Contains("ne sera donc pas affiché", p.Tout);
-        }
-        var t = Lit(id);
-        Assert.Equal(new object[] { "Visite", Lundi, Lundi.AddHours(23).AddMinutes(59), _paul, _type, "Anne", "Cuve", (short)1, 1, "Coche16.png" },
-            new[] { "LIBTACHE", "DATEDEBUT", "DATEFIN", "PECLEUNIK", "IDTYPETACHE", "AUTEUR", "DESCRIPTIF", "JE", "IMPORTANCE", "IMAGES" }.Select(c => t[c]));
-        Assert.StartsWith("Tâche du 04/05/2026 à 00:00 au 04/05/2026 à 23:59", (string)t["BULLE"]);
-    }
-
-    [Fact]
-    public void Modifier_une_tache_et_ses_dupliquees_ou_la_detacher()
-    {
-        long t = Tache(Lundi.AddHours(9), _anne, liaison: "L"), jumelle = Tache(Lundi.AddHours(9), _paul, "Paul", liaison: "L");
-        Func<Form, bool> Libelle(string l) => Remplit(f => { Saisie(f, "Libellé").Valeur = l; Coche(f, "Tâche réalisée"); }, "OK");
-        using (new Pilote().Fait(Libelle("Révision")).Bouton("Oui"))
-        using (var f = new Fiche_TACHE("Modif", t)) Assert.Equal(DialogResult.OK, f.ShowDialog());
-        Assert.Equal(new object[] { "Révision", "Coche16.png" }, new[] { "LIBTACHE", "IMAGES" }.Select(c => Lit(jumelle)[c]));
-        Assert.Contains("Créée par : Paul", (string)Lit(jumelle)["BULLE"]);
-
-        using (new Pilote().Fait(Libelle("Contrôle")).Bouton("Non"))
-        using (var f = new Fiche_TACHE("Modif", t)) f.ShowDialog();
-        Assert.Equal(new object[] { "Contrôle", "" }, new[] { "LIBTACHE", "NUMTACHELIAISON" }.Select(c => Lit(t)[c]));
-        Assert.Equal("Révision", Lit(jumelle)["LIBTACHE"]);
-    }
-
-    [Fact]
-    public void Une_tache_changee_par_un_autre_poste_se_recharge_ou_s_ecrase()
-    {
-        long t = Tache(Lundi.AddHours(9), _anne);
-        string vu = "";
-        Action<Form> AutrePoste(string l) => f =>
-        {
-            vu = Saisie(f, "Libellé").Valeur;
-            Bdd.Execute("UPDATE TACHE SET LIBTACHE = @L, DATEMODIF = @D WHERE IDTACHE = @I", ("@L", l), ("@D", DateTime.Now.AddMinutes(1)), ("@I", t));
-            Saisie(f, "Libellé").Valeur = "Moi";
-        };
-        using var p = new Pilote().Fait(Remplit(AutrePoste("Autre"), "OK")).Bouton("Recharger").Fait(Remplit(AutrePoste("Encore"), "OK")).Bouton("Enregistrer quand même");
-        using (var f = new Fiche_TACHE("Modif", t)) Assert.Equal(DialogResult.OK, f.ShowDialog());
-        Assert.Equal("Autre", vu);
-        Assert.Equal("Moi", Lit(t)["LIBTACHE"]);
     }
 }

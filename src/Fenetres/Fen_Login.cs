@@ -152,6 +152,9 @@ public class Fen_Login : FenetreTitre
     {
         Globales.gsGPWPersonne = Convert.ToString(p["NOMPRENOM"]).Trim();
         Globales.gnUtilisateur = Convert.ToInt64(p["PECLEUNIK"]);
+        // Informations sur la gamme au démarrage, jusqu'à « ne plus afficher » (TIPS.ini)
+        if (Outils.IniLit("TIPS", "TIPS", "", Path.Combine(Globales.RepDossier, "TIPS.ini")) != "NON")
+            using (FEN_TIPSDEMARRAGE tips = new FEN_TIPSDEMARRAGE()) tips.ShowDialog(this);
         this.DialogResult = DialogResult.OK;
         Close();
     }

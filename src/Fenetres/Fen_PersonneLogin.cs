@@ -85,6 +85,7 @@ namespace ZalriTix.Fenetres
             {
                 ["NOMPRENOM"] = SAI_NOMPRENOM.Valeur.Trim(),
                 ["CIVILITE"] = Combo_Civilité.ValeurId,
+                ["MATERIELLE"] = Combo_Civilité.ValeurId == 4 ? 1 : 0,
                 ["GRCLEUNIK"] = Combo_GROUPE.ValeurId
             }); }
             catch (System.Exception ex) { ZalriTix.Commun.Outils.Erreur(ex.Message); return; }

@@ -5,7 +5,7 @@ namespace ZalriTix.Tests;
 /// <summary>Le démarrage comme Program.Main le mène avant la fenêtre principale : dossier
 /// EXEMPLE, dossiers, version, licence en DEMO et postes connectés. Les bases des dossiers vont
 /// dans le répertoire temporaire, que le serveur Firebird peut écrire.</summary>
-public class DemarrageDossiersTests : BaseDeTest
+public partial class DemarrageDossiersTests : BaseDeTest
 {
     public DemarrageDossiersTests()
     {

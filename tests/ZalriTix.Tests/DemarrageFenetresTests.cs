@@ -1,0 +1,139 @@
+using ZalriTix.Fenetres;
+
+namespace ZalriTix.Tests;
+
+/// <summary>Les fenêtres du démarrage, ouvertes comme Program.Main et le menu « ? » les ouvrent.</summary>
+public partial class DemarrageDossiersTests
+{
+    /// <summary>Montre la fenêtre en modal et, une fois affichée, y fait l'action.</summary>
+    private static DialogResult Montre(Form f, Action<Form> action)
+    {
+        f.Shown += (_, _) => f.BeginInvoke(new Action(() => action(f)));
+        return f.ShowDialog();
+    }
+
+    private static T Champ<T>(Form f, string nom) where T : Control => Pilote.Controles(f).OfType<T>().First(c => c.Name == nom);
+
+    private static void Nomme(Form f, string nom) => Champ<ChampSaisie>(f, "SAI_NOM").Valeur = nom;
+
+    [Fact]
+    public void Choix_du_dossier_cree_un_monoposte_l_ouvre_seul_ensuite_puis_sur_demande()
+    {
+        BaseExemple.InstalleSiPremierLancement();
+        using var p = new Pilote().Bouton("OK");
+        string[] vus = null;
+        using (var f = new Fen_ChoixSociete())
+            Assert.Equal(DialogResult.OK, Montre(f, x =>
+            {
+                vus = Champ<ListBox>(x, "LISTE").Items.Cast<string>().ToArray();
+                Champ<CheckBox>(x, "INT_AUTO").Checked = true;
+                Nomme(x, "ATELIER");
+                Pilote.Clique(x, "Créer");
+            }));
+        Assert.Equal(new[] { "EXEMPLE" }, vus);
+        Assert.Equal(("ATELIER", "MN", Dossiers.Rep("ATELIER")), (Globales.gsNomBase, Globales.ModeFonctionnement, Globales.RepDossier));
+        OuvreCommeMain();
+        Assert.Equal(0, Convert.ToInt32(Bdd.Valeur("SELECT COUNT(*) FROM PERSONNE")));
+
+        Globales.gsNomBase = "";
+        using (var f = new Fen_ChoixSociete())
+            Assert.Equal(DialogResult.OK, f.ShowDialog());
+        Assert.Equal(("ATELIER", "ATELIER"), (Globales.gsNomBase, Globales.DossierStocké));
+
+        Dossiers.DossierAuto = "";
+        using (var f = new Fen_ChoixSociete())
+            Assert.Equal(DialogResult.OK, Montre(f, x => { Champ<ListBox>(x, "LISTE").SelectedItem = "EXEMPLE"; Pilote.Clique(x, "Ouvrir"); }));
+        Assert.Equal(("EXEMPLE", ""), (Globales.gsNomBase, Dossiers.DossierAuto));
+    }
+
+    [Fact]
+    public void Choix_du_dossier_refuse_un_nom_pris_et_cree_un_client_serveur()
+    {
+        Dossiers.Cree("BUREAU", "MN");
+        using var p = new Pilote().Bouton("OK").Fait(f =>
+        {
+            if (f is not Fen_ModeFonctionnement) return false;
+            Pilote.Controles(f).OfType<RadioButton>().First(r => r.Text.StartsWith("Client/Serveur")).Checked = true;
+            return Pilote.Clique(f, "OK");
+        });
+        using (var f = new Fen_ChoixSociete())
+            Assert.Equal(DialogResult.OK, Montre(f, x =>
+            {
+                Nomme(x, "bureau");
+                Pilote.Clique(x, "Créer");
+                Nomme(x, "RESEAU");
+                Pilote.Clique(x, "Créer");
+            }));
+        Assert.Contains("existe déjà", p.Tout);
+        Assert.Equal(("RESEAU", "CS", "localhost"), (Globales.gsNomBase, Globales.ModeFonctionnement, Globales.gsAdresseServeur));
+        Assert.True(Bdd.BaseLocale);
+        OuvreCommeMain();
+        Licence.ControlePCouServeur();
+        Assert.True(Globales.PCServeur);
+    }
+
+    /// <summary>Un dossier de réglages pour les fichiers INI du login, sur la base du test.</summary>
+    private static long Ressource(string nom, string motDePasse)
+    {
+        Globales.RepDossier = Dossiers.Rep("LOGIN");
+        Directory.CreateDirectory(Globales.RepDossier);
+        return Bdd.AjouteId("PERSONNE", new() { ["NOMPRENOM"] = nom, ["LOGIN"] = motDePasse == null ? null : Demarrage.EmpreinteMotDePasse(motDePasse) }, "PECLEUNIK");
+    }
+
+    private static void Identifiant(Form f, string nom, string motDePasse)
+    {
+        Champ<ChampCombo>(f, "USER").Valeur = nom;
+        Champ<ChampSaisie>(f, "CodedePasse").Valeur = motDePasse;
+    }
+
+    [Fact]
+    public void Les_postes_connectes_s_affichent_et_l_enregistrement_est_refuse()
+    {
+        Globales.ModeFonctionnement = "CS";
+        Globales.gnUtilisateur = Bdd.AjouteId("PERSONNE", new() { ["NOMPRENOM"] = "MARTIN PAUL" }, "PECLEUNIK");
+        Licence.NotePoste();
+        string[] postes = null;
+        using (var f = new Fen_PostesConnectes())
+            Montre(f, x =>
+            {
+                postes = Pilote.Controles(x).OfType<ListBox>().First().Items.Cast<string>().ToArray();
+                Pilote.Clique(x, "Fermer");
+            });
+        Assert.Contains("MARTIN PAUL", Assert.Single(postes));
+        using var p = new Pilote().Bouton("OK");
+        using (var f = new Fen_Enregistrement())
+            Montre(f, x =>
+            {
+                Champ<ChampSaisie>(x, "SAI_CODE").Valeur = "SOFTYGESTPLANNING2_5";
+                Pilote.Clique(x, "Enregistrer");
+                Pilote.Clique(x, "Fermer");
+            });
+        Assert.Contains("impossible", p.Tout);
+        Assert.False(Globales.gbActivé);
+    }
+
+    [Fact]
+    public void Le_nom_des_fiches_change_le_terme_partout()
+    {
+        Procedures.CreationBases();
+        using (var f = new Fen_TermeAffaire())
+            Assert.Equal(DialogResult.OK, Montre(f, x => { Champ<ChampCombo>(x, "TERME").Combo.Text = "chantier"; Pilote.Clique(x, "OK"); }));
+        Assert.Equal(("Chantier", "chantier"), (TermeAffaire.Nom, TermeAffaire.Min));
+        using (var f = new Fen_TermeAffaire())
+            Assert.Equal(DialogResult.Cancel, Montre(f, x => Pilote.Clique(x, "OK")));
+    }
+
+    [Fact]
+    public void A_propos_et_acces_distant_s_ouvrent_et_le_texte_se_copie()
+    {
+        string apropos = null;
+        using (var f = new FEN_APropos())
+            Montre(f, x => { apropos = string.Join(" ", Pilote.Controles(x).OfType<Label>().Select(l => l.Text)); Pilote.Clique(x, "Fermer"); });
+        Assert.Contains("Version DEMO", apropos);
+        using var p = new Pilote().Bouton("OK");
+        using (var f = new FEN_TIPSACCESDISTANT())
+            Montre(f, x => { Pilote.Clique(x, "Copier le texte"); Pilote.Clique(x, "Fermer"); });
+        Assert.Contains("Le texte est copié", p.Tout);
+        Assert.StartsWith("ACCÈS DISTANT SÉCURISÉ PAR RELAIS", Clipboard.GetText());
+    }
+}

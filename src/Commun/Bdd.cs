@@ -137,11 +137,10 @@ public static class Bdd
         return (sql, colonnes.Select((c, i) => ("@P" + i, valeurs[c])).ToArray());
     }
 
-    /// <summary>Met à jour la ligne de clé donnée ; la colonne clé elle-même, à la casse près,
-    /// n'est pas réécrite.</summary>
+    /// <summary>Met à jour la ligne de clé donnée (la clé elle-même peut être dans les valeurs).</summary>
     public static void Modifie(string table, Dictionary<string, object> valeurs, string colonneCle, object cle)
     {
-        var colonnes = valeurs.Keys.Where(c => !string.Equals(c, colonneCle, StringComparison.OrdinalIgnoreCase)).ToList();
+        var colonnes = valeurs.Keys.ToList();
         if (colonnes.Count == 0) return;
         var parametres = colonnes.Select((c, i) => ("@P" + i, valeurs[c])).Append(("@CLE", cle)).ToArray();
         Execute("UPDATE " + table + " SET " + string.Join(", ", colonnes.Select((c, i) => c + " = @P" + i))

@@ -52,6 +52,9 @@ public class ChampCombo : UserControl
             : Combo.Items.Cast<Ligne>().ToList().FindIndex(l => Outils.ValeursEgales(l.Id, value));
     }
 
+    /// <summary>Le texte choisi ou saisi.</summary>
+    public string ValeurTexte => Combo.Text;
+
     /// <summary>Identifiant numérique de la ligne choisie, 0 sans choix.</summary>
     public long ValeurId => Valeur is null or DBNull ? 0 : (long)Outils.Val(Convert.ToString(Valeur, CultureInfo.InvariantCulture));
 

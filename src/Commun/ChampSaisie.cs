@@ -36,6 +36,28 @@ public class ChampSaisie : UserControl
     /// <summary>Le texte saisi, jamais null.</summary>
     public string Valeur { get => Saisie.Text; set => Saisie.Text = value ?? ""; }
 
+    private Label _indication;
+
+    /// <summary>Texte gris montré dans la zone vide, hors saisie.</summary>
+    public string Indication
+    {
+        get => _indication?.Text ?? "";
+        set
+        {
+            if (_indication == null)
+            {
+                _indication = new Label { Dock = DockStyle.Fill, ForeColor = Color.DarkGray, BackColor = Saisie.BackColor, UseMnemonic = false, Cursor = Cursors.IBeam };
+                _indication.Click += (_, _) => Saisie.Focus();
+                EventHandler montre = (_, _) => _indication.Visible = Saisie.Text == "" && !Saisie.Focused;
+                Saisie.TextChanged += montre;
+                Saisie.GotFocus += montre;
+                Saisie.LostFocus += montre;
+                Saisie.Controls.Add(_indication);
+            }
+            _indication.Text = value ?? "";
+        }
+    }
+
     protected override void OnGotFocus(EventArgs e)
     {
         base.OnGotFocus(e);

@@ -87,6 +87,100 @@ public partial class DemarrageDossiersTests
     }
 
     [Fact]
+    public void Connexion_par_mot_de_passe_refuse_un_faux_et_montre_les_informations_une_fois()
+    {
+        long paul = Ressource("MARTIN PAUL", "secret");
+        using var p = new Pilote().Bouton("OK").Fait(f =>
+        {
+            if (f is not FEN_TIPSDEMARRAGE) return false;
+            Pilote.Controles(f).OfType<CheckBox>().First().Checked = true;
+            return Pilote.Clique(f, "Fermer");
+        });
+        using (var f = new Fen_Login())
+            Assert.Equal(DialogResult.OK, Montre(f, x =>
+            {
+                Identifiant(x, "MARTIN PAUL", "faux");
+                Pilote.Clique(x, "Valider");
+                Identifiant(x, "MARTIN PAUL", "secret");
+                Pilote.Clique(x, "Valider");
+            }));
+        Assert.Contains("pas correct", p.Vus[0]);
+        Assert.StartsWith("Informations sur la gamme", p.Vus[1]);
+        Assert.Equal(paul, Globales.gnUtilisateur);
+        using (var f = new Fen_Login())
+            Assert.Equal(DialogResult.OK, Montre(f, x => { Identifiant(x, "MARTIN PAUL", "secret"); Pilote.Clique(x, "Valider"); }));
+        Assert.Equal(2, p.Vus.Count);
+    }
+
+    [Fact]
+    public void Premier_mot_de_passe_confirme_et_connexion_automatique_annulable()
+    {
+        long sophie = Ressource("DURAND SOPHIE", null);
+        Outils.IniEcrit("TIPS", "TIPS", "NON", Path.Combine(Globales.RepDossier, "TIPS.ini"));
+        using var p = new Pilote().Bouton("OK").Bouton("Oui");
+        using (var f = new Fen_Login())
+            Assert.Equal(DialogResult.OK, Montre(f, x =>
+            {
+                Identifiant(x, "DURAND SOPHIE", "abc");
+                Champ<CheckBox>(x, "INT_MEMO").Checked = true;
+                Pilote.Clique(x, "Valider");
+                Champ<ChampSaisie>(x, "ConfirmeCodedePasse").Valeur = "abd";
+                Pilote.Clique(x, "Confirmer");
+                Champ<ChampSaisie>(x, "ConfirmeCodedePasse").Valeur = "abc";
+                Pilote.Clique(x, "Confirmer");
+            }));
+        Assert.Contains("pas identique", p.Tout);
+        Assert.Equal(Demarrage.EmpreinteMotDePasse("abc"), Bdd.Valeur("SELECT LOGIN FROM PERSONNE WHERE PECLEUNIK = @P", ("@P", sophie)));
+        Globales.gnUtilisateur = 0;
+        using (var f = new Fen_Login())
+            Assert.Equal(DialogResult.OK, f.ShowDialog());
+        Assert.Equal(sophie, Globales.gnUtilisateur);
+        Outils.IniEcrit("LOGINAUTO", "LOGINAUTO", "0", Path.Combine(Globales.RepDossier, "LOGINAUTO.ini"));
+        using (var f = new Fen_Login())
+            Assert.Equal(DialogResult.Cancel, Montre(f, x => Pilote.Clique(x, "Annuler")));
+    }
+
+    [Fact]
+    public void Sans_ressource_la_premiere_est_creee_a_la_connexion()
+    {
+        Globales.RepDossier = Dossiers.Rep("LOGIN");
+        long groupe = Bdd.AjouteId("GROUPE", new() { ["GROUPE_RESSOURCE"] = "TECHNICIENS" }, "GRCLEUNIK");
+        using var p = new Pilote().Fait(f =>
+        {
+            if (f is not Fen_PersonneLogin) return false;
+            Champ<ChampSaisie>(f, "SAI_NOMPRENOM").Valeur = "MARTIN PAUL";
+            Champ<ChampCombo>(f, "Combo_GROUPE").Valeur = groupe;
+            return Pilote.Clique(f, "OK");
+        }).Bouton("Oui");
+        string[] liste = null;
+        using (var f = new Fen_Login())
+            Assert.Equal(DialogResult.Cancel, Montre(f, x =>
+            {
+                liste = Champ<ChampCombo>(x, "USER").Combo.Items.Cast<object>().Select(o => o.ToString()).ToArray();
+                Pilote.Clique(x, "Annuler");
+            }));
+        Assert.Equal(new[] { "MARTIN PAUL" }, liste);
+    }
+
+    [Fact]
+    public void Une_ressource_materielle_est_marquee_et_un_groupe_est_exige()
+    {
+        long groupe = Bdd.AjouteId("GROUPE", new() { ["GROUPE_RESSOURCE"] = "VEHICULES" }, "GRCLEUNIK");
+        using var p = new Pilote().Fait(f => f is not Fen_PersonneLogin && Pilote.Clique(f, "OK"));
+        using (var f = new Fen_PersonneLogin())
+            Montre(f, x =>
+            {
+                Champ<ChampCombo>(x, "Combo_Civilité").Valeur = 4;
+                Champ<ChampSaisie>(x, "SAI_NOMPRENOM").Valeur = "CAMIONNETTE";
+                Pilote.Clique(x, "OK");
+                Champ<ChampCombo>(x, "Combo_GROUPE").Valeur = groupe;
+                Pilote.Clique(x, "OK");
+            });
+        Assert.Contains("obligatoirement", p.Tout);
+        Assert.Equal(1, Convert.ToInt32(Bdd.Valeur("SELECT MATERIELLE FROM PERSONNE WHERE NOMPRENOM = 'CAMIONNETTE'")));
+    }
+
+    [Fact]
     public void Les_postes_connectes_s_affichent_et_l_enregistrement_est_refuse()
     {
         Globales.ModeFonctionnement = "CS";

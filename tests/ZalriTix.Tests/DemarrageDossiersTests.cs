@@ -94,7 +94,12 @@ public partial class DemarrageDossiersTests : BaseDeTest
         Globales.gbActivé = true;
         Assert.True(Licence.ControleDemarrage());
         Assert.False(Globales.gbActivé);
-        Assert.Equal(-1, Licence.PollingActivation());
+        bool activee = false;
+        Fenetres.ActivationAuto.ActivationReussie += () => activee = true;
+        Fenetres.ActivationAuto.Demarre();
+        for (var fin = DateTime.Now.AddSeconds(6); DateTime.Now < fin; Thread.Sleep(50))
+            Application.DoEvents();
+        Assert.False(activee || Globales.gbActivé);
         Globales.ModeFonctionnement = "CS";
         Globales.gnUtilisateur = Bdd.AjouteId("PERSONNE", new() { ["NOMPRENOM"] = "MARTIN PAUL" }, "PECLEUNIK");
         Licence.NotePoste();
@@ -148,6 +153,7 @@ public partial class DemarrageDossiersTests : BaseDeTest
         {
             Outils.IniEcrit("POSTE", "MiseAJour", "", Parametres.Fichier);
             Parametres.Charger();
+            Directory.Delete(rep, true);
         }
     }
 }

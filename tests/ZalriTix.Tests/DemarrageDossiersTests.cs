@@ -5,7 +5,7 @@ namespace ZalriTix.Tests;
 /// <summary>Le démarrage comme Program.Main le mène avant la fenêtre principale : dossier
 /// EXEMPLE, dossiers, version, licence en DEMO et postes connectés. Les bases des dossiers vont
 /// dans le répertoire temporaire, que le serveur Firebird peut écrire.</summary>
-public class DemarrageDossiersTests : BaseDeTest
+public partial class DemarrageDossiersTests : BaseDeTest
 {
     public DemarrageDossiersTests()
     {
@@ -94,7 +94,12 @@ public class DemarrageDossiersTests : BaseDeTest
         Globales.gbActivé = true;
         Assert.True(Licence.ControleDemarrage());
         Assert.False(Globales.gbActivé);
-        Assert.Equal(-1, Licence.PollingActivation());
+        bool activee = false;
+        Fenetres.ActivationAuto.ActivationReussie += () => activee = true;
+        Fenetres.ActivationAuto.Demarre();
+        for (var fin = DateTime.Now.AddSeconds(6); DateTime.Now < fin; Thread.Sleep(50))
+            Application.DoEvents();
+        Assert.False(activee || Globales.gbActivé);
         Globales.ModeFonctionnement = "CS";
         Globales.gnUtilisateur = Bdd.AjouteId("PERSONNE", new() { ["NOMPRENOM"] = "MARTIN PAUL" }, "PECLEUNIK");
         Licence.NotePoste();
@@ -148,6 +153,7 @@ public class DemarrageDossiersTests : BaseDeTest
         {
             Outils.IniEcrit("POSTE", "MiseAJour", "", Parametres.Fichier);
             Parametres.Charger();
+            Directory.Delete(rep, true);
         }
     }
 }

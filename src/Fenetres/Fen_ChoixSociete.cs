@@ -10,7 +10,7 @@ public class Fen_ChoixSociete : FenetreTitre
     private readonly CheckBox INT_AUTO;
     private readonly ChampSaisie SAI_NOM, SAI_SERVEUR;
 
-    public Fen_ChoixSociete() : base("Choix du dossier de SoftyGest Planning®", 520, 400, false)
+    public Fen_ChoixSociete() : base("Choix du dossier de SoftyGest Planning®", 520, 432, false)
     {
         StartPosition = FormStartPosition.CenterScreen;
         ShowInTaskbar = true;
@@ -31,7 +31,13 @@ public class Fen_ChoixSociete : FenetreTitre
         Controls.Add(SAI_NOM);
         Controls.Add(SAI_SERVEUR);
         var creer = new BoutonCampinGest { Text = "Créer", Location = new Point(386, 298), Size = new Size(120, 28) };
-        var quitter = new BoutonCampinGest { Text = "Quitter", Location = new Point(386, 362), Size = new Size(120, 28) };
+        var quitter = new BoutonCampinGest { Text = "Quitter", Location = new Point(386, 394), Size = new Size(120, 28) };
+        // Le dossier du bureau, rejoint par le relais avec un code donné au bureau (Paramétrage > Accès à distance).
+        var code = new ChampSaisie { Name = "SAI_CODE", Libelle = "Code du bureau", LargeurLibelle = 120, Location = new Point(14, 362), Size = new Size(360, 28) };
+        var rejoindre = new BoutonCampinGest { Text = "Rejoindre", Location = new Point(386, 362), Size = new Size(120, 28) };
+        Controls.Add(code);
+        Controls.Add(rejoindre);
+        rejoindre.Click += (_, _) => Protege(() => Ouvre(AccesDistant.RejointAvecCode(code.Valeur)));
         Controls.Add(creer);
         Controls.Add(quitter);
 
@@ -63,6 +69,7 @@ public class Fen_ChoixSociete : FenetreTitre
     private void Ouvre(string nom)
     {
         Dossiers.Ouvre(nom);
+        if (Globales.ModeFonctionnement == "CS") AccesDistant.Choisit(nom, Globales.gsAdresseServeur, Globales.gnPort);
         Globales.DossierStocké = INT_AUTO.Checked ? nom : "";
         Dossiers.DossierAuto = Globales.DossierStocké;
         DialogResult = DialogResult.OK;

@@ -12,34 +12,55 @@ public class AccesDistantTests : BaseReseau
     /// <summary>Hors du bureau, le nom du PC serveur ne se résout pas (domaine réservé .invalid).</summary>
     private const string ServeurInjoignable = "bureau.invalid";
 
-    /// <summary>Ce PC autorisé au bureau, puis le dossier ouvert hors du bureau : par le relais.</summary>
-    private void OuvreParLeRelais()
+    /// <summary>Fen_ChoixSociete comme au démarrage ; l'action faite, elle est fermée si elle est
+    /// encore ouverte.</summary>
+    private static DialogResult ChoixDossier(Action<Form> action)
+    {
+        using var f = new Fen_ChoixSociete();
+        f.Shown += (_, _) => f.BeginInvoke(new Action(() => { action(f); if (f.DialogResult == DialogResult.None) f.Close(); }));
+        return f.ShowDialog();
+    }
+
+    private static void Rejoint(Form f, string code)
+    {
+        Pilote.Controles(f).OfType<ChampSaisie>().Single(c => c.Name == "SAI_CODE").Valeur = code;
+        Pilote.Clique(f, "Rejoindre");
+    }
+
+    /// <summary>Ce PC rejoint le dossier du bureau par un code, puis l'ouvre hors du bureau : par
+    /// le relais. Le nom du dossier rejoint.</summary>
+    private string RejointPuisOuvreDehors()
     {
         AccesADistance();
-        AccesDistant.AppaireCePC();
+        string code = Telephones.CreeCode().Item2;
+        Thread.Sleep(1500);
+        Assert.Equal(DialogResult.OK, ChoixDossier(f => Rejoint(f, code)));
+        string nom = Globales.gsNomBase;
         Globales.gsAdresseServeur = ServeurInjoignable;
-        AccesDistant.Choisit(Dossier, Globales.gsAdresseServeur, Globales.gnPort);
+        Dossiers.EnregistreConnexionClientServeur(nom);
+        Assert.Equal(DialogResult.OK, ChoixDossier(f =>
+        {
+            Pilote.Controles(f).OfType<ListBox>().Single().SelectedItem = nom;
+            Pilote.Clique(f, "Ouvrir");
+        }));
         Assert.True(AccesDistant.Actif);
+        return nom;
     }
 
     [Fact]
     public void Rejoindre_par_code_cree_le_dossier_et_ouvre_sa_base_par_le_relais()
     {
         Client();
-        AccesADistance();
-        var e = Assert.Throws<InvalidOperationException>(() => AccesDistant.RejointAvecCode("AAAAA-BBBBB"));
-        Assert.StartsWith("Code inconnu ou expiré.", e.Message);
+        using (var p = new Pilote().Bouton("OK"))
+        {
+            Assert.Equal(DialogResult.Cancel, ChoixDossier(f => Rejoint(f, "AAAAA-BBBBB")));
+            Assert.Contains("Code inconnu ou expiré.", p.Tout);
+        }
 
-        string code = Telephones.CreeCode().Item2;
-        Thread.Sleep(1500);
-        string nom = AccesDistant.RejointAvecCode(code);
+        string nom = RejointPuisOuvreDehors();
         Assert.Equal(Dossier + " 2", nom);
-        Assert.Equal(("CS", Environment.MachineName, Parametres.Port, Globales.gsCheminBaseServeur), Dossiers.Connexion(nom));
-
-        Dossiers.Ouvre(nom);
-        Globales.gsAdresseServeur = ServeurInjoignable;
-        AccesDistant.Choisit(nom, Globales.gsAdresseServeur, Globales.gnPort);
-        Assert.True(AccesDistant.Actif);
+        var (mode, _, port, chemin) = Dossiers.Connexion(nom);
+        Assert.Equal(("CS", Parametres.Port, Dossiers.Connexion(Dossier).Chemin), (mode, port, chemin));
         Assert.Equal("127.0.0.1", new FbConnectionStringBuilder(Bdd.ChaineConnexion()).DataSource);
         Assert.Equal("Client du bureau", Bdd.Valeur("SELECT NOM FROM CLIENT"));
     }
@@ -57,12 +78,12 @@ public class AccesDistantTests : BaseReseau
         {
             using var tel = new FbConnection(cs);
             tel.Open();
-            OuvreParLeRelais();
+            string nom = RejointPuisOuvreDehors();
             Client();
             Assert.Equal(1, Convert.ToInt32(Bdd.Valeur("SELECT COUNT(*) FROM CLIENT")));
             // Le poste relayé compte sous son nom de programme (l'identité de ce PC), le voisin par le service.
             var postes = Licence.Postes();
-            Assert.Contains(postes, p => p.Cle == AccesDistant.Identite(Dossier).Value.idTel && p.CetAppareil);
+            Assert.Contains(postes, p => p.Cle == AccesDistant.Identite(nom).Value.idTel && p.CetAppareil);
             Assert.Contains(postes, p => p.Cle == telVoisin);
         }
         finally
@@ -76,7 +97,7 @@ public class AccesDistantTests : BaseReseau
     public void Documents_a_distance_par_le_tunnel_D_avec_leur_empreinte()
     {
         long client = Client();
-        OuvreParLeRelais();
+        RejointPuisOuvreDehors();
         string rep = Path.Combine(Path.GetTempPath(), "zalritix-docs-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(rep);
         using var fenetre = new Form();

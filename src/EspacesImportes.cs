@@ -3,3 +3,5 @@
 namespace ZalriTix.Ecrans.Gestion { internal static class EspaceImporte { } }
 namespace ZalriTix.Professionnel { internal static class EspaceImporte { } }
 namespace ZalriTix.Services { internal static class EspaceImporte { } }
+namespace ZalriTix.OutilSF { internal static class EspaceImporte { } }
+namespace ZalriTix.Engine { internal static class EspaceImporte { } }

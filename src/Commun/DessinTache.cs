@@ -3,6 +3,12 @@ using System.Globalization;
 using System.Windows;
 using System.Windows.Media;
 using ZalriTix.Fenetres;
+using Brush = System.Windows.Media.Brush;
+using Brushes = System.Windows.Media.Brushes;
+using FontFamily = System.Windows.Media.FontFamily;
+using Pen = System.Windows.Media.Pen;
+using Point = System.Windows.Point;
+using Size = System.Windows.Size;
 
 namespace ZalriTix.Commun;
 

@@ -8,6 +8,9 @@ using System.Windows.Media;
 using SchedulerSf = Syncfusion.UI.Xaml.Scheduler.SfScheduler;
 using RdvSf = Syncfusion.UI.Xaml.Scheduler.ScheduleAppointment;
 using ControleRdvSf = Syncfusion.UI.Xaml.Scheduler.AppointmentControl;
+using Color = System.Windows.Media.Color;
+using MouseEventArgs = System.Windows.Input.MouseEventArgs;
+using Point = System.Windows.Point;
 
 namespace ZalriTix.Commun
 {

@@ -53,13 +53,10 @@ namespace ZalriTix.Fenetres
             Ajoute("Tri par Ressources", () => TriPlanning("Ressources"));
             Ajoute("Tri par Groupes", () => TriPlanning("Groupes"));
             Ajoute("Copier la tâche sélectionnée (Ctrl + C)", Ops.BT_CopierTache);
+            // The cell is the one under the right-click, noted above (BT_CollerTache does nothing
+            // without one).
             Ajoute("Coller la tâche copiée à la personne et à la date survolée (Ctrl + V)", () =>
-            {
-                // The position is read when the item is clicked rather than reusing pt.
-                var c = Mouse.GetPosition(PL_TACHE);
-                if (CaseSous(c, out var date, out var ressource))
-                    Ops.BT_CollerTache(date, ressource);
-            });
+                    Ops.BT_CollerTache(Ops.DateSurvol, Ops.RessourceSurvol));
             Ajoute("Dupliquer la tâche sélectionnée", Ops.DupliquerTache);
             m.Items.Add(new ToolStripSeparator());
             Ajoute("Décaler la tâche sélectionnée d'un certain nombre de jour", Ops.DecalerTache);
@@ -97,6 +94,19 @@ namespace ZalriTix.Fenetres
             // Shown at the screen cursor position, since pt is relative to PL_TACHE.
             m.Show(Cursor.Position);
         }
+        // Tri des lignes du planning : "Ressource" (par nom) ou "Groupe" (par groupe puis nom)
+        private void TriPlanning(string tri)
+        {
+            TriparTache = tri == "Groupes" ? "Groupe" : "Ressource";
+            RessourceModifiee();
+        }
+        // Actions sur la journée (-1) ou la semaine (-7) de la ressource survolée, notées au clic droit
+        private void DecalerJourRessource(int jours) => Ops.DecalerTaches(jours == -7);
+        private void AffecterJour(bool semaine) => Ops.AffecterTaches(semaine);
+        private void CopierJourASemaine(bool semaine) => Ops.CopierTaches(semaine);
+        private void SupprimerTacheSelectionnee() => Ops.SupprimeTacheSelectionnee(_idTacheSelectionnee, false);
+        private void SupprimerJourRessource() => Ops.SupprimerTaches(false);
+        private void SupprimerSemaineRessource() => Ops.SupprimerTaches(true);
         //================================================================ Clavier ===
         private void BT_RAFRAICHIR()
         {

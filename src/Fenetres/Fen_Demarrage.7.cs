@@ -297,9 +297,21 @@ public partial class Fen_Demarrage : Form
 			// The week number is taken three days later under the Monday and first-four-day rule.
 			// This gives the ISO number when d is a Monday.
 			int no = cal.GetWeekOfYear(d.AddDays(3), System.Globalization.CalendarWeekRule.FirstFourDayWeek, DayOfWeek.Monday);
-			if (IsoAnnee(d) != d.Year && no == 1) no = cal.GetWeekOfYear(d.AddDays(-7), System.Globalization.CalendarWeekRule.FirstFourDayWeek, DayOfWeek.Monday) + 1;
+			if (IsoAnnee(d) < d.Year && no == 1) no = cal.GetWeekOfYear(d.AddDays(-7), System.Globalization.CalendarWeekRule.FirstFourDayWeek, DayOfWeek.Monday) + 1;
 			return "Semaine " + no;
 		});
+	}
+
+	/// <summary>Année ISO 8601 de la semaine du jour : celle de son jeudi (le 1er janvier 2027, un vendredi, est en semaine 53 de 2026)</summary>
+	internal static int IsoAnnee(DateTime d) => Lundi(d).AddDays(3).Year;
+
+	/// <summary>Libellé central de l'en-tête sous l'abscisse : 0 sur les bandes des mois et des semaines (cliquables, comme ClicEntete), 3 (aucun) sur la colonne des ressources ou après le dernier jour</summary>
+	private int TrouveLabelCentral(int x)
+	{
+		double lj = LargeurJour * Commun.EchelleEcran.Facteur;
+		if (lj <= 0 || x < LargeurRessourcesPx) return 3;
+		int i = (int)Math.Floor((x - LargeurRessourcesPx + Decalage * Commun.EchelleEcran.Facteur) / lj);
+		return i >= 0 && i < (_au - _du).Days ? 0 : 3;
 	}
 
 	private void ClicEntete(System.Drawing.Point p)

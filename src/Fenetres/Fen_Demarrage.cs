@@ -95,7 +95,7 @@ public partial class Fen_Demarrage : Form
 
     /// <summary>Cache local des collaborateurs : NUMPERSONNE -> (NOMPRENOM, NUMABONNEMENT)
     /// </summary>
-    private Dictionary<long, (string, string)> _personnes = new();
+    private Dictionary<long, (string Nom, string Groupe)> _personnes = new();
 
     private readonly System.Windows.Forms.Timer _verifVersion = new() { Interval = 3000 };
     private string _versionTaches = "";
@@ -348,10 +348,15 @@ public partial class Fen_Demarrage : Form
         // ---- Bandeau des onglets
         var bandeauOnglets = new Panel { Dock = DockStyle.Top, Height = 44, BackColor = Look.Fond, Padding = new Padding(16, 6, 16, 4) };
         var fondOnglets = new FlowLayoutPanel { Dock = DockStyle.Fill, BackColor = Color.White, Padding = new Padding(6, 4, 0, 0), WrapContents = false };
-        fondOnglets.Paint += (_, _) => fondOnglets.CreateGraphics().DrawString(Menu_voirCRVCabinet.Text, new Font(this.Font, FontStyle.Bold), Libelle.Brush(Look.Souligne), new PointF(30, 31), new StringFormat(StringFormatFlags.NoWrap)
+        fondOnglets.Paint += (s, e) =>
         {
-            Alignment = StringAlignment.Far
-        });
+            using (System.Drawing.Pen crayon = new System.Drawing.Pen(ZalriTix.Commun.Look.Cadre))
+            {
+                // The width and height are reduced by one because DrawRectangle covers one pixel
+                // more than its size, which keeps the frame inside the client area.
+                e.Graphics.DrawRectangle(crayon, 0, 0, fondOnglets.Width - 1, fondOnglets.Height - 1);
+            }
+        };
         bandeauOnglets.Controls.Add(fondOnglets);
         for (int n = 1; n <= NbOnglets; n++)
         {

@@ -114,27 +114,30 @@ public partial class Fen_Demarrage
             BackColor = System.Drawing.Color.White,
             Visible = false
         };
-        Panel onglet(string texte, int largeur, Panel contenu)
+        // Sous-onglets : libellés placés à l'abscisse x dans le bandeau ; un clic montre leur page.
+        Label onglet(string texte, int x, Panel page)
         {
-            var o = new Panel
-            {
-                Dock = DockStyle.Left,
-                Width = largeur,
-                BackColor = System.Drawing.Color.FromArgb(51, 102, 153),
-                Cursor = Cursors.Hand
-            };
-            o.Controls.Add(new Label
-            {
-                Text = texte,
-                Dock = DockStyle.Fill,
-                ForeColor = System.Drawing.Color.White,
-                Font = new System.Drawing.Font("Segoe UI", 12, System.Drawing.FontStyle.Bold),
-                TextAlign = System.Drawing.ContentAlignment.MiddleCenter,
-                Cursor = Cursors.Hand
-            });
-            o.Click += (_, _) => AfficheOnglet(contenu == pageAff ? 1 : 2);
-            bandeau.Controls.Add(o);
-            return o;
+            System.Windows.Forms.Label onglet = new System.Windows.Forms.Label
+                {
+                    Text = texte, Location = new System.Drawing.Point(x, 3), AutoSize = true, Padding = new System.Windows.Forms.Padding(4, 1, 4, 1), Cursor = System.Windows.Forms.Cursors.Hand, Font = ZalriTix.Commun.Theme.Police
+                };
+            onglet.Click += (s, e) =>
+                {
+                    // Only the page tied to the clicked tab stays visible.
+                    pageAff.Visible = page == pageAff;
+                    pageImp.Visible = page == pageImp;
+                    
+                    // Every control in bandeau is treated as a tab: the clicked one is highlighted
+                    // and the others are reset.
+                    foreach (System.Windows.Forms.Control c in bandeau.Controls)
+                    {
+                        bool bl = c == onglet;
+                        c.BackColor = (bl ? System.Drawing.Color.White : System.Drawing.Color.Transparent);
+                        c.ForeColor = (bl ? System.Drawing.Color.FromArgb(51, 102, 153) : System.Drawing.Color.White);
+                    }
+                };
+            bandeau.Controls.Add(onglet);
+            return onglet;
         }
         Control ongAff = onglet("Affichage", 30, pageAff);
         onglet("Impressions", 104, pageImp);
@@ -160,14 +163,14 @@ public partial class Fen_Demarrage
         // ---- Hauteur des lignes ----
         Control hMoins = PetitBoutonImage(affichage,
             "IA_HauteurMoins_Bleu_16.png",
-            8, 31, "Augmenter la hauteur des lignes des ressources", bulle, "▼");
+            8, 31, "Diminuer la hauteur des lignes des ressources", bulle, "▼");
         // The size is set after creation so both height buttons measure 28 by 21, the same as the
         // width buttons.
         hMoins.Size = new System.Drawing.Size(28, 21);
         hMoins.Click += Click_MoinsHauteur;
         Control hPlus = PetitBoutonImage(affichage,
             "IA_HauteurPlus_Bleu_16.png",
-            8, 8, "Diminuer la hauteur des lignes des ressources", bulle, "▲");
+            8, 8, "Augmenter la hauteur des lignes des ressources", bulle, "▲");
         hPlus.Size = new System.Drawing.Size(28, 21);
         hPlus.Click += Click_PlusHauteur;
 
@@ -235,7 +238,7 @@ public partial class Fen_Demarrage
             AutoSize = true,
             ForeColor = ZalriTix.Commun.Theme.Texte
         };
-        Int_icone.CheckedChanged += (_, _) => ConstruitPlanning();
+        Int_icone.CheckedChanged += ClicRessources;
         affichage.Controls.Add(Int_icone);
         bulle.SetToolTip(Int_icone, "Ne pas afficher les icônes (réalisée, importante, " + ZalriTix.Commun.TermeAffaire.Min + "...) dans les tâches");
         Int_SIMPLE = new CheckBox
@@ -276,9 +279,8 @@ public partial class Fen_Demarrage
         foreach (RadioButton r in new[] { Rad7Jours, Rad5Jours })
         {
             // A switch between the two radio buttons raises CheckedChanged on both, the one being
-            // unchecked and the one being checked, so the planning is rebuilt twice per change.
-            // The status buttons below avoid this with a Checked test.
-            r.CheckedChanged += (_, _) => ConstruitPlanning();
+            // unchecked and the one being checked: ClicVueSemaine acts on the checked one only.
+            r.CheckedChanged += ClicVueSemaine;
             affichage.Controls.Add(r);
         }
 
@@ -303,12 +305,7 @@ public partial class Fen_Demarrage
                 Checked = i == 0,
                 ForeColor = ZalriTix.Commun.Theme.Texte
             };
-            SEL_REALISE[i].CheckedChanged += (_, _) =>
-            {
-                // Only the newly checked button rebuilds, so one change of status gives one
-                // rebuild instead of two.
-                if (SEL_REALISE[n].Checked) ConstruitPlanning();
-            };
+            SEL_REALISE[i].CheckedChanged += (_, _) => Protege(() => ChangeRealise(n));
             panEtat.Controls.Add(SEL_REALISE[i]);
         }
         affichage.Controls.Add(panEtat);
@@ -456,6 +453,9 @@ public partial class Fen_Demarrage
             bool surTitreCentral = (int)TrouveLabelCentral(e.X) < 3;
             if (surTitreCentral)
             {
+                // The upper half of the header offers the month view and the lower half the week
+                // view.
+                texteEntete = (e.Y < _entetePlanning.ClientSize.Height / 2) ? "Cliquez pour afficher le planning en mode Mois" : "Cliquez pour afficher le planning en mode Semaine";
                 // The tooltip is reassigned only when its text differs, so mouse moves over the
                 // same title don't keep resetting it.
                 if (texteEntete != bulleEntete.GetToolTip(_entetePlanning))
@@ -464,6 +464,8 @@ public partial class Fen_Demarrage
             }
             else
             {
+                // No hint over the resource column: the tooltip is removed once.
+                if (texteEntete != null) { texteEntete = null; bulleEntete.SetToolTip(_entetePlanning, (string)null); }
                 _entetePlanning.Cursor = Cursors.Default;
             }
         };
@@ -479,17 +481,16 @@ public partial class Fen_Demarrage
             "IA_PeriodeSuivante_BleuFonce_16.png",
             32, 9, "Période suivante", bulle, "▶")
             .Click += (_, _) => ChangePeriode(+1);
-        // Titres : Ce mois / Cette semaine / Aujourd'hui
-        void titre(string nom, int x, string info, Action click)
+        // Titres : Ce mois / Cette semaine / Aujourd'hui, liens empilés à droite des flèches (y)
+        void titre(string texte, int y, string aide, Action action)
         {
-            // The image name is built from the title with its spaces removed: "Ce mois" gives
-            // "IA_Cemois_BleuFonce_16.png" and "Cette semaine" gives
-            // "IA_Cettesemaine_BleuFonce_16.png". Other characters, such as the apostrophe, stay
-            // in the name.
-            PetitBoutonImage(_entetePlanning,
-                "IA_" + nom.Replace(" ", "") + "_BleuFonce_16.png",
-                x, 9, info, bulle)
-                .Click += (_, _) => click();
+            System.Windows.Forms.LinkLabel lien = new System.Windows.Forms.LinkLabel
+                {
+                    Text = texte, Location = new System.Drawing.Point(64, y), Size = new System.Drawing.Size(84, 14), Font = new System.Drawing.Font("Segoe UI", 7.5f), LinkColor = ZalriTix.Commun.Theme.Texte, ActiveLinkColor = ZalriTix.Commun.Theme.Bordeaux, LinkBehavior = System.Windows.Forms.LinkBehavior.HoverUnderline
+                };
+            bulle.SetToolTip(lien, aide);
+            lien.LinkClicked += (s, e) => Protege(action);
+            _entetePlanning.Controls.Add(lien);
         }
         titre("Ce mois", 1,
             "Afficher le planning du mois en cours", Click_Mois);
@@ -541,6 +542,31 @@ public partial class Fen_Demarrage
                 new ColumnStyle(SizeType.Percent, 100f / 7f));
         legende.RowStyles.Add(
             new RowStyle(SizeType.Percent, 100f));
+        void Legende(string image, string texte)
+        {
+            System.Drawing.Image fanion = ZalriTix.Commun.ImagesCampinGest.Charge(image, 0);
+            // The entry is 16px of icon plus a 5px gap (21), then the text width and 2px of slack.
+            int largeur = System.Windows.Forms.TextRenderer.MeasureText(texte, ZalriTix.Commun.Theme.Police, System.Drawing.Size.Empty, TextFormatFlags.NoPadding | TextFormatFlags.NoPrefix).Width;
+            System.Windows.Forms.Panel entree = new System.Windows.Forms.Panel
+                {
+                    Size = new System.Drawing.Size(21 + largeur + 2, 26), Anchor = AnchorStyles.None, Margin = new System.Windows.Forms.Padding(0), BackColor = ZalriTix.Commun.Look.Fond
+                };
+            entree.Paint += (s, e) =>
+                {
+                    e.Graphics.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
+                    
+                    // When no image loads, only the text is drawn.
+                    if (fanion != null)
+                    {
+                        e.Graphics.DrawImage(fanion, new System.Drawing.Rectangle(0, (entree.Height - 16) / 2, 16, 16));
+                    }
+                    
+                    TextRenderer.DrawText(e.Graphics, texte, ZalriTix.Commun.Theme.Police, new System.Drawing.Rectangle(21, 0, entree.Width - 21, entree.Height), ZalriTix.Commun.Theme.Texte,
+                    TextFormatFlags.NoPadding | TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter);
+                };
+            // Each entry goes in the next column of the single row.
+            legende.Controls.Add(entree, legende.Controls.Count, 0);
+        }
 
         Legende("IA_TacheRealisee_Vert_16.png", "Réalisée");
         Legende("IA_TacheImportanceRDV_Orange_16.png", "Importante");
@@ -562,6 +588,203 @@ public partial class Fen_Demarrage
 
         // Vérification périodique de la version
         _verifVersion.Tick += Verif_Tick;
+    }
+
+    // ---------------------------------------------------------------------
+    // Gestionnaires des contrôles du volet 1
+    // ---------------------------------------------------------------------
+    private void Click_PlusHauteur(object s, System.EventArgs e)
+    {
+        Protege(() => ChangeHauteur(10));
+    }
+
+    private void Click_MoinsHauteur(object s, System.EventArgs e)
+    {
+        Protege(() => ChangeHauteur(-10));
+    }
+
+    private void Click_LargeurMoins(object s, System.EventArgs e)
+    {
+        Protege(() => ChangeLargeur(-20));
+    }
+
+    private void Click_LargeurPlus(object s, System.EventArgs e)
+    {
+        Protege(() => ChangeLargeur(ZalriTix.Fenetres.Fen_Demarrage.PasLargeur));
+    }
+
+    private void Click_Auto(object s, System.EventArgs e)
+    {
+        Protege(BT_ParDefaut);
+    }
+
+    private void Click_Afficher(object s, System.EventArgs e)
+    {
+        Protege(BT_GO);
+    }
+
+    private void ClicRessources(object s, System.EventArgs e)
+    {
+        Protege(MajRessources);
+    }
+
+    private void MajRessources()
+    {
+        if (!CasDemarrage)
+        {
+            AjoutEnleveressource();
+        }
+    }
+
+    private void Chk_AfficheRapideChanged(object s, System.EventArgs e)
+    {
+        Protege(ChangeAffichage);
+    }
+
+    private void ChangeAffichage()
+    {
+        if (!CasDemarrage)
+        {
+            // Width rules are set for the current view and day count before the resources are
+            // reloaded and the planning rebuilt.
+            ReglesLargeur(PL_TACHE.ViewType, (_au - _du).Days);
+            AjoutEnleveressource();
+            Reconstruit();
+        }
+    }
+
+    private void ClicVueSemaine(object s, System.EventArgs e)
+    {
+        Protege(() =>
+            {
+                // CheckedChanged fires on the button being unchecked as well, so only the
+                // newly checked one acts. Nothing runs during startup.
+                if (((System.Windows.Forms.RadioButton)s).Checked && !CasDemarrage)
+                {
+                    // The week view starts on the Monday of the current period's first day.
+                    ChangeVue(Syncfusion.UI.Xaml.Scheduler.SchedulerViewType.TimelineDay, ZalriTix.Fenetres.Fen_Demarrage.Lundi(_du), NbJoursSemaine);
+                }
+            });
+    }
+
+    private void ChangeRealise(int n)
+    {
+        // Each radio button fires when it is cleared too, so only the checked one stores its
+        // value.
+        if (!SEL_REALISE[n].Checked)
+        {
+            return;
+        }
+        
+        string realise;
+        
+        // Three distinct values are stored: button 1 an empty string, button 2 an image name,
+        // and any other index null.
+        switch (n)
+        {
+        case 1:
+            realise = "";
+            break;
+
+        case 2:
+            realise = "Coche16.png";
+            break;
+
+        default:
+            realise = null;
+            break;
+        }
+        
+        CasRealise = realise;
+        
+        if (!CasDemarrage)
+        {
+            AjoutEnleveressource();
+        }
+    }
+
+    private void AfficheTypeTache()
+    {
+        Protege(TypesTachesModifies);
+    }
+
+    private void Click_Imprime(object s, System.EventArgs e)
+    {
+        Protege(PlanningTexte);
+    }
+
+    private void PlanningTexte()
+    {
+        // Without the I_PLANNINGT right the dialog is not opened.
+        if (!ZalriTix.Fenetres.Fen_Demarrage.Droit("I_PLANNINGT"))
+        {
+            return;
+        }
+        using (Fen_PlanningTexte fen_PlanningTexte = new Fen_PlanningTexte())
+        {
+            fen_PlanningTexte.ShowDialog(this);
+        }
+        // Resources are reloaded after the text planning dialog closes.
+        AjoutEnleveressource();
+    }
+
+    private void Click_ImprimeGraphique(object s, System.EventArgs e)
+    {
+        Protege(PlanningGraphique);
+    }
+
+    private void PlanningGraphique()
+    {
+        if (ZalriTix.Fenetres.Fen_Demarrage.Droit("I_PLANNINGG"))
+        {
+            // _au is an exclusive end, so the report receives the last shown day.
+            ZalriTix.Commun.Impression.Apercu(this, new ZalriTix.Etats.EtatPlanningGraphique(ImagePlanning(), _du, _au.AddDays(-1.0)), "Planning graphique");
+        }
+    }
+
+    private void RedessineEntetePlanning(object s, System.Windows.Forms.PaintEventArgs e)
+    {
+        Protege(() => DessineEntete(e.Graphics));
+    }
+
+    private void Entete_Clic(object s, System.Windows.Forms.MouseEventArgs e)
+    {
+        Protege(() => ClicEntete(e.Location));
+    }
+
+    private void ChangePeriode(int sens)
+    {
+        Protege(() => DecalePeriode(sens));
+    }
+
+    private void Click_Mois()
+    {
+        ChangeVue(Syncfusion.UI.Xaml.Scheduler.SchedulerViewType.TimelineMonth, System.DateTime.Today, 0);
+    }
+
+    private void Click_Semaine()
+    {
+        ChangeVue(Syncfusion.UI.Xaml.Scheduler.SchedulerViewType.TimelineDay, ZalriTix.Fenetres.Fen_Demarrage.Lundi(System.DateTime.Today), NbJoursSemaine);
+    }
+
+    private void Click_Aujourd()
+    {
+        ChangeVue(Syncfusion.UI.Xaml.Scheduler.SchedulerViewType.TimelineDay, System.DateTime.Today, 1);
+    }
+
+    private void KeyDown_Planning(object s, System.Windows.Forms.KeyEventArgs e)
+    {
+        // Keys go to the planning only on tab 1, and not while the hosted WPF control has
+        // focus, since it handles its own keys.
+        if (_ongletActif == 1 && !(ActiveControl is System.Windows.Forms.Integration.ElementHost) && TouchePlanning(e.KeyData))
+        {
+            e.Handled = true;
+        }
+    }
+
+    private void Verif_Tick(object s, System.EventArgs e)
+    {
+        Protege(VerifVersion);
     }
 
     // ---------------------------------------------------------------------

@@ -93,7 +93,7 @@ public partial class Fen_Demarrage : Form
 
     private long _idTacheSelectionnee = 0, MaIdTypeTache = 0;
 
-    /// <summary>Cache local des collaborateurs : NUMPERSONNE -> (NOMPRENOM, NUMABONNEMENT)
+    /// <summary>Cache local des collaborateurs : PECLEUNIK -> (NOMPRENOM, GROUPE_RESSOURCE)
     /// </summary>
     private Dictionary<long, (string Nom, string Groupe)> _personnes = new();
 

@@ -103,12 +103,12 @@ ouverture.Refresh();
 System.Windows.Forms.Cursor.Current = System.Windows.Forms.Cursors.WaitCursor;
 if (Commun.Globales.ModeFonctionnement == "CS") Commun.Licence.NotePoste();
 if (!Commun.Demarrage.ApresLogin()) { ouverture.Close(); return; }
-LanceFenetrePrincipale(ouverture);
+new System.Action<System.Windows.Forms.Form>(LanceFenetrePrincipale)(ouverture);
 }
-// La fenêtre principale est créée à part : ses champs sont des types WPF, qu'un runtime sans WPF
-// (Mono) ne charge pas, et une méthode qui la crée échoue en entier avant sa première ligne ; ainsi
-// tout ce que Main fait avant (modes de la ligne de commande, dossier, base, licence, connexion) tourne.
-[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+// La fenêtre principale est créée à part, appelée par un délégué : ses champs sont des types WPF,
+// qu'un runtime sans WPF (Mono) ne charge pas, et une méthode qui la crée, ou l'appelle directement
+// (AppDomain.ExecuteAssembly, par où passe mono-service), échoue en entier avant sa première ligne ;
+// ainsi tout ce que Main fait avant (modes de la ligne de commande, dossier, base, licence, connexion) tourne.
 static void LanceFenetrePrincipale(System.Windows.Forms.Form ouverture) {
 var principale = new Fenetres.Fen_Demarrage();
 principale.Shown += (_, _) => {

@@ -1,6 +1,7 @@
 using System.Security.Cryptography;
-using System.Text;
 using FirebirdSql.Data.FirebirdClient;
+using Syncfusion.WinForms.DataGrid;
+using ZalriTix.Fenetres;
 
 namespace ZalriTix.Tests;
 
@@ -8,72 +9,126 @@ public class AccesDistantTests : BaseReseau
 {
     private long Client() => Bdd.AjouteId("CLIENT", new Dictionary<string, object> { ["NOM"] = "Client du bureau" }, "NUMCLIENT");
 
-    /// <summary>Ce PC autorisé, puis le dossier ouvert comme hors du bureau : par le relais.</summary>
-    private void OuvreParLeRelais()
+    /// <summary>Hors du bureau, le nom du PC serveur ne se résout pas (domaine réservé .invalid).</summary>
+    private const string ServeurInjoignable = "bureau.invalid";
+
+    /// <summary>Fen_ChoixSociete comme au démarrage ; l'action faite, elle est fermée si elle est
+    /// encore ouverte.</summary>
+    private static DialogResult ChoixDossier(Action<Form> action)
+    {
+        using var f = new Fen_ChoixSociete();
+        f.Shown += (_, _) => f.BeginInvoke(new Action(() => { action(f); if (f.DialogResult == DialogResult.None) f.Close(); }));
+        return f.ShowDialog();
+    }
+
+    private static void Rejoint(Form f, string code)
+    {
+        Pilote.Controles(f).OfType<ChampSaisie>().Single(c => c.Name == "SAI_CODE").Valeur = code;
+        Pilote.Clique(f, "Rejoindre");
+    }
+
+    /// <summary>Ce PC rejoint le dossier du bureau par un code, puis l'ouvre hors du bureau : par
+    /// le relais. Le nom du dossier rejoint.</summary>
+    private string RejointPuisOuvreDehors()
     {
         AccesADistance();
-        AccesDistant.AppaireCePC();
-        Outils.IniEcrit("RELAIS", "Forcer", "1", Parametres.Fichier);
-        AccesDistant.Choisit(Dossier, Globales.gsAdresseServeur, Globales.gnPort);
+        string code = Telephones.CreeCode().Item2;
+        Thread.Sleep(1500);
+        Assert.Equal(DialogResult.OK, ChoixDossier(f => Rejoint(f, code)));
+        string nom = Globales.gsNomBase;
+        Globales.gsAdresseServeur = ServeurInjoignable;
+        Dossiers.EnregistreConnexionClientServeur(nom);
+        Assert.Equal(DialogResult.OK, ChoixDossier(f =>
+        {
+            Pilote.Controles(f).OfType<ListBox>().Single().SelectedItem = nom;
+            Pilote.Clique(f, "Ouvrir");
+        }));
         Assert.True(AccesDistant.Actif);
+        return nom;
     }
 
     [Fact]
     public void Rejoindre_par_code_cree_le_dossier_et_ouvre_sa_base_par_le_relais()
     {
         Client();
-        AccesADistance();
-        var e = Assert.Throws<InvalidOperationException>(() => AccesDistant.RejointAvecCode("AAAAA-BBBBB"));
-        Assert.StartsWith("Code inconnu ou expiré.", e.Message);
+        using (var p = new Pilote().Bouton("OK"))
+        {
+            Assert.Equal(DialogResult.Cancel, ChoixDossier(f => Rejoint(f, "AAAAA-BBBBB")));
+            Assert.Contains("Code inconnu ou expiré.", p.Tout);
+        }
 
-        string code = Telephones.CreeCode().Item2;
-        Thread.Sleep(1500);
-        string nom = AccesDistant.RejointAvecCode(code);
+        string nom = RejointPuisOuvreDehors();
         Assert.Equal(Dossier + " 2", nom);
-        Assert.Equal(("CS", Environment.MachineName, Parametres.Port, Globales.gsCheminBaseServeur), Dossiers.Connexion(nom));
-
-        Outils.IniEcrit("RELAIS", "Forcer", "1", Parametres.Fichier);
-        Dossiers.Ouvre(nom);
-        AccesDistant.Choisit(nom, Globales.gsAdresseServeur, Globales.gnPort);
-        Assert.True(AccesDistant.Actif);
-        Assert.NotEqual(Parametres.Port, new FbConnectionStringBuilder(Bdd.ChaineConnexion()).Port);
+        var (mode, _, port, chemin) = Dossiers.Connexion(nom);
+        Assert.Equal(("CS", Parametres.Port, Dossiers.Connexion(Dossier).Chemin), (mode, port, chemin));
+        Assert.Equal("127.0.0.1", new FbConnectionStringBuilder(Bdd.ChaineConnexion()).DataSource);
         Assert.Equal("Client du bureau", Bdd.Valeur("SELECT NOM FROM CLIENT"));
     }
 
     [Fact]
     public void Dossier_client_serveur_par_le_relais_bdd_et_licence_par_les_portes_locales()
     {
-        OuvreParLeRelais();
-        var (hote, porte) = AccesDistant.Cible("localhost", 3085);
-        Assert.Equal(("127.0.0.1", true), (hote, porte != 3085));
-        using (var licence = new System.Net.Sockets.TcpClient(hote, porte))
+        // Un autre dossier du PC serveur, où un téléphone est connecté : seul le service de licence le voit.
+        string voisin = Dossier + " voisin", telVoisin = ProtocoleTelephone.NouvelAlea();
+        Dossiers.Cree(voisin, "MN");
+        string cs = new FbConnectionStringBuilder(Bdd.ChaineConnexion())
+            { Database = Dossiers.BaseSurServeur(voisin), ApplicationName = Licence.Programme + "-ANDROID-" + telVoisin, Pooling = false }.ToString();
+        FbConnection.CreateDatabase(cs);
+        try
         {
-            TunnelTelephone.EcritLigne(licence.GetStream(), "TELRALOR-RELAIS");
-            Assert.Equal("ACTIVE", TunnelTelephone.LitLigne(licence.GetStream()));
+            using var tel = new FbConnection(cs);
+            tel.Open();
+            string nom = RejointPuisOuvreDehors();
+            Client();
+            Assert.Equal(1, Convert.ToInt32(Bdd.Valeur("SELECT COUNT(*) FROM CLIENT")));
+            // Le poste relayé compte sous son nom de programme (l'identité de ce PC), le voisin par le service.
+            var postes = Licence.Postes();
+            Assert.Contains(postes, p => p.Cle == AccesDistant.Identite(nom).Value.idTel && p.CetAppareil);
+            Assert.Contains(postes, p => p.Cle == telVoisin);
         }
-        Client();
-        Assert.Equal(1, Convert.ToInt32(Bdd.Valeur("SELECT COUNT(*) FROM CLIENT")));
-        // Le poste relayé compte sous son nom de programme (l'identité de ce PC).
-        string idTel = AccesDistant.Identite(Dossier).Value.idTel;
-        Assert.Contains(Licence.Postes(), p => p.Cle == idTel);
+        finally
+        {
+            FbConnection.ClearAllPools();
+            FbConnection.DropDatabase(cs);
+        }
     }
 
     [Fact]
     public void Documents_a_distance_par_le_tunnel_D_avec_leur_empreinte()
     {
         long client = Client();
-        OuvreParLeRelais();
-        byte[] devis = Encoding.UTF8.GetBytes("devis n° 12"), devis2 = new byte[200000];
-        long id = DocumentsDistants.Envoie(AccesDistant.FluxDocuments, client, 0, 0, 0, "devis.pdf", devis);
-        Assert.Equal(Hexa(SHA256.Create().ComputeHash(devis)), Bdd.Valeur("SELECT EMPREINTE FROM DOCUMENT WHERE IDDOCUMENT = @I", ("@I", id)));
-        var (nom, lu) = DocumentsDistants.Lit(AccesDistant.FluxDocuments, id);
-        Assert.Equal("devis.pdf", nom);
-        Assert.Equal(devis, lu);
+        RejointPuisOuvreDehors();
+        string rep = Path.Combine(Path.GetTempPath(), "zalritix-docs-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(rep);
+        using var fenetre = new Form();
+        var panneau = new PanneauDocuments(false);
+        fenetre.Controls.Add(panneau);
+        fenetre.Show();
+        panneau.Affiche(client, 0);
+        var table = Pilote.Controles(panneau).OfType<SfDataGrid>().First();
+        string Fichier(string nom, string contenu) { File.WriteAllText(Path.Combine(rep, nom), contenu); return Path.Combine(rep, nom); }
+        Func<Form, bool> Choisit(string chemin) => f =>
+        {
+            Pilote.Controles(f).OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = chemin;
+            return Pilote.Clique(f, "Open");
+        };
 
-        Assert.Equal(id, DocumentsDistants.Envoie(AccesDistant.FluxDocuments, 0, 0, id, 0, "devis v2.pdf", devis2));
-        Assert.Equal(devis2, DocumentsDistants.Lit(AccesDistant.FluxDocuments, id).donnees);
+        using (new Pilote().Fait(Choisit(Fichier("devis.txt", "devis n° 12"))))
+            Pilote.Clique(fenetre, "Ajouter");
+        long id = Convert.ToInt64(Bdd.Valeur("SELECT IDDOCUMENT FROM DOCUMENT"));
+        Assert.Equal(Hexa(SHA256.Create().ComputeHash(File.ReadAllBytes(Path.Combine(rep, "devis.txt")))), Bdd.Valeur("SELECT EMPREINTE FROM DOCUMENT"));
 
-        var e = Assert.Throws<IOException>(() => DocumentsDistants.Envoie(AccesDistant.FluxDocuments, client, 0, 0, 0, "outil.exe", devis));
-        Assert.Equal(DocumentsDistants.MessageTypeInterdit, e.Message);
+        // Aucun programme n'ouvre les documents ici : le message d'erreur suit la copie.
+        if (Directory.Exists(DocumentsSP.DossierTemporaire(id))) Directory.Delete(DocumentsSP.DossierTemporaire(id), true);
+        TablesSP.Selectionne(table, "IDDOCUMENT", id);
+        using (new Pilote().Bouton("OK"))
+            Pilote.Clique(fenetre, "Ouvrir");
+        Assert.Equal("devis n° 12", File.ReadAllText(Path.Combine(DocumentsSP.DossierTemporaire(id), "devis.txt")));
+
+        TablesSP.Selectionne(table, "IDDOCUMENT", id);
+        using (new Pilote().Fait(Choisit(Fichier("devis v2.txt", "version 2"))).Bouton("Oui"))
+            Pilote.Clique(fenetre, "Remplacer");
+        Assert.Equal("devis v2.txt|version 2", Bdd.Valeur("SELECT NOMFICHIER FROM DOCUMENT") + "|" + System.Text.Encoding.UTF8.GetString((byte[])Bdd.Valeur("SELECT CONTENU FROM DOCUMENT")));
+        Directory.Delete(rep, true);
     }
 }

@@ -7,7 +7,6 @@ public static class Look
     public static readonly Color BarreEtat = Color.FromArgb(214, 222, 230);
     public static readonly Color TexteTitre = Color.FromArgb(27, 43, 60);
     public static readonly Color ClairCote = Color.White;
-    public static readonly Color Souligne = Color.FromArgb(51, 102, 153);
     public static readonly Color Cadre = Color.FromArgb(184, 196, 210);
     public static readonly Color FondTitre = Color.FromArgb(227, 236, 245);
     public static readonly Brush Fonce = new SolidBrush(TexteTitre);
@@ -36,17 +35,5 @@ public static class Ombre
         using var stylo = new Pen(clair);
         RectangleF zone = g.VisibleClipBounds;
         g.DrawLine(stylo, zone.Left, 0, zone.Right, 0);
-    }
-}
-
-/// <summary>Pinceaux pleins des libellés dessinés, un par couleur, gardés.</summary>
-public static class Libelle
-{
-    private static readonly Dictionary<Color, Brush> _pinceaux = new();
-
-    public static Brush Brush(Color c)
-    {
-        if (!_pinceaux.TryGetValue(c, out Brush? b)) _pinceaux[c] = b = new SolidBrush(c);
-        return b;
     }
 }

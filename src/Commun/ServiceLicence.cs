@@ -511,7 +511,7 @@ public class ServiceLicence : ServiceBase
      if (!Windows)
       {
         Dit("L'élévation en administrateur et les services Windows n'existent que sous Windows." + Environment.NewLine
-          + "Ici, le service de licence se lance par : mono-service ZalriTix.exe (voir le README).");
+          + "Ici, le service de licence se lance par : mono-service -l:/tmp/zalritix-service.lock ZalriTix.exe /service");
         return;
       }
      try

@@ -282,6 +282,10 @@ public partial class Fen_Demarrage : Form
 					// The clip is set again for each box so that it never draws under the resource
 					// column.
 					g.SetClip(new Rectangle(LR, 0, Math.Max(0, droite - LR), _entetePlanning.ClientSize.Height));
+					// Today's box is filled only in the lower band (the weeks).
+					if (yBand > 0 && DateTime.Today >= _du.AddDays(i) && DateTime.Today < _du.AddDays(j))
+						using (var fond = new SolidBrush(Look.FondTitre))
+							g.FillRectangle(fond, (float)debut, (float)yBand, (float)(fin - debut - 1), haut - 2);
 					g.DrawRectangle(trait, (float)debut, (float)yBand, (float)(fin - debut - 1), haut - 2);
 					var taille = g.MeasureString(libelle(_du.AddDays(i)), police);
 					// The label is drawn only if it fits with 5 px to spare on each side.

@@ -333,6 +333,8 @@ public partial class Fen_Demarrage : Form
         // ---- Barre d'état
         var barre = new StatusStrip { SizingGrip = true, BackColor = Look.BarreEtat, ForeColor = Look.TexteTitre };
         barre.Paint += (_, _) => Ombre.DessinTexte(barre.CreateGraphics(), Look.ClairCote);
+        barre.MouseEnter += (_, _) => barre.Cursor = Cursors.Hand;
+        barre.MouseLeave += (_, _) => barre.Cursor = Cursors.Default;
         var c1 = new ToolStripStatusLabel { Spring = true, TextAlign = ContentAlignment.MiddleLeft };
         Case1 = c1;
         var c2 = new ToolStripStatusLabel { AutoSize = false, Width = 330, TextAlign = ContentAlignment.MiddleLeft, BorderSides = ToolStripStatusLabelBorderSides.Left };
@@ -378,7 +380,7 @@ public partial class Fen_Demarrage : Form
             {
                 // Nt is copied per iteration because a for-loop variable is shared by all
                 // iterations. Capturing n directly would make every button open tab 3.
-                int Nt = n; bt.Click += (_, _) => AfficheOnglet(Nt);
+                int Nt = n; bt.Click += (_, _) => Protege(() => AfficheOnglet(Nt));
             }
             BT_ONGLET[n] = bt; fondOnglets.Controls.Add(bt);
         }

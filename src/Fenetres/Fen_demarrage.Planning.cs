@@ -456,6 +456,7 @@ public partial class Fen_Demarrage
                 // The upper half of the header offers the month view and the lower half the week
                 // view.
                 texteEntete = (e.Y < _entetePlanning.ClientSize.Height / 2) ? "Cliquez pour afficher le planning en mode Mois" : "Cliquez pour afficher le planning en mode Semaine";
+                Case2.Text = texteEntete;
                 // The tooltip is reassigned only when its text differs, so mouse moves over the
                 // same title don't keep resetting it.
                 if (texteEntete != bulleEntete.GetToolTip(_entetePlanning))
@@ -466,13 +467,20 @@ public partial class Fen_Demarrage
             {
                 // No hint over the resource column: the tooltip is removed once.
                 if (texteEntete != null) { texteEntete = null; bulleEntete.SetToolTip(_entetePlanning, (string)null); }
+                Case2.Text = "";
                 _entetePlanning.Cursor = Cursors.Default;
             }
         };
         // Once the mouse is outside, MouseMove no longer fires, so the hand cursor has to be reset
         // here.
         _entetePlanning.MouseLeave += (_, _) =>
+        {
             _entetePlanning.Cursor = Cursors.Default;
+            Case2.Text = "";
+            // The hint goes with the mouse, so the next hover sets it again.
+            texteEntete = null;
+            bulleEntete.SetToolTip(_entetePlanning, (string)null);
+        };
         PetitBoutonImage(_entetePlanning,
             "IA_PeriodePrecedente_BleuFonce_16.png",
             2, 9, "Période précédente", bulle, "◀")

@@ -22,7 +22,7 @@ public class ProgrammeTests : BaseDeTest
     {
         // mono-service exécute Main par AppDomain.ExecuteAssembly, comme pour /service.
         var installe = Lance("mono-service", "--debug -l:" + Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".lock") + " \"" + Exe + "\" /installservice");
-        Assert.Contains("mono-service ZalriTix.exe", installe.textes);
+        Assert.Contains("mono-service -l:/tmp/zalritix-service.lock ZalriTix.exe /service", installe.textes);
         Assert.Equal(0, installe.code);
         // Sans mono-service, ServiceBase.Run rend la main aussitôt.
         var service = Lance("mono", "\"" + Exe + "\" /service");

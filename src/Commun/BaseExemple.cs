@@ -29,9 +29,8 @@ public static class BaseExemple
     {
         long techniciens = Bdd.AjouteId("GROUPE", new() { ["GROUPE_RESSOURCE"] = "TECHNICIENS" }, "GRCLEUNIK");
         long bureau = Bdd.AjouteId("GROUPE", new() { ["GROUPE_RESSOURCE"] = "BUREAU" }, "GRCLEUNIK");
-        string d = Demarrage.EmpreinteMotDePasse("D");
         foreach (var (nom, civilite, groupe) in new[] { ("MARTIN PAUL", 3, techniciens), ("DURAND SOPHIE", 1, bureau), ("PETIT LUC", 3, techniciens) })
-            Bdd.Ajoute("PERSONNE", new() { ["NOMPRENOM"] = nom, ["CIVILITE"] = civilite, ["GRCLEUNIK"] = groupe, ["LOGIN"] = d });
+            Bdd.Ajoute("PERSONNE", new() { ["NOMPRENOM"] = nom, ["CIVILITE"] = civilite, ["GRCLEUNIK"] = groupe, ["LOGIN"] = Demarrage.LoginEnregistre("D") });
         Bdd.Ajoute("PERSONNE", new() { ["NOMPRENOM"] = "CAMIONNETTE", ["CIVILITE"] = 4, ["MATERIELLE"] = 1, ["GRCLEUNIK"] = techniciens });
         foreach (var (type, fond, duree) in new[] { ("RDV CLIENT", 16180511, 6), ("INTERVENTION", 12648384, 8), ("DEVIS", 16777152, 4), ("RÉUNION", 14737632, 4) })
             Bdd.Ajoute("TYPETACHE", new() { ["LIBTACHE"] = type, ["COULEURFOND"] = fond, ["COULEURTEXTE"] = 0, ["DUREEPARDEFAUT"] = duree });

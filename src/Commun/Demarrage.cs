@@ -24,11 +24,18 @@ namespace ZalriTix.Commun
             return true;
         }
 
-        // Empreinte SHA-256 des mots de passe employés
+        // Empreinte SHA-256 des mots de passe employés, celle que le téléphone envoie ; elle n'est
+        // enregistrée que salée (LoginEnregistre).
         public static string EmpreinteMotDePasse(string motDePasse)
         {
             using SHA256 sha = SHA256.Create();
             return Convert.ToBase64String(sha.ComputeHash(Encoding.UTF8.GetBytes("TELRALOR|" + motDePasse)));
         }
+
+        /// <summary>La valeur de PERSONNE.LOGIN pour ce mot de passe : son empreinte, salée et ralentie.</summary>
+        public static string LoginEnregistre(string motDePasse) => ProtocoleTelephone.EmpreinteSalee(EmpreinteMotDePasse(motDePasse));
+
+        /// <summary>Vrai si le mot de passe saisi correspond à la valeur de PERSONNE.LOGIN.</summary>
+        public static bool MotDePasseValable(string motDePasse, string enregistre) => ProtocoleTelephone.EmpreinteValable(EmpreinteMotDePasse(motDePasse), enregistre);
     }
 }

@@ -140,7 +140,7 @@ namespace ZalriTix.Commun
 			{
 				GridColumn col = c.format switch
 				{
-					"date" => new GridDateTimeColumn { Format = "dd/MM/yyyy" },
+					"date" => new GridDateTimeColumn { Pattern = Syncfusion.WinForms.Input.Enums.DateTimePattern.Custom, Format = "dd/MM/yyyy" },
 					"" => new GridTextColumn(),
 					_ => new GridNumericColumn { Format = c.format }
 				};

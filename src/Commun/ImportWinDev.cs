@@ -557,11 +557,11 @@ public static class ImportWinDev
                     {
                         return Borne(c, entier, table, bilan, numLigne, sansEspaces);
                     }
-                    if (decimal.TryParse(sansEspaces, NumberStyles.Float, provider, out var reel))
+                    if (decimal.TryParse(sansEspaces, NumberStyles.Float, provider, out var reel) && Math.Truncate(reel) is >= long.MinValue and <= long.MaxValue)
                     {
                         // Integer columns accept a decimal and truncate toward zero: "12.7" gives
                         // 12 and "-3.9" gives -3. The invariant culture needs a dot, so "12,5" is
-                        // illegible.
+                        // illegible, as is a number beyond the 64-bit range.
                         return Borne(c, (long)Math.Truncate(reel), table, bilan, numLigne, sansEspaces);
                     }
                     return Invalide(c, sansEspaces, bilan, numLigne);
@@ -742,14 +742,19 @@ public static class ImportWinDev
             }
             var modifiees = 0;
             var coupees = 0;
-            // A row counts as modified even when no task with that identifier exists in the
+            // A row counts as modified only when a task with that identifier exists in the
             // database.
             foreach (var ligne in LitLignes(fTache))
             {
                 if (affaires.TryGetValue(Champ(ligne, "IDAFFAIRE"), out var texte) && long.TryParse(Champ(ligne, "IDTACHE"), out var id))
                 {
                     // The matter label is put before the existing description.
-                    if (AjouteTexte(cnx, "TACHE", "DESCRIPTIF", "IDTACHE", id, texte, debut: true))
+                    var coupe = AjouteTexte(cnx, "TACHE", "DESCRIPTIF", "IDTACHE", id, texte, debut: true);
+                    if (coupe == null)
+                    {
+                        continue;
+                    }
+                    if (coupe == true)
                     {
                         coupees++;
                     }
@@ -815,8 +820,13 @@ public static class ImportWinDev
             foreach (var (idClient, contact) in contacts)
             {
                 // All contacts of a client go in one update, one per line, after the existing
-                // text.
-                if (AjouteTexte(cnx, "CLIENT", "OBSERVATIONS", "NUMCLIENT", idClient, string.Join(suite, contact), debut: false))
+                // text. A client missing from the database is not counted.
+                var coupe = AjouteTexte(cnx, "CLIENT", "OBSERVATIONS", "NUMCLIENT", idClient, string.Join(suite, contact), debut: false);
+                if (coupe == null)
+                {
+                    continue;
+                }
+                if (coupe == true)
                 {
                     coupees++;
                 }
@@ -830,8 +840,8 @@ public static class ImportWinDev
         }
     }
 
-    /// <summary>Ajoute un texte au début ou à la fin d'une colonne texte, coupé à sa taille ; vrai si le texte a été coupé.</summary>
-    private static bool AjouteTexte(FbConnection cnx, string table, string colonne, string cle, long id, string texte, bool debut)
+    /// <summary>Ajoute un texte au début ou à la fin d'une colonne texte, coupé à sa taille ; vrai si le texte a été coupé, null sans ligne.</summary>
+    private static bool? AjouteTexte(FbConnection cnx, string table, string colonne, string cle, long id, string texte, bool debut)
     {
         int longueur;
         using (var cmd = new FbCommand("""
@@ -851,10 +861,10 @@ public static class ImportWinDev
         {
             cmd.Parameters.AddWithValue("@I", id);
             var v = cmd.ExecuteScalar();
-            // No row for that identifier: nothing is changed and false is returned.
+            // No row for that identifier: nothing is changed and null is returned.
             if (v == null)
             {
-                return false;
+                return null;
             }
             existant = v is DBNull ? "" : Convert.ToString(v)!.Trim();
         }

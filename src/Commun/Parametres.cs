@@ -28,6 +28,9 @@ public static class Parametres
 
     public static bool NePasUtiliserClavierVirtuel { get; private set; }
 
+    /// <summary>Code admin des réglages des téléphones (Fen_AccesParamMobile) ; vide : aucun.</summary>
+    public static string CodeAdmin { get; private set; } = "";
+
     public static string Fichier => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "connexion.ini");
 
     /// <summary>Lit connexion.ini ; un fichier absent est écrit avec les valeurs par défaut, à
@@ -50,5 +53,6 @@ public static class Parametres
         string images = Outils.IniLit("POSTE", "DossierImages", "", Fichier).Trim();
         if (images != "") DossierImages = images;
         NePasUtiliserClavierVirtuel = Outils.IniLit("POSTE", "NePasUtiliserClavierVirtuel", "0", Fichier).Trim() == "1";
+        CodeAdmin = Outils.IniLit("POSTE", "CodeAdmin", "", Fichier).Trim();
     }
 }

@@ -52,11 +52,11 @@ public class FEN_ModifPasse : FenetreTitre
         if (r == null) { Close(); return; }
         // L'empreinte de l'ancien mot de passe doit correspondre à celle enregistrée.
         string enregistre = r["LOGIN"] is System.DBNull ? "" : Convert.ToString(r["LOGIN"]).Trim();
-        // When no hash is stored, the old password must be left empty. Otherwise its hash must
-        // equal the stored value exactly.
+        // When no hash is stored, the old password must be left empty. Otherwise it must match
+        // the stored salted hash.
         bool ancienOk = enregistre == ""
             ? AncienCodedePasse.Valeur == ""
-            : Demarrage.EmpreinteMotDePasse(AncienCodedePasse.Valeur) == enregistre;
+            : Demarrage.MotDePasseValable(AncienCodedePasse.Valeur, enregistre);
         if (!ancienOk)
         {
             Outils.Info("L'ancien Mot de passe saisi n'est pas correct." + Environment.NewLine + Environment.NewLine
@@ -81,9 +81,9 @@ public class FEN_ModifPasse : FenetreTitre
             CodedePasse.Saisie.Focus();
             return;
         }
-        // Le mot de passe est stocké haché (empreinte), jamais en clair.
+        // Le mot de passe est stocké haché et salé, jamais en clair.
         Bdd.Execute("UPDATE PERSONNE SET LOGIN = @L WHERE PECLEUNIK = @P",
-                    ("@L", Demarrage.EmpreinteMotDePasse(CodedePasse.Valeur)), ("@P", _id));
+                    ("@L", Demarrage.LoginEnregistre(CodedePasse.Valeur)), ("@P", _id));
         // OK is set only after the UPDATE has succeeded.
         DialogResult = DialogResult.OK;
         Close();

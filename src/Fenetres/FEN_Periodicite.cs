@@ -334,6 +334,9 @@ namespace ZalriTix.Fenetres
         /// </summary>
         private void Cree(System.Collections.Generic.List<System.DateTime> dates)
         {
+            // No date after the task's day: nothing is written and the window stays open.
+            if (dates.Count == 0)
+            { ZalriTix.Commun.Outils.Info("Aucune date ne correspond à vos critères après le jour de la tâche."); return; }
             this.Cursor = System.Windows.Forms.Cursors.WaitCursor;
             try
             {

@@ -217,12 +217,14 @@ internal static class DocumentsSP
         var copie = Path.Combine(dossier, nom);
 
         var reprendreLaCopie = false;
+        var copieModifiee = false;
         if (File.Exists(copie))
         {
             // An unreadable copy gives null, so there is no prompt and it is overwritten as if
             // unchanged.
             var empreinte = EmpreinteFichier(copie);
-            if (empreinte != null && !string.Equals(empreinte, Convert.ToString(ligne["EMPREINTE"]), StringComparison.OrdinalIgnoreCase))
+            copieModifiee = empreinte != null && !string.Equals(empreinte, Convert.ToString(ligne["EMPREINTE"]), StringComparison.OrdinalIgnoreCase);
+            if (copieModifiee)
                 reprendreLaCopie = Outils.OuiNon(
                     "Ce document a été modifié sur ce PC, mais la modification n'est pas encore enregistrée dans le logiciel."
                     + Environment.NewLine + Environment.NewLine
@@ -241,7 +243,13 @@ internal static class DocumentsSP
             }
             catch (IOException)
             {
-                // La copie est déjà ouverte : on l'ouvre telle quelle.
+                // La copie est déjà ouverte : on l'ouvre telle quelle, sauf si c'est la copie
+                // modifiée, que l'utilisateur n'a pas voulue.
+                if (copieModifiee)
+                {
+                    Outils.Info("La copie modifiée de ce document est ouverte dans un autre programme : fermez-la, puis ouvrez de nouveau le document.");
+                    return;
+                }
             }
         }
         // Une fois ouvert, le document est surveillé.

@@ -5,9 +5,9 @@ public class Fen_AccesParamMobile : FenetreAccesParam {
 public Fen_AccesParamMobile() : base("Saisie code admin") {
 }
 protected override string MotDePasseAttendu() {
-DateTime n = DateTime.Now;
-return "SOFTYGEST" + n.ToString("dd/MM/yyyy") + n.ToString("HH");
+return Commun.Parametres.CodeAdmin;
 }
+protected override string MessageIndisponible { get { return "Aucun code admin n'est réglé sur ce poste (CodeAdmin dans connexion.ini)."; } }
 public static bool Ouvre(IWin32Window parent) {
 return FenetreAccesParam.Ouvre(parent, new Fen_AccesParamMobile());
 }

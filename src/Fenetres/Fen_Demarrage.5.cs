@@ -167,7 +167,7 @@ public partial class Fen_Demarrage : Form
                 var t = new TacheRdv
                 {
                     Id = idTache,
-                    Titre = Convert.ToString(row["LIBTACHE_TY"])!,
+                    Titre = Convert.ToString(row["LIBTACHE"])!,
                     Detail = Convert.ToString(row["DESCRIPTIF"])!,
                     Bulle = Convert.ToString(row["BULLE"])!,
                     VraiDebut = vraiDebut,

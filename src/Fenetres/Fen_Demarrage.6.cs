@@ -90,6 +90,8 @@ namespace ZalriTix.Fenetres
                 // stay in this order so it always ends enabled.
                 PL_TACHE.IsEnabled = false;
                 PL_TACHE.IsEnabled = true;
+                // A new menu is built on every right-click: it is disposed once its click has run.
+                BeginInvoke(new Action(m.Dispose));
             };
             // Shown at the screen cursor position, since pt is relative to PL_TACHE.
             m.Show(Cursor.Position);

@@ -298,9 +298,9 @@ public partial class Fen_Demarrage : Form
 		art(0, d => d.Year * 100 + d.Month, d => Fr.TextInfo.ToTitleCase(d.ToString("MMMM yyyy", Fr)));
 		art(haut, d => Lundi(d), d =>
 		{
-			// The week number is taken three days later under the Monday and first-four-day rule.
-			// This gives the ISO number when d is a Monday.
-			int no = cal.GetWeekOfYear(d.AddDays(3), System.Globalization.CalendarWeekRule.FirstFourDayWeek, DayOfWeek.Monday);
+			// The week number is taken on the Thursday of d's week under the Monday and
+			// first-four-day rule, which gives the ISO number whatever day the band starts on.
+			int no = cal.GetWeekOfYear(Lundi(d).AddDays(3), System.Globalization.CalendarWeekRule.FirstFourDayWeek, DayOfWeek.Monday);
 			if (IsoAnnee(d) < d.Year && no == 1) no = cal.GetWeekOfYear(d.AddDays(-7), System.Globalization.CalendarWeekRule.FirstFourDayWeek, DayOfWeek.Monday) + 1;
 			return "Semaine " + no;
 		});

@@ -165,7 +165,19 @@ public class Fen_Login : FenetreTitre
         if (!INT_MEMO.Checked)
             return;
         Outils.IniEcrit("LOGINAUTO", "LOGINAUTO", Selection, FichierLoginAuto);
+        // Le jeton lie le nom au mot de passe enregistré : un autre nom écrit dans le fichier ne connecte personne.
+        Outils.IniEcrit("LOGINAUTO", "JETON", Jeton(Bdd.LitRecherchePremier("PERSONNE", "NOMPRENOM", Selection)), FichierLoginAuto);
         _idAutoStocké = Selection;
+    }
+
+    /// <summary>Jeton de la connexion automatique : HMAC du nom par la valeur de LOGIN, que le fichier ne contient pas ; null sans mot de passe.</summary>
+    private static string Jeton(DataRow p)
+    {
+        string login = Convert.ToString(p["LOGIN"]).Trim();
+        if (login == "")
+            return null;
+        using var h = new System.Security.Cryptography.HMACSHA256(System.Text.Encoding.UTF8.GetBytes(login));
+        return Convert.ToBase64String(h.ComputeHash(System.Text.Encoding.UTF8.GetBytes(Convert.ToString(p["NOMPRENOM"]).Trim())));
     }
 
     private void BT_Nouveau_Clic()
@@ -217,8 +229,11 @@ public class Fen_Login : FenetreTitre
             return;
         }
 
-        if (login == Demarrage.EmpreinteMotDePasse(CodedePasse.Valeur))
+        if (Demarrage.MotDePasseValable(CodedePasse.Valeur, login))
         {
+            // Une empreinte enregistrée sans sel est remplacée par l'empreinte salée.
+            if (!login.StartsWith("$"))
+                Bdd.Execute("UPDATE PERSONNE SET LOGIN = @L WHERE PECLEUNIK = @P", ("@L", Demarrage.LoginEnregistre(CodedePasse.Valeur)), ("@P", row["PECLEUNIK"]));
             MemoriseLogin();
             Identifie(row);
         }
@@ -232,6 +247,22 @@ public class Fen_Login : FenetreTitre
 
     private void Bt_Confirmer_Clic()
     {
+        // Another person, who has a password, may have been chosen since the confirmation
+        // showed: that password is checked, never replaced.
+        DataRow row = Bdd.LitRecherchePremier("PERSONNE", "NOMPRENOM", Selection);
+        if (row == null || Convert.ToString(row["LOGIN"]).Trim() != "")
+        {
+            ConfirmeCodedePasse.Visible = Bt_Confirmer.Visible = false;
+            INT_MEMO.Visible = BT_Valider.Visible = true;
+            BT_Valider_Clic();
+            return;
+        }
+        if (CodedePasse.Valeur.Trim() == "")
+        {
+            Outils.Info("Le mot de passe est obligatoire.");
+            CodedePasse.Saisie.Focus();
+            return;
+        }
         if (CodedePasse.Valeur != ConfirmeCodedePasse.Valeur)
         {
             Outils.Info("Le mot de passe que vous avez saisi n'est pas identique au premier." + Environment.NewLine + Environment.NewLine + "Veuillez saisir à nouveau votre code.");
@@ -240,7 +271,7 @@ public class Fen_Login : FenetreTitre
             return;
         }
 
-        string motDePasse = Demarrage.EmpreinteMotDePasse(CodedePasse.Valeur);
+        string motDePasse = Demarrage.LoginEnregistre(CodedePasse.Valeur);
         // Enregistre le mot de passe dans la table PERSONNE
         Bdd.Execute("UPDATE PERSONNE SET LOGIN = @L WHERE NOMPRENOM = @ID", ("@L", motDePasse), ("@ID", Selection));
         MemoriseLogin();
@@ -250,7 +281,7 @@ public class Fen_Login : FenetreTitre
     private void BTN_AUTOIDENT_Clic()
     {
         DataRow row = Bdd.LitRecherchePremier("PERSONNE", "NOMPRENOM", _idAutoStocké);
-        if (row != null)
+        if (row != null && ProtocoleTelephone.Egal(Jeton(row), Outils.IniLit("LOGINAUTO", "JETON", "", FichierLoginAuto).Trim()))
             Identifie(row);
         else
             Outils.IniEcrit("LOGINAUTO", "LOGINAUTO", "0", FichierLoginAuto);       // supprime la connexion auto

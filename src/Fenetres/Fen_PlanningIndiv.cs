@@ -108,9 +108,9 @@ namespace ZalriTix.Fenetres
             var bMois = new ZalriTix.Commun.BoutonCampinGest { Text = "Affichage Mois", Location = new System.Drawing.Point(46, 34), Size = new System.Drawing.Size(130, 24) };
             var bSemaine = new ZalriTix.Commun.BoutonCampinGest { Text = "Affichage Semaine", Location = new System.Drawing.Point(46, 59), Size = new System.Drawing.Size(130, 24) };
             var bJour = new ZalriTix.Commun.BoutonCampinGest { Text = "Affichage Jour", Location = new System.Drawing.Point(46, 84), Size = new System.Drawing.Size(130, 24) };
-            bMois.Click += (s, e) => Protege(() => ChangeMode(SX.SchedulerViewType.Month, _du));
-            bSemaine.Click += (s, e) => Protege(() => ChangeMode(SX.SchedulerViewType.Week, _du));
-            bJour.Click += (s, e) => Protege(() => ChangeMode(SX.SchedulerViewType.Day, _du));
+            bMois.Click += (s, e) => Protege(() => ChangeMode(SX.SchedulerViewType.Month, DateAffichee));
+            bSemaine.Click += (s, e) => Protege(() => ChangeMode(SX.SchedulerViewType.Week, DateAffichee));
+            bJour.Click += (s, e) => Protege(() => ChangeMode(SX.SchedulerViewType.Day, DateAffichee));
             // Combo de la personne
             Controls.Add(new SWF.Label { Text = "Afficher\r\nl'agenda de", Location = new System.Drawing.Point(182, 36), Size = new System.Drawing.Size(150, 36), TextAlign = System.Drawing.ContentAlignment.MiddleCenter, Font = ZalriTix.Commun.Theme.PoliceTitre, ForeColor = ZalriTix.Commun.Theme.Texte });
             Combo_PERSONNE = new ZalriTix.Commun.ChampCombo { Libelle = "", LargeurLibelle = 0, Location = new System.Drawing.Point(184, 78), Size = new System.Drawing.Size(150, 26) };
@@ -312,6 +312,10 @@ namespace ZalriTix.Fenetres
             }
             PT_AGENDA.DisplayDate = date; PT_AGENDA.ViewType = vue;
         }
+        // Date de départ des boutons de vue : en vue mois, la plage commence par les derniers jours
+        // du mois précédent (une semaine au plus), c'est donc le 1er du mois de _du + 7 jours.
+        private System.DateTime DateAffichee => PT_AGENDA.ViewType == SX.SchedulerViewType.Month
+            ? new System.DateTime(_du.AddDays(7).Year, _du.AddDays(7).Month, 1) : _du;
         // Navigation vers la période précédente / suivante (sens = -1 / +1)
         private void Decale(int sens)
         {
@@ -399,7 +403,7 @@ namespace ZalriTix.Fenetres
                     liste.Add(new TacheRdv
                     {
                         Id = idTache,
-                        Titre = System.Convert.ToString(dr["LIBTACHE_TY"]),  // LIBTACHE du type -> affiché en gras dans le rendez-vous
+                        Titre = System.Convert.ToString(dr["LIBTACHE"]),     // libellé de la tâche -> affiché en gras dans le rendez-vous
                         Detail = System.Convert.ToString(dr["DESCRIPTIF"]),
                         Bulle = System.Convert.ToString(dr["BULLE"]),          // Description longue (affichée dans l'infobulle WPF)
                         Debut = debut,

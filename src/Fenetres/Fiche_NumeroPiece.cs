@@ -110,9 +110,9 @@ public class Fiche_NumeroPiece : Commun.FenetreTitre
 
     void BTN_OK_Clic()
     {
-        // Both lower bounds come from the same row, the one with the smallest NUMERODEVIS. With no
-        // row, no lower bound applies.
-        var v = Requete("SELECT FIRST 1 NUMERODEVIS, NUMEROFACTURE FROM NUMEROPIECE ORDER BY NUMERODEVIS");
+        // Each lower bound is the largest number stored, the last used. With no row, both are
+        // null and read as 0.
+        var v = Requete("SELECT MAX(NUMERODEVIS) AS NUMERODEVIS, MAX(NUMEROFACTURE) AS NUMEROFACTURE FROM NUMEROPIECE");
         long nDev = (long)Val(SAI_NUMERODEVIS.Valeur), nFact = (long)Val(SAI_NUMEROFACTURE.Valeur);
 
         // MaxLength 10 still allows 9999999999, which is above the 2147483647 limit, so the size

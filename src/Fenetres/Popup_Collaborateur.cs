@@ -68,12 +68,13 @@ namespace ZalriTix.Fenetres
                 Location = new Point(10, 300), Size = new Size(266, 294),
             };
             Theme.StyleTable(Table_RechercheCollaborateur);
-            // The grid must stay editable so the tick column can change. The name column is made
-            // read-only on its own.
+            // The grid must stay editable so the tick column can change. The tick column is
+            // read-only too: only the CellClick handler below toggles it, or a click on the box
+            // itself would toggle it twice.
             Table_RechercheCollaborateur.ReadOnly = false;
             Table_RechercheCollaborateur.Columns.Add(new DataGridViewCheckBoxColumn
             {
-                Name = "COL_SEL", HeaderText = "", Width = 26,
+                Name = "COL_SEL", HeaderText = "", Width = 26, ReadOnly = true,
             });
             Table_RechercheCollaborateur.Columns.Add(new DataGridViewTextBoxColumn
             {

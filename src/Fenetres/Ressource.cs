@@ -238,11 +238,13 @@ namespace ZalriTix.Fenetres
             long id = IdSelectionne;
             // IdSelectionne is 0 when no row is selected, and nothing is deleted then.
             if (id == 0 || !Outils.OuiNon("Voulez-vous supprimer l'enregistrement?")) return;
-            // People must be detached before the profile row is deleted, or PERSONNE keeps
-            // IDGROUPWARE values that point to nothing. Those people end up with no groupware,
-            // which the notes on both forms describe as the "Superviseur" profile with access to
-            // everything.
-            Bdd.Execute("UPDATE PERSONNE SET IDGROUPWARE = NULL WHERE IDGROUPWARE = @I", ("@I", id));
+            // People left without groupware get the "Superviseur" profile, with access to
+            // everything, so a profile still given to people is not deleted.
+            if (Convert.ToInt32(Bdd.Valeur("SELECT COUNT(*) FROM PERSONNE WHERE IDGROUPWARE = @I", ("@I", id))) != 0)
+            {
+                Outils.Info("Ce groupware est donné à des ressources : choisissez-leur un autre groupware avant de le supprimer.");
+                return;
+            }
             Bdd.Execute("DELETE FROM GROUPWARE WHERE IDGROUPWARE = @I", ("@I", id));
             Modifie = true; Affiche();
         }

@@ -27,7 +27,7 @@ internal static class TablesSP
                 {
                     MappingName = c.Champ,
                     HeaderText = c.Titre,
-                    Pattern = Syncfusion.WinForms.Input.Enums.DateTimePattern.ShortDate,
+                    Pattern = Syncfusion.WinForms.Input.Enums.DateTimePattern.Custom,
                     Format = c.Format,
                 };
             }

@@ -28,6 +28,8 @@ namespace PasserellePwa
         /// <summary>Un téléphone ne peut avoir qu'une connexion à la fois : ouvrir la même page
         /// sur un autre navigateur coupe la première.</summary>
         private static readonly ConcurrentDictionary<string, SessionAppareil> Actives = new();
+        /// <summary>Nombres au hasard des débuts de connexion déjà reçus, par appareil.</summary>
+        private static readonly ConcurrentDictionary<string, byte> Aleas = new();
         /// <summary>
         /// Per-connection key from the device key and the handshake proof; null until the phone is
         /// known.
@@ -132,6 +134,14 @@ namespace PasserellePwa
             {
                 Journal.Ecrit("Appareil " + Court(_idTel) + " : inconnu (pas appairé à un dossier de ce PC).");
                 await Relais.EnvoieAsync(_ws, "INCONNU");
+                return;
+            }
+            // The key comes from the phone's random number alone: one already used by this phone
+            // would give an earlier session's key again, and its recorded requests could be
+            // replayed, so it is refused.
+            if (!Aleas.TryAdd(_idTel + " " + morceaux[2].ToUpperInvariant(), 0))
+            {
+                Journal.Ecrit("Appareil " + Court(_idTel) + " : début de connexion déjà reçu (rejeu).");
                 return;
             }
             // Both BONJOUR and ADIEU need this key: it decrypts the ADIEU order and every later
@@ -341,7 +351,16 @@ namespace PasserellePwa
                 PacketSize = 32767
             }.ToString());
             cnx.Open();
-            var postes = PostesTousDossiers(Postes(cnx));
+            List<PostesConnectes.Poste> postes;
+            try
+            {
+                postes = PostesTousDossiers(Postes(cnx));
+            }
+            catch (Exception)
+            {
+                cnx.Dispose();                  // la liaison ne doit pas rester comptée comme un poste
+                throw;
+            }
             // The count minus one is compared with the seats. With _ql = 3, a list of 3 is
             // accepted and a list of 4 is refused. Without an active licence there is no seat
             // limit.
@@ -473,12 +492,12 @@ namespace PasserellePwa
                 // The WHERE repeats the empty-password test. When two phones create a password at
                 // once, only one UPDATE hits a row and the other gets the refusal below.
                 using var cmd = new FbCommand("UPDATE PERSONNE SET LOGIN = @L WHERE PECLEUNIK = @P AND (LOGIN IS NULL OR LOGIN = '')", _cnx);
-                cmd.Parameters.AddWithValue("@L", empreinte);
+                cmd.Parameters.AddWithValue("@L", ProtocoleTelephone.EmpreinteSalee(empreinte));
                 cmd.Parameters.AddWithValue("@P", id);
                 if (cmd.ExecuteNonQuery() != 1)
                     throw new MessageException("Ce collaborateur a déjà un mot de passe.");
             }
-            else if (existant == "" || !ProtocoleTelephone.Egal(existant, empreinte))
+            else if (existant == "" || !ProtocoleTelephone.EmpreinteValable(empreinte, existant))
             {
                 // A failed attempt also logs out whoever was identified on this session.
                 _collaborateur = 0;

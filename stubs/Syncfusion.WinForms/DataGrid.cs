@@ -257,7 +257,7 @@ namespace Syncfusion.WinForms.DataGrid
         internal override string Genre => "TextBox";
     }
 
-    // Format prioritaire ; sans format, le motif (ShortDate : date courte).
+    // Le format ne sert qu'avec le motif Custom ; sinon, la date courte.
     public class GridDateTimeColumn : GridColumn
     {
         private DateTimePattern _motif;
@@ -277,7 +277,7 @@ namespace Syncfusion.WinForms.DataGrid
             set { _format = value; Applique(); }
         }
 
-        private void Applique() => Colonne.DefaultCellStyle.Format = string.IsNullOrEmpty(_format) ? "d" : _format;
+        private void Applique() => Colonne.DefaultCellStyle.Format = _motif != DateTimePattern.Custom || string.IsNullOrEmpty(_format) ? "d" : _format;
     }
 
     public class GridNumericColumn : GridColumn
@@ -436,5 +436,5 @@ namespace Syncfusion.Data
 
 namespace Syncfusion.WinForms.Input.Enums
 {
-    public enum DateTimePattern { ShortDate }
+    public enum DateTimePattern { ShortDate, Custom }
 }

@@ -13,10 +13,12 @@ public class AccesParamTests
     };
 
     [Fact]
-    public void Le_code_mobile_de_l_heure_ouvre_un_code_faux_ou_vide_est_refuse()
+    public void Le_code_mobile_du_reglage_ouvre_un_code_faux_ou_vide_est_refuse()
     {
-        string code = "SOFTYGEST" + DateTime.Now.ToString("dd/MM/yyyy") + DateTime.Now.ToString("HH");
-        using var p = new Pilote().Fait(Saisit("")).Bouton("OK").Fait(Saisit("SOFTYGEST")).Bouton("OK").Fait(Saisit(code));
+        Outils.IniEcrit("POSTE", "CodeAdmin", "Atelier-42", Parametres.Fichier);
+        Parametres.Charger();
+        string heure = "SOFTYGEST" + DateTime.Now.ToString("dd/MM/yyyy") + DateTime.Now.ToString("HH");
+        using var p = new Pilote().Fait(Saisit("")).Bouton("OK").Fait(Saisit(heure)).Bouton("OK").Fait(Saisit("Atelier-42"));
         Assert.True(Fen_AccesParamMobile.Ouvre(null));
         Assert.Contains("Vous n'avez rien saisi.", p.Tout);
         Assert.Contains("Le mot de passe saisi n'est pas correct.", p.Tout);

@@ -51,7 +51,7 @@ public partial class DemarrageDossiersTests : BaseDeTest
         Assert.Equal(new[] { "EXEMPLE" }, Dossiers.Liste());
         Dossiers.Ouvre("EXEMPLE");
         OuvreCommeMain();
-        Assert.Equal(3, Convert.ToInt32(Bdd.Valeur("SELECT COUNT(*) FROM PERSONNE WHERE LOGIN = @L", ("@L", Demarrage.EmpreinteMotDePasse("D")))));
+        Assert.Equal(3, Bdd.Requete("SELECT LOGIN FROM PERSONNE").Rows.Cast<DataRow>().Count(r => Demarrage.MotDePasseValable("D", Convert.ToString(r[0]))));
         Assert.Equal(1, Convert.ToInt32(Bdd.Valeur("SELECT COUNT(*) FROM PERSONNE WHERE MATERIELLE = 1")));
         Bdd.Execute("DELETE FROM CLIENT");
         BaseExemple.InstalleSiPremierLancement();

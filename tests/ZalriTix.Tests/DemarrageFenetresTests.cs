@@ -77,7 +77,7 @@ public partial class DemarrageDossiersTests
     {
         Globales.RepDossier = Dossiers.Rep("LOGIN");
         Directory.CreateDirectory(Globales.RepDossier);
-        return Bdd.AjouteId("PERSONNE", new() { ["NOMPRENOM"] = nom, ["LOGIN"] = motDePasse == null ? null : Demarrage.EmpreinteMotDePasse(motDePasse) }, "PECLEUNIK");
+        return Bdd.AjouteId("PERSONNE", new() { ["NOMPRENOM"] = nom, ["LOGIN"] = motDePasse == null ? null : Demarrage.LoginEnregistre(motDePasse) }, "PECLEUNIK");
     }
 
     private static void Identifiant(Form f, string nom, string motDePasse)
@@ -115,26 +115,38 @@ public partial class DemarrageDossiersTests
     [Fact]
     public void Premier_mot_de_passe_confirme_et_connexion_automatique_annulable()
     {
-        long sophie = Ressource("DURAND SOPHIE", null);
+        long sophie = Ressource("DURAND SOPHIE", null), paul = Ressource("MARTIN PAUL", "secret");
+        string paulAvant = (string)Bdd.Valeur("SELECT LOGIN FROM PERSONNE WHERE PECLEUNIK = @P", ("@P", paul));
         Outils.IniEcrit("TIPS", "TIPS", "NON", Path.Combine(Globales.RepDossier, "TIPS.ini"));
-        using var p = new Pilote().Bouton("OK").Bouton("Oui");
+        using var p = new Pilote().Bouton("OK").Bouton("OK").Bouton("Oui").Bouton("Oui");
         using (var f = new Fen_Login())
             Assert.Equal(DialogResult.OK, Montre(f, x =>
             {
                 Identifiant(x, "DURAND SOPHIE", "abc");
                 Champ<CheckBox>(x, "INT_MEMO").Checked = true;
                 Pilote.Clique(x, "Valider");
+                Identifiant(x, "MARTIN PAUL", "abc");
+                Champ<ChampSaisie>(x, "ConfirmeCodedePasse").Valeur = "abc";
+                Pilote.Clique(x, "Confirmer");
+                Identifiant(x, "DURAND SOPHIE", "abc");
+                Pilote.Clique(x, "Valider");
                 Champ<ChampSaisie>(x, "ConfirmeCodedePasse").Valeur = "abd";
                 Pilote.Clique(x, "Confirmer");
                 Champ<ChampSaisie>(x, "ConfirmeCodedePasse").Valeur = "abc";
                 Pilote.Clique(x, "Confirmer");
             }));
-        Assert.Contains("pas identique", p.Tout);
-        Assert.Equal(Demarrage.EmpreinteMotDePasse("abc"), Bdd.Valeur("SELECT LOGIN FROM PERSONNE WHERE PECLEUNIK = @P", ("@P", sophie)));
+        Assert.Contains("pas correct", p.Vus[0]);
+        Assert.Contains("pas identique", p.Vus[1]);
+        Assert.Equal(paulAvant, Bdd.Valeur("SELECT LOGIN FROM PERSONNE WHERE PECLEUNIK = @P", ("@P", paul)));
+        Assert.True(Demarrage.MotDePasseValable("abc", (string)Bdd.Valeur("SELECT LOGIN FROM PERSONNE WHERE PECLEUNIK = @P", ("@P", sophie))));
         Globales.gnUtilisateur = 0;
         using (var f = new Fen_Login())
             Assert.Equal(DialogResult.OK, f.ShowDialog());
         Assert.Equal(sophie, Globales.gnUtilisateur);
+        // Un autre nom écrit dans le fichier ne connecte pas sans mot de passe.
+        Outils.IniEcrit("LOGINAUTO", "LOGINAUTO", "MARTIN PAUL", Path.Combine(Globales.RepDossier, "LOGINAUTO.ini"));
+        using (var f = new Fen_Login())
+            Assert.Equal(DialogResult.Cancel, Montre(f, x => Pilote.Clique(x, "Annuler")));
         Outils.IniEcrit("LOGINAUTO", "LOGINAUTO", "0", Path.Combine(Globales.RepDossier, "LOGINAUTO.ini"));
         using (var f = new Fen_Login())
             Assert.Equal(DialogResult.Cancel, Montre(f, x => Pilote.Clique(x, "Annuler")));

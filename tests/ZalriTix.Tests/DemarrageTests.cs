@@ -13,10 +13,13 @@ public class DemarrageTests : BaseDeTest
     }
 
     [Fact]
-    public void EmpreinteMotDePasse_est_stable_et_distingue_les_mots_de_passe()
+    public void Mot_de_passe_enregistre_sale_verifie_et_ancienne_empreinte_lue()
     {
-        Assert.Equal(Demarrage.EmpreinteMotDePasse("secret"), Demarrage.EmpreinteMotDePasse("secret"));
-        Assert.NotEqual(Demarrage.EmpreinteMotDePasse("secret"), Demarrage.EmpreinteMotDePasse("Secret"));
+        string a = Demarrage.LoginEnregistre("secret"), b = Demarrage.LoginEnregistre("secret");
+        Assert.NotEqual(a, b);
+        Assert.True(a.Length <= 50 && Demarrage.MotDePasseValable("secret", a) && Demarrage.MotDePasseValable("secret", b));
+        Assert.False(Demarrage.MotDePasseValable("Secret", a));
+        Assert.True(Demarrage.MotDePasseValable("secret", Demarrage.EmpreinteMotDePasse("secret")));
     }
 
     [Fact]

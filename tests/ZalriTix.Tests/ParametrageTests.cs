@@ -228,9 +228,15 @@ public class ParametrageTests : BaseDeTest
             Assert.Contains(Droits.MessageRefus, pi.Tout);
         }
 
+        using (var pi = new Pilote().Fait(Message("Oui")).Fait(Message("OK")))
+        {
+            Clic(f, "-");
+            Assert.Contains("donné à des ressources", pi.Tout);
+        }
+        Assert.Equal(gw, Convert.ToInt64(Lit("SELECT IDGROUPWARE FROM PERSONNE")));
+        Bdd.Execute("UPDATE PERSONNE SET IDGROUPWARE = NULL");
         using (new Pilote().Fait(Message("Oui"))) Clic(f, "-");
         Assert.Equal(0, Compte("SELECT COUNT(*) FROM GROUPWARE"));
-        Assert.Equal(DBNull.Value, Lit("SELECT IDGROUPWARE FROM PERSONNE"));
     }
 
     [Fact]
@@ -303,7 +309,7 @@ public class ParametrageTests : BaseDeTest
         }
         Choisit(f, id);
         using (new Pilote().Fait(Message("OK")).Fait(Remplit<FEN_ModifPasse>(x => MotsDePasse(x, "", "abc", "abc")))) Clic(f, "*");
-        Assert.Equal(Demarrage.EmpreinteMotDePasse("abc"), Lit("SELECT LOGIN FROM PERSONNE WHERE PECLEUNIK = @P", ("@P", id)));
+        Assert.True(Demarrage.MotDePasseValable("abc", (string)Lit("SELECT LOGIN FROM PERSONNE WHERE PECLEUNIK = @P", ("@P", id))));
     }
 
     static void MotsDePasse(Form f, string ancien, string nouveau, string confirme)
@@ -328,7 +334,8 @@ public class ParametrageTests : BaseDeTest
         Assert.Contains("L'ancien Mot de passe saisi n'est pas correct", p.Tout);
         Assert.Contains("Le mot de passe est obligatoire.", p.Tout);
         Assert.Contains("Les codes saisis ne sont pas les mêmes", p.Tout);
-        Assert.Equal(Demarrage.EmpreinteMotDePasse("def"), Lit("SELECT LOGIN FROM PERSONNE"));
+        string login = (string)Lit("SELECT LOGIN FROM PERSONNE");
+        Assert.True(Demarrage.MotDePasseValable("def", login) && login.StartsWith("$") && !login.Contains(Demarrage.EmpreinteMotDePasse("def")));
     }
 
     [Fact]
@@ -347,6 +354,15 @@ public class ParametrageTests : BaseDeTest
         }
         Assert.Equal("20260001/20260010", lu);
         Assert.Equal("20260005/20260010", Lit("SELECT LIST(NUMERODEVIS || '/' || NUMEROFACTURE) FROM NUMEROPIECE"));
+
+        // Avec plusieurs lignes, la borne est le plus grand numéro enregistré.
+        using (new Pilote().Fait(Remplit<Fiche_NumeroPiece>(x => { Champ(x, "Prochain Numéro Devis").Valeur = "20260020"; Champ(x, "Prochain Numéro Facture").Valeur = "20260030"; })))
+            Assert.Equal(DialogResult.OK, new Fiche_NumeroPiece().ShowDialog());
+        using (var p = new Pilote().Fait(Remplit<Fiche_NumeroPiece>(x => Champ(x, "Prochain Numéro Devis").Valeur = "20260010")).Fait(Message("OK")).Bouton("Annuler"))
+        {
+            new Fiche_NumeroPiece("Modif").ShowDialog();
+            Assert.Contains("numéro de Devis que vous avez saisi est inférieur", p.Tout);
+        }
     }
 
     /// <summary>La seule fiche de paramètre à un champ du code, sur une table dont la colonne porte le nom.</summary>

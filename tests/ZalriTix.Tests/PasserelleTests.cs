@@ -43,12 +43,12 @@ internal sealed class Telephone : IDisposable
     private readonly byte[] _cle;
     public long N;
 
-    public Telephone(int port, string id, byte[] cleAppareil, string mot = "BONJOUR", string transmisPar = null)
+    public Telephone(int port, string id, byte[] cleAppareil, string mot = "BONJOUR", string transmisPar = null, string alea = null)
     {
         if (transmisPar != null)
             _ws.Options.SetRequestHeader("X-Forwarded-For", transmisPar);
         _ws.ConnectAsync(new Uri("ws://127.0.0.1:" + port + "/"), CancellationToken.None).Wait();
-        string alea = NouvelAlea();
+        alea ??= NouvelAlea();
         _cle = CleConnexion(cleAppareil, alea);
         Envoie(mot + " " + id + " " + alea);
     }
@@ -101,7 +101,7 @@ public class PasserelleTests : BaseReseau, IClassFixture<Passerelle>
     {
         _port = passerelle.Port;
         Bdd.Execute("INSERT INTO TELEPHONE (NOM, CODETEL, CLE) VALUES ('Tél Paul', @T, @C)", ("@T", _id), ("@C", Hexa(_cle)));
-        _paul = Bdd.AjouteId("PERSONNE", new Dictionary<string, object> { ["NOMPRENOM"] = "Paul", ["LOGIN"] = "EMPREINTE" }, "PECLEUNIK");
+        _paul = Bdd.AjouteId("PERSONNE", new Dictionary<string, object> { ["NOMPRENOM"] = "Paul", ["LOGIN"] = EmpreinteSalee("EMPREINTE") }, "PECLEUNIK");
     }
 
     private Telephone Connecte()
@@ -148,6 +148,11 @@ public class PasserelleTests : BaseReseau, IClassFixture<Passerelle>
         Assert.True((bool)t.Demande("docsupprime", new JsonObject { ["id"] = doc })["ok"]);
         Assert.True((bool)t.Demande("supprimeclient", new JsonObject { ["id"] = client })["ok"]);
         Assert.Equal(0, Convert.ToInt32(Bdd.Valeur("SELECT COUNT(*) FROM CLIENT")));
+
+        long luc = Bdd.AjouteId("PERSONNE", new Dictionary<string, object> { ["NOMPRENOM"] = "Luc" }, "PECLEUNIK");
+        Assert.True((bool)t.Demande("creemdp", new JsonObject { ["id"] = luc, ["empreinte"] = "AUTRE" })["ok"]);
+        string login = (string)Bdd.Valeur("SELECT LOGIN FROM PERSONNE WHERE PECLEUNIK = @P", ("@P", luc));
+        Assert.True(login.StartsWith("$") && EmpreinteValable("AUTRE", login));
     }
 
     [Fact]
@@ -174,6 +179,11 @@ public class PasserelleTests : BaseReseau, IClassFixture<Passerelle>
             t.N--;
             Assert.Null(t.Demande("collaborateurs"));
         }
+        string alea = NouvelAlea();
+        using (var t = new Telephone(_port, _id, _cle, alea: alea))
+            Assert.True((bool)t.Reponse()["ok"]);
+        using (var rejeu = new Telephone(_port, _id, _cle, alea: alea))
+            Assert.Null(rejeu.Recoit());
         using (var t = Connecte())
         {
             t.Envoie("illisible");

@@ -401,8 +401,8 @@ public partial class Fen_Demarrage : Form
             if (!Droit("P_RESTAURE")) return;
             if (Globales.ModeFonctionnement == "CS")
             {
-                // La restauration doit se faire sur le PC serveur
-                if (!Dossiers.ServeurSurCePC(Globales.gsNomBase) || AccesDistant.Actif)
+                // La restauration doit se faire sur le PC serveur (désigné aussi par une de ses IP)
+                if (!(Dossiers.ServeurSurCePC(Globales.gsNomBase) || AdresseDeCePC(Globales.gsAdresseServeur)) || AccesDistant.Actif)
                 {
                     Outils.Info("La restauration se fait sur le PC serveur." + Environment.NewLine + Environment.NewLine +
                                 "Lancez SoftyGest Planning sur le PC serveur, ouvrez ce dossier, puis relancez la restauration.");

@@ -164,7 +164,8 @@ namespace ZalriTix.Fenetres
                 return;
             }
 
-            var idSupprimables = ZalriTix.Commun.Bdd.Requete($"SELECT IDTACHE, AUTEUR FROM TACHE WHERE IDTACHE IN ({Liste(ids)})")
+            // Comme partout ailleurs, une tâche verrouillée n'est pas supprimée.
+            var idSupprimables = ZalriTix.Commun.Bdd.Requete($"SELECT IDTACHE, AUTEUR FROM TACHE WHERE IDTACHE IN ({Liste(ids)}) AND COALESCE(VERROUILLEPAR, 0) = 0")
                 .Rows.Cast<DataRow>().Where(r => TachesSP.SuppressionPermise(r)).Select(r => Convert.ToInt64(r["IDTACHE"])).ToList();
             int refuses = ids.Count - idSupprimables.Count;
             if (idSupprimables.Count > 0)
@@ -173,7 +174,7 @@ namespace ZalriTix.Fenetres
             }
             ZalriTix.Commun.Outils.Info("La suppression des éléments s'est bien déroulée."
                                            + (refuses > 0 ? System.Environment.NewLine + System.Environment.NewLine + refuses
-                                              + " rendez-vous créé(s) par d'autres personnes n'ont pas été supprimés." : ""));
+                                              + " rendez-vous créé(s) par d'autres personnes ou verrouillé(s) n'ont pas été supprimés." : ""));
             Recherche();
         }
 

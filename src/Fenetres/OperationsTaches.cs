@@ -140,7 +140,7 @@ namespace ZalriTix.Fenetres
 
             // The copy is authored by the current user and gets no images. Link, lock and
             // repetition fields are not copied.
-            Bdd.Ajoute("TACHE", new Dictionary<string, object>
+            long collee = Bdd.AjouteId("TACHE", new Dictionary<string, object>
             {
                 ["AUTEUR"] = Globales.gsGPWPersonne,
                 ["BULLE"] = bulle,
@@ -155,7 +155,7 @@ namespace ZalriTix.Fenetres
                 ["NUMCLIENT"] = client == 0 ? null : client,
                 ["JE"] = t["JE"],
                 ["DATEMODIF"] = DateTime.Now
-            });
+            }, "IDTACHE");
             System.Media.SystemSounds.Beep.Play();
 
             // The source is deleted only after the insert has run, so a failing insert leaves the
@@ -164,6 +164,9 @@ namespace ZalriTix.Fenetres
             if (VarCouperColler)
             {
                 VarCouperColler = false;
+                // Les comptes rendus et documents de la tâche déplacée la suivent.
+                Bdd.Execute("UPDATE CRV SET IDTACHE = @N WHERE IDTACHE = @I", ("@N", collee), ("@I", VarIdTacheCopiee));
+                Bdd.Execute("UPDATE DOCUMENT SET IDTACHE = @N WHERE IDTACHE = @I", ("@N", collee), ("@I", VarIdTacheCopiee));
                 Bdd.Execute("DELETE FROM TACHE WHERE IDTACHE = @I", ("@I", VarIdTacheCopiee));
                 VarIdTacheCopiee = 0;
             }

@@ -18,7 +18,7 @@ namespace PasserellePwa
                 {
                     File.AppendAllText(Path.Combine(AppContext.BaseDirectory, Fichier), ligne + Environment.NewLine);
                 }
-                catch (IOException)
+                catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
                 {
                 }
             }

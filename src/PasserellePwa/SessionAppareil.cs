@@ -891,15 +891,16 @@ namespace PasserellePwa
             return rdv != null ? new JsonObject { ["ok"] = true, ["rdv"] = rdv } : new JsonObject { ["ok"] = true, ["absent"] = true };
         }
 
-        /// <summary>Version de la table TACHE (nombre|dernière modification|dernier identifiant).</summary>
+        /// <summary>Version des tables TACHE et CRV (nombre|dernière modification|dernier identifiant|nombre et dernier identifiant des comptes rendus).</summary>
         private string VersionTaches()
         {
-            using var cmd = Cmd("SELECT COUNT(*), MAX(DATEMODIF), MAX(IDTACHE) FROM TACHE");
+            using var cmd = Cmd("SELECT COUNT(*), MAX(DATEMODIF), MAX(IDTACHE), (SELECT COUNT(*) FROM CRV), (SELECT MAX(IDCRV) FROM CRV) FROM TACHE");
             using var r = cmd.ExecuteReader();
             // Any insert, deletion or DATEMODIF change alters the count, the latest date or the
-            // highest id, and the phone compares the string as a whole. An empty table gives a
-            // count of 0 and two empty parts.
-            return r.Read() ? Convert.ToString(r.GetValue(0)) + "|" + Convert.ToString(r.GetValue(1)) + "|" + Convert.ToString(r.GetValue(2)) : "";
+            // highest id, as does a report added or deleted (the count of reports of each
+            // appointment), and the phone compares the string as a whole. An empty table gives a
+            // count of 0 and empty parts.
+            return r.Read() ? Convert.ToString(r.GetValue(0)) + "|" + Convert.ToString(r.GetValue(1)) + "|" + Convert.ToString(r.GetValue(2)) + "|" + Convert.ToString(r.GetValue(3)) + "|" + Convert.ToString(r.GetValue(4)) : "";
         }
 
         /// <summary>La marque est la date en ticks de DATEMODIF. 0 = identique, 1 = le rendez-vous

@@ -26,9 +26,11 @@ public class OperationsTachesTests : BaseTaches
         Assert.Equal(Lundi.AddDays(4).AddHours(10), copie["DATEFIN"]);
         Assert.StartsWith("Tâche du 07/05/2026 à 09:00 au 08/05/2026 à 10:00", (string)copie["BULLE"]);
 
+        long crv = Bdd.AjouteId("CRV", new Dictionary<string, object> { ["IDTACHE"] = t }, "IDCRV");
         Ops.BT_ctrlX();
         Ops.BT_CollerTache(Lundi.AddDays(7), _anne);
         Assert.Null(Lit(t));
+        Assert.Equal(Lundi.AddDays(7).AddHours(9), Bdd.Valeur("SELECT T.DATEDEBUT FROM CRV C JOIN TACHE T ON T.IDTACHE = C.IDTACHE WHERE C.IDCRV = @C", ("@C", crv)));
         Assert.Equal(new[] { Lundi.AddDays(3).AddHours(9), Lundi.AddDays(7).AddHours(9) }, Debuts(_anne));
         using var p = new Pilote().Bouton("OK");
         Ops.BT_CollerTache(Lundi.AddDays(8), _anne);

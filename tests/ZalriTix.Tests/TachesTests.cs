@@ -207,7 +207,7 @@ public class TachesTests : BaseTaches
         long gw = Bdd.AjouteId("GROUPWARE", new Dictionary<string, object> { ["NOMGROUPWARE"] = "Agents", ["M_TACHE"] = 1, ["S_TACHE"] = 1 }, "IDGROUPWARE");
         Bdd.Execute("UPDATE PERSONNE SET IDGROUPWARE = @G", ("@G", gw));
         long a = Tache(Lundi.AddHours(9), _anne), b = Tache(Lundi.AddDays(1), _anne, "Paul"), c = Tache(Lundi.AddDays(2), _anne, "Paul", verrou: _paul);
-        long juin = Tache(Lundi.AddMonths(1), _anne);
+        long juin = Tache(Lundi.AddMonths(1), _anne), d = Tache(Lundi.AddDays(3), _anne, verrou: _paul);
         DataGridView g = null;
         void Selectionne(DataGridView g) { foreach (DataGridViewRow r in g.Rows) r.Selected = true; }
         string verrous = "", titres = "";
@@ -228,10 +228,10 @@ public class TachesTests : BaseTaches
             .Fait(f => { f.Close(); return true; });
         using (Fen_Suppression f = new()) f.ShowDialog();
 
-        Assert.Equal("Paul,Anne,Anne", verrous);
+        Assert.Equal("Paul,Paul,Anne,Anne", verrous);
         Assert.Equal("Ressource,Du,au,Libellé,Type de Tâche,Descriptif,Importante,Verrouillée par", titres);
-        Assert.Contains("2 rendez-vous créé(s) par d'autres", p.Tout);
-        Assert.Equal(new[] { b, c, juin }, Bdd.Requete("SELECT IDTACHE FROM TACHE ORDER BY IDTACHE").Rows.Cast<DataRow>().Select(r => (long)r[0]));
+        Assert.Contains("3 rendez-vous créé(s) par d'autres personnes ou verrouillé(s)", p.Tout);
+        Assert.Equal(new[] { b, c, juin, d }, Bdd.Requete("SELECT IDTACHE FROM TACHE ORDER BY IDTACHE").Rows.Cast<DataRow>().Select(r => (long)r[0]));
         Assert.Equal(_paul, Bdd.Valeur("SELECT VERROUILLEPAR FROM TACHE WHERE IDTACHE = @I", ("@I", c)));
         Assert.Equal(DBNull.Value, Bdd.Valeur("SELECT VERROUILLEPAR FROM TACHE WHERE IDTACHE = @I", ("@I", b)));
     }

@@ -176,8 +176,7 @@ public class Fen_Login : FenetreTitre
         string login = Convert.ToString(p["LOGIN"]).Trim();
         if (login == "")
             return null;
-        using var h = new System.Security.Cryptography.HMACSHA256(System.Text.Encoding.UTF8.GetBytes(login));
-        return Convert.ToBase64String(h.ComputeHash(System.Text.Encoding.UTF8.GetBytes(Convert.ToString(p["NOMPRENOM"]).Trim())));
+        return Convert.ToBase64String(ProtocoleTelephone.Hmac(System.Text.Encoding.UTF8.GetBytes(login), Convert.ToString(p["NOMPRENOM"]).Trim()));
     }
 
     private void BT_Nouveau_Clic()

@@ -12,17 +12,17 @@ static extern bool IsIconic(nint hWnd);
 [System.STAThread]
 static void Main(string[] args) {
 if (args.Length > 0) {
-string a = args[0].Trim().ToLowerInvariant();
-if (a == "/service") {
+string option = args[0].Trim().ToLowerInvariant();
+if (option == "/service") {
 System.ServiceProcess.ServiceBase.Run(new Commun.ServiceLicence());
 return;
 }
-if (a == "/installservice" || a == "/desinstallservice") {
+if (option == "/installservice" || option == "/desinstallservice") {
 if (!Commun.ServiceLicence.EstAdministrateur()) {
-Commun.ServiceLicence.RelanceEnAdministrateur(a);
+Commun.ServiceLicence.RelanceEnAdministrateur(option);
 return;
 }
-if (a == "/installservice") {
+if (option == "/installservice") {
 Commun.MotDePasseServeur.Prepare();
 Commun.ServiceLicence.Installe();
 }
@@ -30,15 +30,15 @@ else
 Commun.ServiceLicence.Desinstalle();
 return;
 }
-if (a == "/installserveur") {
+if (option == "/installserveur") {
 if (!Commun.ServiceLicence.EstAdministrateur()) {
-Commun.ServiceLicence.RelanceEnAdministrateur(a);
+Commun.ServiceLicence.RelanceEnAdministrateur(option);
 return;
 }
 Commun.InstallationServeur.Installe();
 return;
 }
-if (a == "/initsysdba") {
+if (option == "/initsysdba") {
 System.Environment.ExitCode = Commun.InstallationServeur.InitialiseSysdba();
 return;
 }
@@ -49,9 +49,9 @@ ActiveInstanceExistante();
 return;
 }
 Commun.Parametres.Charger();
-string cleSynfusion = Commun.SecretsDll.Lit("CleSyncfusion");
-if (cleSynfusion != "")
-Syncfusion.Licensing.SyncfusionLicenseProvider.RegisterLicense(cleSynfusion);
+string cleSyncfusion = Commun.SecretsDll.Lit("CleSyncfusion");
+if (cleSyncfusion != "")
+Syncfusion.Licensing.SyncfusionLicenseProvider.RegisterLicense(cleSyncfusion);
 Syncfusion.Windows.Forms.LocalizationProvider.Provider = new Commun.TraductionSyncfusion();
 ApplicationConfiguration.Initialize();
 Commun.CasesTelralor.Active();

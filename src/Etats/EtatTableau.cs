@@ -65,7 +65,7 @@ public sealed class EtatTableau : IDocument
                        // Weights are relative. For example, 2, 1, 1 gives half, a quarter and a
                        // quarter of the width.
                        t.ColumnsDefinition(c =>
-                          { foreach (var col2 in _colonnes) c.RelativeColumn(col2.Poids); });
+                          { foreach (var colonne in _colonnes) c.RelativeColumn(colonne.Poids); });
 
                        // En-tête du groupe (le chantier) puis en-têtes de colonnes - répétés à chaque page.
                        t.Header(h =>
@@ -75,9 +75,9 @@ public sealed class EtatTableau : IDocument
                             if (g.Titre != "")
                               h.Cell().ColumnSpan((uint)_colonnes.Length).Background(Colors.Grey.Darken1)
                                .Padding(2).Text(g.Titre).FontSize(9).Bold().FontColor(Colors.White);
-                            foreach (var col2 in _colonnes)
+                            foreach (var colonne in _colonnes)
                               h.Cell().Border(.5f).Background(Colors.Grey.Lighten3).Padding(2)
-                               .AlignCenter().Text(col2.Titre).Bold();
+                               .AlignCenter().Text(colonne.Titre).Bold();
                           });
 
                        foreach (var ligne in g.Lignes)

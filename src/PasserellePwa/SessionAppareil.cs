@@ -215,7 +215,7 @@ namespace PasserellePwa
                 }
                 catch (Exception erreur)
                 {
-                    Journal.Ecrit("Appareil " + Court(_idTel) + " : erreur (" + op(demandeJson) + ") " + erreur.GetType().Name + " : " + erreur.Message);
+                    Journal.Ecrit("Appareil " + Court(_idTel) + " : erreur (" + Op(demandeJson) + ") " + erreur.GetType().Name + " : " + erreur.Message);
                     reponse = new JsonObject { ["ok"] = false, ["message"] = "Erreur sur le PC serveur : " + erreur.Message };
                 }
                 // The reply echoes n so the phone can pair it with its request.
@@ -241,7 +241,7 @@ namespace PasserellePwa
             {
                 return;
             }
-            if (op(demande) != "adieu")
+            if (Op(demande) != "adieu")
                 return;
             bool retire = ServeurLocal.RetireAppareil(_idTel);
             // The phone's active session is cut even when the removal failed.
@@ -261,7 +261,7 @@ namespace PasserellePwa
             await EnvoieAsync(new JsonObject { ["ok"] = retire });
         }
 
-        private static string op(JsonObject d)
+        private static string Op(JsonObject d)
         {
             try
             {
@@ -464,10 +464,10 @@ namespace PasserellePwa
             // The database order is replaced by a French comparison that ignores case and accents,
             // so a name starting with É sorts among the E names.
             liste.Sort((a, b) => Alpha.Compare(a.Nom, b.Nom));
-            var liste2 = new JsonArray();
+            var tableau = new JsonArray();
             foreach (var c in liste)
-                liste2.Add(new JsonObject { ["id"] = c.Id, ["nom"] = c.Nom, ["mdp"] = c.Mdp });
-            return new JsonObject { ["ok"] = true, ["liste"] = liste2 };
+                tableau.Add(new JsonObject { ["id"] = c.Id, ["nom"] = c.Nom, ["mdp"] = c.Mdp });
+            return new JsonObject { ["ok"] = true, ["liste"] = tableau };
         }
 
         /// <summary>Connexion d'un collaborateur, ou création de son mot de passe s'il n'en a pas.</summary>
@@ -587,7 +587,7 @@ namespace PasserellePwa
             sql = TextesSansLimite(sql, p);
             var cmd = new FbCommand(sql, _cnx);
             foreach (var (nom, valeur) in p)
-                cmd.Parameters.AddWithValue(nom, (object)valeur ?? DBNull.Value);
+                cmd.Parameters.AddWithValue(nom, valeur ?? DBNull.Value);
             return cmd;
         }
 
@@ -1235,16 +1235,16 @@ namespace PasserellePwa
         private JsonObject EnregistreClient(JsonObject d)
         {
             // Every field is trimmed and cut to its column length.
-            string T(string nom, int maxi) => Coupe(Texte(d, nom).Trim(), maxi);
+            string Champ(string nom, int maxi) => Coupe(Texte(d, nom).Trim(), maxi);
             long id = Long(d, "id");
             Exige(id == 0 ? "A_CLIENT" : "M_CLIENT");
-            string nom = T("nom", 250);                    // Varchar(250)
+            string nom = Champ("nom", 250);                    // Varchar(250)
             if (nom == "")
                 throw new MessageException("Veuillez indiquer le nom de la fiche.");
             // Town and country are stored upper-cased; the notes are cut but not trimmed.
-            string adresse = T("adresse", 250), cp = T("cp", 10), ville = T("ville", 100).ToUpperInvariant(),
-                   pays = T("pays", 100).ToUpperInvariant(), telephone = T("telephone", 20),
-                   mobile = T("mobile", 20), email = T("email", 250),
+            string adresse = Champ("adresse", 250), cp = Champ("cp", 10), ville = Champ("ville", 100).ToUpperInvariant(),
+                   pays = Champ("pays", 100).ToUpperInvariant(), telephone = Champ("telephone", 20),
+                   mobile = Champ("mobile", 20), email = Champ("email", 250),
                    notes = Coupe(Texte(d, "notes"), 500);  // Varchar(500)
 
             if (id == 0)
@@ -1270,8 +1270,7 @@ namespace PasserellePwa
             }
             // Re-read so the phone gets the stored values after truncation and upper-casing. The
             // result is null if the fiche vanished in the meantime.
-            JsonObject client = LitUnClient(id);
-            return new JsonObject { ["ok"] = true, ["client"] = client };
+            return new JsonObject { ["ok"] = true, ["client"] = LitUnClient(id) };
         }
 
         /// <summary>Le terme des fiches en minuscule, sauf un sigle.</summary>

@@ -64,7 +64,7 @@ public static class AccesDistant
      string nomMachine = ProtocoleTelephone.NomVersReseau("PC " + Environment.MachineName);
      string preuve = ProtocoleTelephone.Preuve(cle, alea, ProtocoleTelephone.NomDepuisReseau(nomMachine));
 
-     string rep = Demande(hote, 3085, "TELRALOR-TEL-APPAIRE " + alea + " " + aleaSrv + " " + nomMachine + " " + preuve, 5000);
+     string rep = Demande(hote, ServiceLicence.Port, "TELRALOR-TEL-APPAIRE " + alea + " " + aleaSrv + " " + nomMachine + " " + preuve, 5000);
      if (rep == "" || rep == "REFUS")
        throw new InvalidOperationException("Le PC serveur a refusé l'autorisation de ce PC." + Environment.NewLine
                                          + Environment.NewLine
@@ -127,10 +127,10 @@ public static class AccesDistant
 
      // The decrypted lines are: secret key in hex, server folder name, host. The name is required,
      // and the host falls back to localhost.
-     string[] rr = ProtocoleTelephone.Dechiffre(cle, rep).Split('\n');
-     byte[] cleSecrete = Convert.FromHexString(rr[0]);
-     string nomServeur = rr.Length > 1 ? rr[1].Trim() : "";
-     string hote = rr.Length > 2 ? rr[2].Trim() : "";
+     string[] lignes = ProtocoleTelephone.Dechiffre(cle, rep).Split('\n');
+     byte[] cleSecrete = Convert.FromHexString(lignes[0]);
+     string nomServeur = lignes.Length > 1 ? lignes[1].Trim() : "";
+     string hote = lignes.Length > 2 ? lignes[2].Trim() : "";
      if (nomServeur == "")
        throw new InvalidOperationException("Réponse incomplète du PC serveur.");
 
@@ -166,13 +166,13 @@ public static class AccesDistant
      (TcpClient relais, Stream flux, byte[] aS, byte[] aT) = TunnelTelephone.OuvreDepuisTelephone(idRelais, idTel, cle, 'L');
      // One end of the local pair is pumped to the relay by the thread. This method reads and
      // writes the other end.
-     var (douaniereRelais, douaniereLocale) = TunnelTelephone.PaireLocale();
-     Thread rebrasse = new Thread(() => TunnelTelephone.Relie(flux, new NetworkStream(douaniereRelais, ownsSocket: true), aS, aT)) { IsBackground = true };
-     rebrasse.Start();
+     var (boutTunnel, boutLocal) = TunnelTelephone.PaireLocale();
+     Thread pompe = new Thread(() => TunnelTelephone.Relie(flux, new NetworkStream(boutTunnel, ownsSocket: true), aS, aT)) { IsBackground = true };
+     pompe.Start();
      try
       {
-        douaniereLocale.ReceiveTimeout = 20000;
-        using (NetworkStream f = new NetworkStream(douaniereLocale, ownsSocket: true))
+        boutLocal.ReceiveTimeout = 20000;
+        using (NetworkStream f = new NetworkStream(boutLocal, ownsSocket: true))
          {
            byte[] q = Encoding.UTF8.GetBytes(ligne + "\n");
            f.Write(q, 0, q.Length);
@@ -183,21 +183,21 @@ public static class AccesDistant
       {
         // The thread gets up to 2 s to finish, then the relay connection is disposed whether or
         // not it did.
-        rebrasse.Join(2000);
+        pompe.Join(2000);
         relais.Dispose();
       }
    }
 
   /// <summary>L'identité du relais, demandée au service de licence du PC serveur.</summary>
-  private static string DemandeIdRelais(string hote, string idTel, byte[] cle, int port = 3085)
+  private static string DemandeIdRelais(string hote, string idTel, byte[] cle, int port = ServiceLicence.Port)
    {
      string alea = ProtocoleTelephone.NouvelAlea();
      string rep = Demande(hote, port, "TELRALOR-TEL-MDP " + idTel + " " + alea, 5000);
      if (rep == "" || rep == "INCONNU")
        return "";
-     string[] rr = ProtocoleTelephone.Dechiffre(ProtocoleTelephone.CleConnexion(cle, alea), rep).Split('\n');
+     string[] lignes = ProtocoleTelephone.Dechiffre(ProtocoleTelephone.CleConnexion(cle, alea), rep).Split('\n');
      // The relay id is the fifth line. A shorter reply, or an empty or INCONNU one, gives "".
-     return rr.Length >= 5 ? rr[4].Trim() : "";
+     return lignes.Length >= 5 ? lignes[4].Trim() : "";
    }
 
   internal static string Demande(string hote, int port, string ligne, int delai = 5000)
@@ -230,7 +230,7 @@ public static class AccesDistant
       return;                             // PC non appairé : rien à faire
      var (idTel, cle, idRelais) = id.Value;
 
-     if (!ForcerRelais && Joignable(serveur, 3085, 1500))
+     if (!ForcerRelais && Joignable(serveur, ServiceLicence.Port, 1500))
       {
         // Joignable en direct : on met seulement à jour l'identité du relais si elle a changé.
         try
@@ -311,7 +311,7 @@ public static class AccesDistant
      if (!Actif || !string.Equals(hote?.Trim(), _serveur?.Trim(), StringComparison.OrdinalIgnoreCase))
       return (hote, port);
 
-     if (port == 3085 && _porteLicence != null)
+     if (port == ServiceLicence.Port && _porteLicence != null)
       return ("127.0.0.1", ((IPEndPoint)_porteLicence.LocalEndpoint).Port);
      if (port == _portFirebirdServeur && _porteFirebird != null)
       return ("127.0.0.1", ((IPEndPoint)_porteFirebird.LocalEndpoint).Port);
@@ -322,12 +322,12 @@ public static class AccesDistant
   public static Stream FluxDocuments()
    {
      var (t, flux, aS, aT) = TunnelTelephone.OuvreDepuisTelephone(_identite.idRelais, _identite.idTel, _identite.cle, 'D');
-     var (posteLocal, douaniereTunnel) = TunnelTelephone.PaireLocale();
+     var (boutLocal, boutTunnel) = TunnelTelephone.PaireLocale();
      // The thread owns the tunnel client and disposes it when the pump returns. The caller owns
      // the returned stream.
-     new Thread(() => { using (t) TunnelTelephone.Relie(flux, new NetworkStream(douaniereTunnel, ownsSocket: true), aS, aT); })
+     new Thread(() => { using (t) TunnelTelephone.Relie(flux, new NetworkStream(boutTunnel, ownsSocket: true), aS, aT); })
         { IsBackground = true, Name = "AccesDistantDocuments" }.Start();
-     return new NetworkStream(posteLocal, ownsSocket: true);
+     return new NetworkStream(boutLocal, ownsSocket: true);
    }
 
   /// <summary>Nom du programme sous lequel ce PC s'annonce quand il passe par le relais ; null

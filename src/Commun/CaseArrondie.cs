@@ -17,8 +17,8 @@ namespace ZalriTix.Commun
 
         protected override void OnRender(Graphics paint, Rectangle cellRect, string cellValue, CellStyleInfo style, DataColumnBase column, Syncfusion.WinForms.GridCommon.ScrollAxis.RowColumnIndex rowColumnIndex)
         {
-            using (var ecran = new SolidBrush(style.BackColor))
-                paint.FillRectangle(ecran, cellRect);
+            using (var fond = new SolidBrush(style.BackColor))
+                paint.FillRectangle(fond, cellRect);
 
             // The background is already painted, so an unresolved column or view leaves an empty
             // cell.
@@ -61,8 +61,8 @@ namespace ZalriTix.Commun
                     // The tick is laid out on a 12-unit grid. At 13 px e is about 1.08 and the pen
                     // about 1.73 px wide.
                     float e = taille / 12f;
-                    using var coche2 = new Pen(Color.White, 1.6f * e) { StartCap = LineCap.Round, EndCap = LineCap.Round, LineJoin = LineJoin.Round };
-                    paint.DrawLines(coche2, new[]
+                    using var stylo = new Pen(Color.White, 1.6f * e) { StartCap = LineCap.Round, EndCap = LineCap.Round, LineJoin = LineJoin.Round };
+                    paint.DrawLines(stylo, new[]
                     {
                         new PointF(carre.X + 2.8f * e, carre.Y + 6f * e),
                         new PointF(carre.X + 4.9f * e, carre.Y + 8.1f * e),

@@ -78,7 +78,7 @@ public sealed class CopieTables : IMessageFilter
             if (!menu.Items.Cast<ToolStripItem>().Any(i => Equals(i.Tag, Marque)))
             {
                 var copier = new ToolStripMenuItem("Copier") { Tag = Marque };
-                copier.Click += (s2, e2) =>
+                copier.Click += (_, _) =>
                 {
                     if (_texte != "") { try { Clipboard.SetText(_texte); } catch (Exception) { } }
                 };

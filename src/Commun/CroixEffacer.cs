@@ -35,7 +35,7 @@ public static class CroixEffacer
         t.BackColorChanged += (s, e) => croix.BackColor = t.BackColor;
         void Decale()
         {
-            if (t.IsHandleCreated) SendMessage(t.Handle, EM_SETMARGINS, (IntPtr)EC_RIGHTMARGIN, (IntPtr)(croix.Width << 16));
+            if (t.IsHandleCreated) SendMessage(t.Handle, EM_SETMARGINS, EC_RIGHTMARGIN, croix.Width << 16);
         }
         t.HandleCreated += (s, e) => Decale();
         t.FontChanged += (s, e) => Decale();

@@ -60,7 +60,7 @@ namespace ZalriTix.Commun
             int lus = 0;
             while (lus < taille)
             {
-                int n = s.Read(donnees, lus, (int)Math.Min(65536, taille - lus));
+                int n = s.Read(donnees, lus, (int)Math.Min(Morceau, taille - lus));
                 if (n <= 0) throw new IOException("La connexion a été coupée pendant la lecture du document.");
                 lus += n;
                 progression?.Invoke(lus, taille);

@@ -89,11 +89,11 @@ public static class Dossiers
     public static void EcritVersion()
     {
         Version poste = typeof(Dossiers).Assembly.GetName().Version;
-        Version.TryParse(Convert.ToString(Bdd.Valeur("SELECT RDB$DESCRIPTION FROM RDB$DATABASE")).Trim(), out Version base_);
-        if (base_ > poste)
+        Version.TryParse(Convert.ToString(Bdd.Valeur("SELECT RDB$DESCRIPTION FROM RDB$DATABASE")).Trim(), out Version versionBase);
+        if (versionBase > poste)
             throw new VersionPosteException("Ce poste a une version de SoftyGest Planning (" + poste + ") plus ancienne que celle qui a déjà ouvert le dossier "
-                + Globales.gsNomBase + " (" + base_ + ")." + Environment.NewLine + Environment.NewLine + "Installez la dernière version sur ce poste.");
-        if (base_ != poste)
+                + Globales.gsNomBase + " (" + versionBase + ")." + Environment.NewLine + Environment.NewLine + "Installez la dernière version sur ce poste.");
+        if (versionBase != poste)
             Bdd.Execute("COMMENT ON DATABASE IS '" + poste + "'");
     }
 }

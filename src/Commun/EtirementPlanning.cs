@@ -154,13 +154,13 @@ namespace ZalriTix.Commun
                 // Inside the box the sensitive band is at most a third of the width, so the two
                 // edges never overlap. A 12-pixel item gets 4 pixels inside and 7 outside each
                 // edge.
-                double gauche = Math.Min(Zone, cadreRdv.Width / 3), d1 = Math.Abs(pt.X - cadreRdv.Left),
+                double dedans = Math.Min(Zone, cadreRdv.Width / 3), d1 = Math.Abs(pt.X - cadreRdv.Left),
                     d2 = Math.Abs(pt.X - cadreRdv.Right);
                 // The closest edge over all items wins. On a tie the start edge stays, since the
                 // end edge must be strictly closer.
-                if (pt.X >= cadreRdv.Left - Zone && pt.X <= cadreRdv.Left + gauche && d1 < meilleur)
+                if (pt.X >= cadreRdv.Left - Zone && pt.X <= cadreRdv.Left + dedans && d1 < meilleur)
                 { meilleur = d1; rdv = r; debut = true; cadre = cadreRdv; }
-                if (pt.X >= cadreRdv.Right - gauche && pt.X <= cadreRdv.Right + Zone && d2 < meilleur)
+                if (pt.X >= cadreRdv.Right - dedans && pt.X <= cadreRdv.Right + Zone && d2 < meilleur)
                 { meilleur = d2; rdv = r; debut = false; cadre = cadreRdv; }
             }
             return rdv != null;
@@ -223,7 +223,7 @@ namespace ZalriTix.Commun
             // Double clicks pass through to the scheduler.
             if (_actif || e.ClickCount > 1) return;
             var pt = e.GetPosition(_pl);
-            if (!BordSous(pt, out var rdv, out bool quel, out var cadre)) return;
+            if (!BordSous(pt, out var rdv, out bool bordDebut, out var cadre)) return;
             if (_heureSousX(pt.X) is not DateTime heure) return;
             // The event is handled before the permission check, so a press on the edge of a
             // refused item is consumed without starting a drag.
@@ -231,7 +231,7 @@ namespace ZalriTix.Commun
             if (!_autorise(rdv.Data)) return;
             // BordSous has already skipped items whose hours are null.
             var (deb, fin) = _heures(rdv.Data).Value;
-            _rdv = rdv; _donnee = rdv.Data; _debut = quel;
+            _rdv = rdv; _donnee = rdv.Data; _debut = bordDebut;
             _heureAppui = heure;
             _deb0 = _deb = deb; _fin0 = _fin = fin;
             _affDeb0 = rdv.StartTime; _affFin0 = rdv.EndTime;

@@ -6,11 +6,6 @@ using System.IO;
 using System.Linq;
 using ClosedXML.Excel;
 using Syncfusion.WinForms.DataGrid;
-using WinMenu = System.Windows.Forms.ContextMenuStrip;
-using WinSaveFileDialog = System.Windows.Forms.SaveFileDialog;
-using WinCursor = System.Windows.Forms.Cursor;
-using WinWaitCursor = System.Windows.Forms.Cursors;
-using WinWinError = System.Windows.Forms.DialogResult;
 
 namespace ZalriTix.Commun
 {
@@ -121,19 +116,19 @@ namespace ZalriTix.Commun
                 return;
             }
 
-            using var dlg = new WinSaveFileDialog
+            using var dlg = new SaveFileDialog
             {
                 Filter = "Classeur Excel (*.xlsx)|*.xlsx",
                 FileName = NomFichier(nomPropose) + ".xlsx",
                 OverwritePrompt = true
             };
-            if (dlg.ShowDialog(table.FindForm()) != WinWinError.OK) return;
+            if (dlg.ShowDialog(table.FindForm()) != DialogResult.OK) return;
 
             // Only IOException is reported. Other errors propagate once finally has restored the
             // cursor.
             try
             {
-                WinCursor.Current = WinWaitCursor.WaitCursor;
+                Cursor.Current = Cursors.WaitCursor;
                 TableVersExcel(table, dlg.FileName);
             }
             catch (IOException e)
@@ -143,7 +138,7 @@ namespace ZalriTix.Commun
             }
             finally
             {
-                WinCursor.Current = WinWaitCursor.Default;
+                Cursor.Current = Cursors.Default;
             }
 
             // If the file cannot be opened, its path is shown instead.
@@ -154,7 +149,7 @@ namespace ZalriTix.Commun
         /// <summary>Menu contextuel « Exporter la table vers Excel ».</summary>
         public static void AjouteMenu(SfDataGrid table, string nomPropose = null)
         {
-            table.ContextMenuStrip ??= new WinMenu { Font = Theme.Police };
+            table.ContextMenuStrip ??= new ContextMenuStrip { Font = Theme.Police };
             // Each call adds another entry. The proposed name is taken at click time, falling back
             // to the form title and then to the control name.
             table.ContextMenuStrip.Items.Add("Exporter la table vers Excel", null,

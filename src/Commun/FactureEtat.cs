@@ -48,8 +48,8 @@ namespace ZalriTix.Commun
             var mesures = PolicesEtat.De(police);
             // The bracketed factor is in multiples of the font size, and Mm turns it into
             // millimetres: at 12 points one unit is 12 × 25.4 / 72 ≈ 4.23 mm.
-            return ((interligne - mesures.Item2) / 2
-                + mesures.Item1) * Mm(taille);
+            return ((interligne - mesures.Hauteur) / 2
+                + mesures.Ascendant) * Mm(taille);
         }
 
         /// <summary>
@@ -66,7 +66,7 @@ namespace ZalriTix.Commun
             // When centred, the line sits in the middle of the box: h = 10 mm with a 4 mm line
             // leaves 3 mm above. Otherwise the line is raised 0.25 mm above the top of the box.
             float haut = vertical == CadrageV.Centre ? (h - hl) / 2 : -0.25f;
-            float baseLigne = y + dy + haut + LigneDeBase(taille, PolicesEtat.De(police).Item3, police);
+            float baseLigne = y + dy + haut + LigneDeBase(taille, PolicesEtat.De(police).Interligne, police);
             // The text starts 1 mm inside the left edge, and its column stops 0.87 mm short of the
             // right edge. It is always cut to that width.
             Ecrit(f, texte, taille, gras, x + 1, l - 1 - 0.87f, baseLigne, cadrage, true, police);
@@ -188,9 +188,9 @@ namespace ZalriTix.Commun
             // Dashes run along x only. Each is at least one unit long, gaps equal dashes, and the
             // last dash is clipped at x2. With x1 = 0, x2 = 10 and a dash of 3, the dashes cover
             // 0–3 and 6–9.
-            float caisse = System.Math.Max(1, (float)System.Math.Round(f.P(tiret)));
-            for (float debut = x1; debut < x2; debut += 2 * caisse)
-                f.G.FillRectangle(Brushes.Black, debut, y1, System.Math.Min(caisse, x2 - debut), y2 - y1);
+            float longueurTiret = System.Math.Max(1, (float)System.Math.Round(f.P(tiret)));
+            for (float debut = x1; debut < x2; debut += 2 * longueurTiret)
+                f.G.FillRectangle(Brushes.Black, debut, y1, System.Math.Min(longueurTiret, x2 - debut), y2 - y1);
         }
 
         /// <summary>Image (logo) aux dimensions voulues, en conservant ses proportions.</summary>

@@ -1,7 +1,3 @@
-using ZalriTix.Ecrans;
-using ZalriTix.Ecrans.Gestion;
-using ZalriTix.Professionnel;
-using ZalriTix.Services;
 using System;
 using System.Drawing;
 using System.Runtime.InteropServices;
@@ -18,7 +14,7 @@ namespace ZalriTix.Commun
 		// Le label du titre, accessible depuis les classes dérivées.
 		protected readonly Label RADTITRE;
 
-		// safety-allow: windowing-interop. Déplacement de la fenêtre sans bordure par sa barre de titre
+		// Déplacement de la fenêtre sans bordure par sa barre de titre
 		[DllImport("user32.dll")]
 		private static extern bool ReleaseCapture();
 		[DllImport("user32.dll", EntryPoint = "SendMessage")]
@@ -275,7 +271,7 @@ namespace ZalriTix.Commun
 	// le contrôleur interne du planning, et repérage du jour ou de l'heure sous le curseur.
 	internal static class GlisseSyncfusion
 	{
-		private const System.Reflection.BindingFlags Prive =
+		private const System.Reflection.BindingFlags MembresInstance =
 			System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic
 			| System.Reflection.BindingFlags.Public;
 
@@ -284,10 +280,10 @@ namespace ZalriTix.Commun
 		/// every use.
 		/// </summary>
 		private static readonly System.Reflection.PropertyInfo _controleur =
-			typeof(Syncfusion.UI.Xaml.Scheduler.SfScheduler).GetProperty("DragAndDropController", Prive);
+			typeof(Syncfusion.UI.Xaml.Scheduler.SfScheduler).GetProperty("DragAndDropController", MembresInstance);
 
 		private static readonly System.Reflection.PropertyInfo _zoneDefilante =
-			typeof(Syncfusion.UI.Xaml.Scheduler.TimelineViewControl).GetProperty("ScrollViewer", Prive);
+			typeof(Syncfusion.UI.Xaml.Scheduler.TimelineViewControl).GetProperty("ScrollViewer", MembresInstance);
 
 		/// <summary>
 		/// These are looked up on the controller's runtime type at the first drag, then reused for
@@ -342,10 +338,10 @@ namespace ZalriTix.Commun
 					if (c == null) return;
 					if (_depart == null)
 					{
-						_depart = c.GetType().GetField("dragStartPosition", Prive);
+						_depart = c.GetType().GetField("dragStartPosition", MembresInstance);
 					}
 					if (_demarre == null)
-						_demarre = c.GetType().GetMethod("ProcessOnDragStarting", Prive);
+						_demarre = c.GetType().GetMethod("ProcessOnDragStarting", MembresInstance);
 					if (_depart == null) return;
 					_depart.SetValue(c, e.GetPosition(null));
 					// The drag starts only once the pointer is over something other than the
@@ -377,7 +373,7 @@ namespace ZalriTix.Commun
 					// The first visible view decides. If it lacks the method, null is returned
 					// without trying the next view.
 					if (axe == null || !axe.IsVisible) continue;
-					var m = t.GetMethod("GetDateTimeFromPosition", Prive);
+					var m = t.GetMethod("GetDateTimeFromPosition", MembresInstance);
 					return m == null ? null : (DateTime?)m.Invoke(axe, new object[] { axe.PointFromScreen(ecran) });
 				}
 			}
@@ -392,7 +388,7 @@ namespace ZalriTix.Commun
 		{
 			try
 			{
-				var p = pl.InputHitTest(((System.Windows.Media.Visual)pl).PointFromScreen(ecran)) as System.Windows.DependencyObject;
+				var p = pl.InputHitTest(pl.PointFromScreen(ecran)) as System.Windows.DependencyObject;
 				// The walk goes up at most 40 ancestors. Visuals use their visual parent; other
 				// elements, such as text content, are not visuals and go through the logical tree
 				// instead.

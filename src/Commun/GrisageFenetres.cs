@@ -21,7 +21,7 @@ namespace ZalriTix.Commun
         // Une fenêtre n'est traitée qu'une fois.
         private static readonly ConditionalWeakTable<Form, object?> _traitees = new();
 
-        // safety-allow: windowing-interop. Voile posé/positionné par son propriétaire : Windows Forms ne fournit pas cette appartenance sans p/invoke
+        // Voile posé/positionné par son propriétaire : Windows Forms ne fournit pas cette appartenance sans p/invoke
         [DllImport("user32.dll", EntryPoint = "GetWindow")]
         private static extern IntPtr GetWindow(IntPtr hWnd, uint uCmd);
         [DllImport("user32.dll", EntryPoint = "SetWindowPos")]

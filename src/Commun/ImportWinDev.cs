@@ -155,8 +155,7 @@ public static class ImportWinDev
     /// <summary>Vrai quand le dossier ne contient aucun des fichiers propres à Telralor.</summary>
     public static bool ExportBoutilog(string dossier)
     {
-        var presents = FichiersCsv(dossier);
-        return !TablesTelralorSeul.Any(presents.ContainsKey);
+        return !TablesTelralorSeul.Any(FichiersCsv(dossier).ContainsKey);
     }
 
     public static List<string> FichiersManquants(string dossier)
@@ -172,7 +171,7 @@ public static class ImportWinDev
     }
 
     /// <summary>Vrai quand la base ne contient aucune tâche.</summary>
-    public static bool BaseSansTicket(string chaineConnexion)
+    public static bool BaseSansTache(string chaineConnexion)
     {
         using var cnx = new FbConnection(chaineConnexion);
         cnx.Open();
@@ -190,7 +189,7 @@ public static class ImportWinDev
         Bdd.FermeLecture();
         // Checked before anything is deleted. This early return, and the one for missing files,
         // write no report.
-        if (!BaseSansTicket(chaineConnexion))
+        if (!BaseSansTache(chaineConnexion))
         {
             res.Erreur = MessageBaseNonVide;
             return res;
@@ -402,8 +401,7 @@ public static class ImportWinDev
         var parametres = new Dictionary<string, FbParameter>(StringComparer.OrdinalIgnoreCase);
         for (var i = 0; i < colonnesUtiles.Count; i++)
         {
-            var p = ecrit.Parameters.Add("@P" + i, TypeParametre(colonnesUtiles[i]));
-            parametres[colonnesUtiles[i].Nom] = p;
+            parametres[colonnesUtiles[i].Nom] = ecrit.Parameters.Add("@P" + i, TypeParametre(colonnesUtiles[i]));
         }
         // Prepared once and reused for every row with new parameter values.
         ecrit.Prepare();
@@ -567,9 +565,9 @@ public static class ImportWinDev
                     return Invalide(c, sansEspaces, bilan, numLigne);
                 }
                 // Scaled columns take the decimal as read; it is not rounded to the scale here.
-                if (decimal.TryParse(sansEspaces, NumberStyles.Float, provider, out var decimal_))
+                if (decimal.TryParse(sansEspaces, NumberStyles.Float, provider, out var nombreDecimal))
                 {
-                    return decimal_;
+                    return nombreDecimal;
                 }
                 return Invalide(c, sansEspaces, bilan, numLigne);
             case 10 or 27:
@@ -698,7 +696,7 @@ public static class ImportWinDev
     private static string RaisonRefus(FbException ex)
     {
         // Flattened to one line for the report; unique-key violations are labelled as duplicates.
-        var brut = ((Exception)ex).Message.Replace("\r", " ").Replace("\n", " ");
+        var brut = ex.Message.Replace("\r", " ").Replace("\n", " ");
         return brut.Contains("PRIMARY or UNIQUE KEY", StringComparison.OrdinalIgnoreCase)
             || brut.Contains("duplicate value", StringComparison.OrdinalIgnoreCase)
             ? "doublon d'une clé unique (" + brut + ")"

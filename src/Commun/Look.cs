@@ -30,7 +30,7 @@ public static class Look
 /// <summary>Relief d'une barre : un trait clair sur son bord haut.</summary>
 public static class Ombre
 {
-    public static void DessinTexte(Graphics g, Color clair)
+    public static void DessinRelief(Graphics g, Color clair)
     {
         using var stylo = new Pen(clair);
         RectangleF zone = g.VisibleClipBounds;

@@ -61,7 +61,7 @@ public class PanneauDocuments : UserControl
                 if (e.Data.GetData(DataFormats.FileDrop) is string[] fichiers && DocumentsSP.Ajoute(_numClient, _idTache, fichiers) > 0)
                     SurveillanceDocuments.Modifies?.Invoke();
             });
-            foreach (Control e in c.Controls) Depot(e);
+            foreach (Control enfant in c.Controls) Depot(enfant);
         }
         Depot(this);
 

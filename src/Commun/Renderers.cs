@@ -49,8 +49,8 @@ namespace ZalriTix.Commun
         protected override void OnRender(Graphics paint, Rectangle cellRect, string cellValue, CellStyleInfo style, DataColumnBase column, Syncfusion.WinForms.GridCommon.ScrollAxis.RowColumnIndex rowColumnIndex)
         {
             // Totaux peints en GDI sur la hauteur d'une ligne, en bas de la cellule.
-            using (var ecran = new SolidBrush(style.BackColor))
-                paint.FillRectangle(ecran, cellRect);
+            using (var fond = new SolidBrush(style.BackColor))
+                paint.FillRectangle(fond, cellRect);
 
             // Math.Max keeps the band at least 1 pixel when RowHeight is zero or negative.
             // Example: a 60 px cell with RowHeight 24 gets text in its bottom 24 px.

@@ -7,13 +7,13 @@ namespace ZalriTix.Commun
     using System.Net.NetworkInformation;
 
     /// <summary>
-    /// LA règle métier des tâches (cf. documentation/02-controllers-metier.md).
+    /// LA règle métier des tâches.
     /// Calcul de la BULLE, duplications et suppressions de tâches dupliquées,
     /// gestion des répétitions.
     /// </summary>
     public static class TachesSP
     {
-        // Le code source encode le retour à la ligne Windows dans la chaîne.
+        // Retour à la ligne Windows, écrit tel quel dans la bulle.
         private const string RC = "\r\n";
 
         private static string Txt(DataRow r, string c)
@@ -77,7 +77,7 @@ namespace ZalriTix.Commun
         /// <summary>Bulle d'une ligne de TACHE, avec valeurs éventuelles en attente.</summary>
         public static string Bulle(DataRow t, IDictionary<string, object>? modif = null)
         {
-            object? V(string c)
+            object? Valeur(string c)
             {
                 // A pending value wins even when it is null, which is then read as 0, "" or
                 // DateTime.MinValue.
@@ -85,17 +85,17 @@ namespace ZalriTix.Commun
                 return t.Table.Columns.Contains(c) ? t[c] : null;
             }
             // A value that is not a DateTime gives DateTime.MinValue, shown as 01/01/0001 à 00:00.
-            DateTime Dt(string c) => V(c) is DateTime d ? d : DateTime.MinValue;
-            long L(string c) => V(c) is null or DBNull ? 0 : Convert.ToInt64(V(c));
-            string S(string c) => V(c) is null or DBNull ? "" : (Convert.ToString(V(c)) ?? "");
+            DateTime DateDe(string c) => Valeur(c) is DateTime d ? d : DateTime.MinValue;
+            long Entier(string c) => Valeur(c) is null or DBNull ? 0 : Convert.ToInt64(Valeur(c));
+            string Texte(string c) => Valeur(c) is null or DBNull ? "" : (Convert.ToString(Valeur(c)) ?? "");
 
-            return Bulle(Dt("DATEDEBUT"), Dt("DATEFIN"), S("AUTEUR"), S("LIBTACHE"),
-                LibelleType(L("IDTYPETACHE")), S("DESCRIPTIF"), L("NUMCLIENT"));
+            return Bulle(DateDe("DATEDEBUT"), DateDe("DATEFIN"), Texte("AUTEUR"), Texte("LIBTACHE"),
+                LibelleType(Entier("IDTYPETACHE")), Texte("DESCRIPTIF"), Entier("NUMCLIENT"));
         }
 
         /// <summary>
         /// Modification d'une tâche avec recalcul de la BULLE à partir des
-        /// valeurs modifiées (SP-INV-01).
+        /// valeurs modifiées.
         /// </summary>
         public static void Modifie(long idTache, Dictionary<string, object?> rubriques, bool refaitBulle = true)
         {
@@ -112,7 +112,7 @@ namespace ZalriTix.Commun
             Bdd.Modifie("TACHE", r, "IDTACHE", idTache);
         }
 
-        // --- Version demo (SP-INV-27 / FT_49) -------------------------------
+        // --- Version demo -------------------------------
 
         /// <summary>Nombre de lignes de TACHE.</summary>
         public static long NbTaches() => Convert.ToInt64(Bdd.Valeur("SELECT COUNT(*) FROM TACHE"));
@@ -130,9 +130,9 @@ namespace ZalriTix.Commun
             return true;
         }
 
-        // --- Propagations sur les tâches dupliquées (SP-INV-21) -------------
+        // --- Propagations sur les tâches dupliquées -------------
 
-        /// <summary>Recopie l'objet, le descriptif, le type et la taille de police (SP-INV-28).</summary>
+        /// <summary>Recopie l'objet, le descriptif, le type et la taille de police.</summary>
         public static void ModificationdesTachesDupliquees(long idTacheDeBase, string liaison)
         {
             // An empty link means there are no duplicates, and it would otherwise match every
@@ -168,7 +168,7 @@ namespace ZalriTix.Commun
             => Bdd.Execute("UPDATE TACHE SET IMPORTANCE = @V, DATEMODIF = @D WHERE NUMTACHELIAISON = @L",
                 ("@V", importance), ("@D", DateTime.Now), ("@L", liaison));
 
-        /// <summary>« Réalisée » recopiée sur les jumelles (SP-INV-28).</summary>
+        /// <summary>« Réalisée » recopiée sur les jumelles.</summary>
         public static void ModifRealiseDupliquees(string liaison, string images)
             => Bdd.Execute("UPDATE TACHE SET IMAGES = @V, DATEMODIF = @D WHERE NUMTACHELIAISON = @L",
                 ("@V", images), ("@D", DateTime.Now), ("@L", liaison));
@@ -179,7 +179,7 @@ namespace ZalriTix.Commun
         public static bool SupprimeLesAutres => Droits.VerifGroupware("S_TACHEAUTRE");
 
         /// <summary>
-        /// SP-INV-25 : le RDV appartient à l'utilisateur (AUTEUR = personne
+        /// Le RDV appartient à l'utilisateur (AUTEUR = personne
         /// connectée ou AUTEUR vide) ou il a le droit de supprimer celui des
         /// autres.
         /// </summary>
@@ -204,19 +204,19 @@ namespace ZalriTix.Commun
 
         /// <summary>
         /// Suppression de la tâche cliquée dans une série de répétitions
-        /// récurrentes (SP-INV-26).
+        /// récurrentes.
         /// </summary>
         public static void SuppressionTachesRepetees(string idRepetee, bool casPremiere, long idAConserver)
         {
-            foreach (DataRow other in Bdd.Requete(
+            foreach (DataRow membre in Bdd.Requete(
                 "SELECT IDTACHE, VERROUILLEPAR, AUTEUR FROM TACHE WHERE NUMTACHEREPETEE = @R",
                 ("@R", idRepetee)).Rows)
             {
-                long id = Lng(other, "IDTACHE");
+                long id = Lng(membre, "IDTACHE");
                 // A series member is deleted only when it is unlocked, the user may delete it, and
                 // it is not idAConserver unless casPremiere is set. Every other member is detached
                 // by clearing NUMTACHEREPETEE, so no remaining row points at the series.
-                if (Lng(other, "VERROUILLEPAR") == 0 && SuppressionPermise(other) && (casPremiere || id != idAConserver))
+                if (Lng(membre, "VERROUILLEPAR") == 0 && SuppressionPermise(membre) && (casPremiere || id != idAConserver))
                     Bdd.Execute("DELETE FROM TACHE WHERE IDTACHE = @I", ("@I", id));
                 else
                     Bdd.Execute("UPDATE TACHE SET NUMTACHEREPETEE = '', DATEMODIF = @D WHERE IDTACHE = @I",
@@ -224,7 +224,7 @@ namespace ZalriTix.Commun
             }
         }
 
-        /// <summary>Supprime une tâche (et éventuellement les dupliquées, SP-INV-22).</summary>
+        /// <summary>Supprime une tâche (et éventuellement les dupliquées).</summary>
         public static void SupprimeAvecDupliquees(long idTache, bool aussiDupliquees)
         {
             var t = Bdd.LitRecherchePremier("TACHE", "IDTACHE", idTache);
@@ -238,7 +238,7 @@ namespace ZalriTix.Commun
             if (aussiDupliquees && liaison != "") SuppressionTacheDupliquee(liaison);
         }
 
-        // --- Duplication d'une répétition récurrente (SP-INV-26) ------------
+        // --- Duplication d'une répétition récurrente ------------
 
         /// <summary>
         /// Duplique vers une personne les rendez-vous cochés d'une répétition.

@@ -332,7 +332,7 @@ public partial class Fen_Demarrage : Form
 
         // ---- Barre d'état
         var barre = new StatusStrip { SizingGrip = true, BackColor = Look.BarreEtat, ForeColor = Look.TexteTitre };
-        barre.Paint += (_, e) => Ombre.DessinTexte(e.Graphics, Look.ClairCote);
+        barre.Paint += (_, e) => Ombre.DessinRelief(e.Graphics, Look.ClairCote);
         barre.MouseEnter += (_, _) => barre.Cursor = Cursors.Hand;
         barre.MouseLeave += (_, _) => barre.Cursor = Cursors.Default;
         var c1 = new ToolStripStatusLabel { Spring = true, TextAlign = ContentAlignment.MiddleLeft };

@@ -58,7 +58,7 @@ namespace ZalriTix.Fenetres {
             }
             // The import wipes every piece of data before loading, so it is only allowed on a base
             // with no task.
-            if (!ImportWinDev.BaseSansTicket(Bdd.ChaineConnexion())) {
+            if (!ImportWinDev.BaseSansTache(Bdd.ChaineConnexion())) {
                 Outils.Info("La reprise des données n'est possible que sur une base sans aucune tâche : elle efface toutes les données du dossier avant l'import.");
                 return;
             }
@@ -99,7 +99,7 @@ namespace ZalriTix.Fenetres {
             string message = res.Reussi
                 ? $"L'import est terminé : {res.TotalImportees} lignes importées, {res.TotalRejetees} refusées."
                 : "L'import a été interrompu :" + RC + RC + res.Erreur + RC + RC +
-                  (ImportWinDev.BaseSansTicket(Bdd.ChaineConnexion()) ? "Vous pouvez relancer l'import (les données sont à nouveau effacées avant)." : "Des tâches ont déjà été importées : l'import ne peut plus être relancé sur cette base. Recommencez dans un nouveau dossier.");
+                  (ImportWinDev.BaseSansTache(Bdd.ChaineConnexion()) ? "Vous pouvez relancer l'import (les données sont à nouveau effacées avant)." : "Des tâches ont déjà été importées : l'import ne peut plus être relancé sur cette base. Recommencez dans un nouveau dossier.");
 
             if (Outils.OuiNon(message + RC + RC + "Le compte rendu est enregistré dans :" + RC + res.FichierCompteRendu + RC + RC + "Voulez-vous l'afficher ?")) {
                 // The path is quoted so that spaces in it stay part of one argument.

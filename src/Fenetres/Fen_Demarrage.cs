@@ -266,8 +266,8 @@ public partial class Fen_Demarrage : Form
         using var f = new Fiche_CLIENT("Création", 0);
         if (f.ShowDialog(this) != DialogResult.OK) return;
         // The creation expects exactly one more row than the remembered count.
-        var expediee = RafraichitLigneClient(f.NumClient, +1); TablesSP.Selectionne(TABLE_CLIENT, "NUMCLIENT", f.NumClient); ClientSelectionne();
-        if (_planningInitialise && expediee) RemplitClientsPlanning();
+        var nomChange = RafraichitLigneClient(f.NumClient, +1); TablesSP.Selectionne(TABLE_CLIENT, "NUMCLIENT", f.NumClient); ClientSelectionne();
+        if (_planningInitialise && nomChange) RemplitClientsPlanning();
     }
 
     private void ModifieClient()
@@ -280,8 +280,8 @@ public partial class Fen_Demarrage : Form
         if (Bdd.LitRecherchePremier("CLIENT", "NUMCLIENT", c) == null) { Outils.Info("Impossible de trouver la fiche sélectionnée." + Environment.NewLine + Environment.NewLine + "Il a dû être supprimé sur un autre poste." + Environment.NewLine + Environment.NewLine + "La table va être rafraîchie."); AfficheClients(); return; }
         using var f = new Fiche_CLIENT("Modif", c);
         if (f.ShowDialog(this) != DialogResult.OK) return;
-        var expediee = RafraichitLigneClient(c, 0);
-        if (_planningInitialise && expediee) RemplitClientsPlanning();
+        var nomChange = RafraichitLigneClient(c, 0);
+        if (_planningInitialise && nomChange) RemplitClientsPlanning();
     }
 
     private void SupprimeClient()
@@ -335,12 +335,9 @@ public partial class Fen_Demarrage : Form
         barre.Paint += (_, e) => Ombre.DessinRelief(e.Graphics, Look.ClairCote);
         barre.MouseEnter += (_, _) => barre.Cursor = Cursors.Hand;
         barre.MouseLeave += (_, _) => barre.Cursor = Cursors.Default;
-        var c1 = new ToolStripStatusLabel { Spring = true, TextAlign = ContentAlignment.MiddleLeft };
-        Case1 = c1;
-        var c2 = new ToolStripStatusLabel { AutoSize = false, Width = 330, TextAlign = ContentAlignment.MiddleLeft, BorderSides = ToolStripStatusLabelBorderSides.Left };
-        Case2 = c2;
-        var c3 = new ToolStripStatusLabel { AutoSize = false, Width = 330, TextAlign = ContentAlignment.MiddleLeft, BorderSides = ToolStripStatusLabelBorderSides.Left };
-        Case3 = c3;
+        Case1 = new ToolStripStatusLabel { Spring = true, TextAlign = ContentAlignment.MiddleLeft };
+        Case2 = new ToolStripStatusLabel { AutoSize = false, Width = 330, TextAlign = ContentAlignment.MiddleLeft, BorderSides = ToolStripStatusLabelBorderSides.Left };
+        Case3 = new ToolStripStatusLabel { AutoSize = false, Width = 330, TextAlign = ContentAlignment.MiddleLeft, BorderSides = ToolStripStatusLabelBorderSides.Left };
         barre.Items.AddRange([Case1, Case2, Case3]);
         Case3.ToolTipText = "Cliquez pour modifier votre mot de passe";
         Case3.MouseEnter += (_, _) => Case3.ForeColor = Look.BarreEtat;
@@ -378,9 +375,9 @@ public partial class Fen_Demarrage : Form
                 UseMnemonic = false
             }; bt.FlatAppearance.BorderSize = 0;
             {
-                // Nt is copied per iteration because a for-loop variable is shared by all
+                // numero is copied per iteration because a for-loop variable is shared by all
                 // iterations. Capturing n directly would make every button open tab 3.
-                int Nt = n; bt.Click += (_, _) => Protege(() => AfficheOnglet(Nt));
+                int numero = n; bt.Click += (_, _) => Protege(() => AfficheOnglet(numero));
             }
             BT_ONGLET[n] = bt; fondOnglets.Controls.Add(bt);
         }

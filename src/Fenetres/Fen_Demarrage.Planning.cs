@@ -64,7 +64,7 @@ public partial class Fen_Demarrage
     {
         _ongletActif = n;
         // Panes and tab buttons are indexed from 1. A value of n outside 1 to 2 hides both panes.
-        for (int i = 1; i <= 2; i++)
+        for (int i = 1; i <= NbOnglets; i++)
         {
             Volet[i].Visible = i == n;
             BT_ONGLET[i].BackColor = i == n ? System.Drawing.Color.FromArgb(51, 102, 153) : FondOnglet;
@@ -131,9 +131,9 @@ public partial class Fen_Demarrage
                     // and the others are reset.
                     foreach (System.Windows.Forms.Control c in bandeau.Controls)
                     {
-                        bool bl = c == onglet;
-                        c.BackColor = (bl ? System.Drawing.Color.White : System.Drawing.Color.Transparent);
-                        c.ForeColor = (bl ? System.Drawing.Color.FromArgb(51, 102, 153) : System.Drawing.Color.White);
+                        bool actif = c == onglet;
+                        c.BackColor = (actif ? System.Drawing.Color.White : System.Drawing.Color.Transparent);
+                        c.ForeColor = (actif ? System.Drawing.Color.FromArgb(51, 102, 153) : System.Drawing.Color.White);
                     }
                 };
             bandeau.Controls.Add(onglet);
@@ -372,13 +372,13 @@ public partial class Fen_Demarrage
         // GAUCHE : BOITES DES CRITERES (un bouton par boite, empilés en
         // haut, la boite ouverte remplit le reste)
         // =============================================================
-        var impression = new Panel
+        var criteres = new Panel
         {
             Location = new System.Drawing.Point(6, 142),
             Size = new System.Drawing.Size(170, 442),
             Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left
         };
-        ZalriTix.Commun.Look.Carte(impression);
+        ZalriTix.Commun.Look.Carte(criteres);
         // Index 0 is left empty so the names line up with _boite and _boiteBouton, which are used
         // from 1 to 3.
         string[] boiteNoms = { "", "Par ressource", "Par Type de Tâche", "Par " + ZalriTix.Commun.TermeAffaire.Min };
@@ -387,7 +387,7 @@ public partial class Fen_Demarrage
             // Local copy for the same reason as in the status loop: without it every box button
             // would call AfficheBoite(4).
             int n = i;
-            var bta = new Button
+            var bouton = new Button
             {
                 Text = boiteNoms[i],
                 Dock = DockStyle.Top,
@@ -400,9 +400,9 @@ public partial class Fen_Demarrage
                 UseMnemonic = false,
                 TabStop = false
             };
-            bta.FlatAppearance.BorderColor = ZalriTix.Commun.Theme.Bordure;
-            bta.Click += (_, _) => AfficheBoite(n);
-            _boiteBouton[i] = bta;
+            bouton.FlatAppearance.BorderColor = ZalriTix.Commun.Theme.Bordure;
+            bouton.Click += (_, _) => AfficheBoite(n);
+            _boiteBouton[i] = bouton;
             _boite[i] = new Panel
             {
                 Dock = DockStyle.Fill,
@@ -417,11 +417,11 @@ public partial class Fen_Demarrage
         ConstruitBoiteClient(_boite[3], bulle);
 
         // L'ordre d'ajout fait l'empilage avec Dock Top
-        for (int i = 1; i <= 3; i++) impression.Controls.Add(_boite[i]);
+        for (int i = 1; i <= 3; i++) criteres.Controls.Add(_boite[i]);
         // Buttons are added in reverse (3, 2, 1) so button 1 lies at the top of the stack. The
         // boxes go in before the buttons so their Fill only takes the height the buttons leave.
-        for (int i = 3; i >= 1; i--) impression.Controls.Add(_boiteBouton[i]);
-        volet.Controls.Add(impression);
+        for (int i = 3; i >= 1; i--) criteres.Controls.Add(_boiteBouton[i]);
+        volet.Controls.Add(criteres);
 
         // =============================================================
         // CENTRE : PLANNING avec panneau + flèches AU-DESSUS
@@ -450,7 +450,7 @@ public partial class Fen_Demarrage
         string texteEntete = null;
         _entetePlanning.MouseMove += (_, e) =>
         {
-            bool surTitreCentral = (int)TrouveLabelCentral(e.X) < 3;
+            bool surTitreCentral = TrouveLabelCentral(e.X) < 3;
             if (surTitreCentral)
             {
                 // The upper half of the header offers the month view and the lower half the week
@@ -466,7 +466,7 @@ public partial class Fen_Demarrage
             else
             {
                 // No hint over the resource column: the tooltip is removed once.
-                if (texteEntete != null) { texteEntete = null; bulleEntete.SetToolTip(_entetePlanning, (string)null); }
+                if (texteEntete != null) { texteEntete = null; bulleEntete.SetToolTip(_entetePlanning, null); }
                 Case2.Text = "";
                 _entetePlanning.Cursor = Cursors.Default;
             }
@@ -479,7 +479,7 @@ public partial class Fen_Demarrage
             Case2.Text = "";
             // The hint goes with the mouse, so the next hover sets it again.
             texteEntete = null;
-            bulleEntete.SetToolTip(_entetePlanning, (string)null);
+            bulleEntete.SetToolTip(_entetePlanning, null);
         };
         PetitBoutonImage(_entetePlanning,
             "IA_PeriodePrecedente_BleuFonce_16.png",
@@ -613,12 +613,12 @@ public partial class Fen_Demarrage
 
     private void Click_LargeurMoins(object s, System.EventArgs e)
     {
-        Protege(() => ChangeLargeur(-20));
+        Protege(() => ChangeLargeur(-PasLargeur));
     }
 
     private void Click_LargeurPlus(object s, System.EventArgs e)
     {
-        Protege(() => ChangeLargeur(ZalriTix.Fenetres.Fen_Demarrage.PasLargeur));
+        Protege(() => ChangeLargeur(PasLargeur));
     }
 
     private void Click_Auto(object s, System.EventArgs e)
@@ -728,9 +728,9 @@ public partial class Fen_Demarrage
         {
             return;
         }
-        using (Fen_PlanningTexte fen_PlanningTexte = new Fen_PlanningTexte())
+        using (Fen_PlanningTexte f = new Fen_PlanningTexte())
         {
-            fen_PlanningTexte.ShowDialog(this);
+            f.ShowDialog(this);
         }
         // Resources are reloaded after the text planning dialog closes.
         AjoutEnleveressource();

@@ -1,7 +1,6 @@
 using System.Data;
 using System.Diagnostics;
 using ZalriTix.Commun;
-using ZalriTix.OutilSF;
 using Syncfusion.WinForms.DataGrid;
 using Syncfusion.WinForms.DataGrid.Enums;
 using Syncfusion.WinForms.DataGrid.Events;
@@ -97,8 +96,8 @@ public partial class Fen_Demarrage : Form
                                             ("COMMENTAIRE", "Note", 0, null!));
         Table_RechercheCRC.Dock = DockStyle.Fill;
         //
-        ContextMenuStrip cintrev = new() { Font = Theme.Police };
-        cintrev.Items.Add("Nouveau Compte-Rendu", ImagesCampinGest.Charge("IA_Nouveau_Bleu_16.png"), (s, e) => Protege(() =>
+        ContextMenuStrip menuCrv = new() { Font = Theme.Police };
+        menuCrv.Items.Add("Nouveau Compte-Rendu", ImagesCampinGest.Charge("IA_Nouveau_Bleu_16.png"), (s, e) => Protege(() =>
         {
             long id_cli = TablesSP.Id(TABLE_CLIENT, "NUMCLIENT");
             // Zero means no client is selected, so no report is created. The list is reloaded only
@@ -108,21 +107,21 @@ public partial class Fen_Demarrage : Form
                 AfficheCrvClient();
             }
         }));
-        cintrev.Items.Add("Modifier Compte-Rendu", ImagesCampinGest.Charge("IA_Modifier_Bleu_16.png"), (s, e) => Protege(() =>
+        menuCrv.Items.Add("Modifier Compte-Rendu", ImagesCampinGest.Charge("IA_Modifier_Bleu_16.png"), (s, e) => Protege(() =>
         {
             if (TablesSP.ModifieCrv(this, TablesSP.Id(Table_RechercheCRC, "IDCRV")))
             {
                 AfficheCrvClient();
             }
         }));
-        cintrev.Items.Add("Supprimer Compte-Rendu", ImagesCampinGest.Charge("IA_Supprimer_Rouge_16.png"), (s, e) => Protege(() =>
+        menuCrv.Items.Add("Supprimer Compte-Rendu", ImagesCampinGest.Charge("IA_Supprimer_Rouge_16.png"), (s, e) => Protege(() =>
         {
             if (TablesSP.SupprimeCrv(TablesSP.Id(Table_RechercheCRC, "IDCRV")))
             {
                 AfficheCrvClient();
             }
         }));
-        Table_RechercheCRC.ContextMenuStrip = cintrev;
+        Table_RechercheCRC.ContextMenuStrip = menuCrv;
         // Lecture du commentaire du compte-rendu : sa table est trop étroite pour
         // le montrer en entier. Un double-clic l'affiche dans son intégralité.
         Table_RechercheCRC.CellDoubleClick += (s, e) =>
@@ -247,14 +246,14 @@ public partial class Fen_Demarrage : Form
             }
             else if (Droits.VerifGroupware("P_SAUVEGARDE") && Globales.gbActivé && !AccesDistant.Actif)
             {
-                DateTime? aujourdhui = DateIni(Outils.IniLit("SAUVEGARDE", "DATE", "", ini));
+                DateTime? derniereSauvegarde = DateIni(Outils.IniLit("SAUVEGARDE", "DATE", "", ini));
                 int jours = (int)Outils.Val(Outils.IniLit("SAUVEGARDE", "JOURSAUVEGARDE", "", ini));
                 // A zero or unreadable JOURSAUVEGARDE value falls back to a 7-day limit.
                 if (jours == 0) jours = 7;
                 // A missing date always prompts. Otherwise the gap must be strictly greater than
                 // the limit: with the default of 7, a backup 7 days old is not flagged, but one 8
                 // days old is.
-                if (aujourdhui == null || (DateTime.Today - aujourdhui.Value).Days > jours)
+                if (derniereSauvegarde == null || (DateTime.Today - derniereSauvegarde.Value).Days > jours)
                 {
                     if (Outils.OuiNon("La dernière sauvegarde des bases de données date de plus de " + jours + " jour(s)." + Environment.NewLine + "Désirez-vous lancer une sauvegarde maintenant ?"))
                     {

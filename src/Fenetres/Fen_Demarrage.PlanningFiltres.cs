@@ -9,7 +9,6 @@ using FirebirdSql.Data.FirebirdClient;
 using System.Collections.Concurrent;
 using System.Windows.Threading;
 using Syncfusion.UI.Xaml.Scheduler;
-using ZalriTix.Engine;
 using System.Drawing;
 using static ZalriTix.Commun.Bdd;
 using static ZalriTix.Commun.Outils;
@@ -38,7 +37,7 @@ namespace ZalriTix.Fenetres
                     ResourceIdCollection = nameof(TacheRdv.Ressources)
                 }
             };
-            pl.TimelineViewSettings.ResourceHeaderSize = 150;
+            pl.TimelineViewSettings.ResourceHeaderSize = LargeurRessources;
             pl.TimelineViewSettings.RowAutoHeight = false;
             AppliqueHauteurLignes(pl);
             pl.TimelineViewSettings.ViewHeaderDayFormat = "dd/MM";
@@ -64,7 +63,7 @@ namespace ZalriTix.Fenetres
                 Arrondi,
                 (deb, fin) => ParJournees ? Commun.BulleHeure.TexteJours(deb, fin.AddMinutes(-1)) : Commun.BulleHeure.Texte(deb, fin, (_au - _du).Days > 1),
                 _bulle, TimeSpan.FromMinutes(5),
-                dec => ParJournees ? (TimeSpan)TimeSpan.FromDays(Math.Round(dec.TotalDays)) : dec);
+                dec => ParJournees ? TimeSpan.FromDays(Math.Round(dec.TotalDays)) : dec);
             ZalriTix.Commun.GlisseSyncfusion.Active(pl);
             BloqueVerrouillees(pl, this);
             ZalriTix.Commun.FondCase.Active(pl, true);
@@ -83,9 +82,9 @@ namespace ZalriTix.Fenetres
                 var ressource = e.Resource;
                 // On an empty cell, date and resource are taken again from the mouse position. If
                 // no resource matches the id found, the event's own resource is kept.
-                if (e.Appointment == null && CaseSous(System.Windows.Input.Mouse.GetPosition(pl), out DateTime date2, out long idRess))
+                if (e.Appointment == null && CaseSous(System.Windows.Input.Mouse.GetPosition(pl), out DateTime dateCase, out long idRess))
                 {
-                    date = date2;
+                    date = dateCase;
                     ressource = pl.ResourceCollection?.OfType<SchedulerResource>().FirstOrDefault(x => IdRessource(x.Id) == idRess) ?? ressource;
                 }
                 DoubleClicPlanning(e.Appointment?.Data as TacheRdv, date, ressource);
@@ -121,9 +120,9 @@ namespace ZalriTix.Fenetres
             pl.PreviewMouseLeftButtonUp += (s, e) =>
             {
                 var pt = e.GetPosition(pl);
-                // 150 must stay equal to the ResourceHeaderSize set above, or clicks on task cells
+                // LargeurRessources must stay equal to the ResourceHeaderSize set above, or clicks on task cells
                 // would be swallowed.
-                if (pt.X >= 150) return;
+                if (pt.X >= LargeurRessources) return;
                 long res = RessourceSous(pt);
                 if (res == 0) return;
                 e.Handled = true;
@@ -196,9 +195,9 @@ namespace ZalriTix.Fenetres
                 if (au < du) au = du;
                 // 1 Jan to 31 Mar gives 90 days, capped to 62.
                 int nbJours = Math.Min(62, (au - du).Days + 1); // au plus 62 jours
-                string via = IniLit("LASTVALUES", "MOIS", "", ini);
+                string valeurMois = IniLit("LASTVALUES", "MOIS", "", ini);
                 // Whole-month view when MOIS is "1", or when MOIS is missing and no Du was saved.
-                bool moisPlein = via == "1" || (via == "" && DateIni(IniLit("LASTVALUES", "Du", "", ini)) == null); // pas de Du : 1er-dernier jour du mois
+                bool moisPlein = valeurMois == "1" || (valeurMois == "" && DateIni(IniLit("LASTVALUES", "Du", "", ini)) == null); // pas de Du : 1er-dernier jour du mois
                 RemplitGroupes();
                 RemplitPersonnes();
                 RemplitTypes();
@@ -311,7 +310,7 @@ namespace ZalriTix.Fenetres
                         // A group's check overwrites its members' individual checks, whether the
                         // group is checked or not.
                         foreach (DataGridViewRow p in TABLE_RESSOURCE.Rows)   // coche les personnes du groupe
-                            if (groupeDe.TryGetValue(Convert.ToInt64(p.Cells[2].Value), out long gg) && gg == id) p.Cells[0].Value = coche;
+                            if (groupeDe.TryGetValue(Convert.ToInt64(p.Cells[2].Value), out long groupePersonne) && groupePersonne == id) p.Cells[0].Value = coche;
                     }
                 }
                 finally { _remplissage = false; }
@@ -394,7 +393,7 @@ namespace ZalriTix.Fenetres
             BT_RAFRAICHIR();
         }
 
-        void RafraichitTaches()        // modifications apportées dans la Boîte à Taches (CrudTaches)
+        void RafraichitTaches()        // modifications apportées dans la Boîte à Taches
         {
             if (_planningInitialise) AjoutEnleveressource();
         }

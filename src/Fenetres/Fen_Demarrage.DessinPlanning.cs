@@ -223,22 +223,22 @@ public partial class Fen_Demarrage : Form
 			dc.DrawRectangle(System.Windows.Media.Brushes.White, null, new System.Windows.Rect(0, 0, L, h));  // fond uniforme derrière la colonne ressources : cache les colonnes débordantes pendant le défilement
 			for (int i = 0; i < (_au - _du).Days; i++)
 			{
-				// 150 is the resource column width in WPF units. Columns scroll by the inner
+				// LargeurRessources is the resource column width in WPF units. Columns scroll by the inner
 				// scroll offset.
-				double x = 150 + i * lj - dec;
+				double x = LargeurRessources + i * lj - dec;
 				double xf = x + lj;
-				if (xf <= 150 || x >= L) continue;
-				double gauche = Math.Max(x, 150);
+				if (xf <= LargeurRessources || x >= L) continue;
+				double gauche = Math.Max(x, LargeurRessources);
 				dc.DrawRectangle((System.Windows.Media.Brush)conv.Convert(_du.AddDays(i), typeof(System.Windows.Media.Brush), null, System.Globalization.CultureInfo.CurrentCulture), null, new System.Windows.Rect(gauche, 0, xf - gauche, h));
 				double pas = r.TimeIntervalSize;
 				// Interval lines are drawn only when they are at least 4 px apart and finer than a
 				// whole day.
 				if (pas >= 4 && pas < lj - 1)
 					for (double xt = x + pas; xt < xf - 1; xt += pas)
-						if (xt > 150 && xt < L) dc.DrawLine(traits, new System.Windows.Point(Math.Floor(xt) - 0.5, yFinLignes), new System.Windows.Point(Math.Floor(xt) - 0.5, h));
+						if (xt > LargeurRessources && xt < L) dc.DrawLine(traits, new System.Windows.Point(Math.Floor(xt) - 0.5, yFinLignes), new System.Windows.Point(Math.Floor(xt) - 0.5, h));
 				dc.DrawLine(traits, new System.Windows.Point(Math.Floor(xf) - 0.5, yFinLignes), new System.Windows.Point(Math.Floor(xf) - 0.5, h));
 			}
-			dc.DrawLine(traits, new System.Windows.Point(150 - 0.5, yFinLignes), new System.Windows.Point(150 - 0.5, h));  // bord droit de la colonne ressources
+			dc.DrawLine(traits, new System.Windows.Point(LargeurRessources - 0.5, yFinLignes), new System.Windows.Point(LargeurRessources - 0.5, h));  // bord droit de la colonne ressources
 			for (double y = hEnteteTemps + Math.Max(1, nbLignes + 1) * hLigne; y < h; y += hLigne)
 				dc.DrawLine(traits, new System.Windows.Point(0, Math.Floor(y) - 0.5), new System.Windows.Point(L, Math.Floor(y) - 0.5));
 		}
@@ -267,7 +267,7 @@ public partial class Fen_Demarrage : Form
 		using var trait = new Pen(Look.Cadre);
 		using var police = new Font("Segoe UI", 8.25f);
 		var cal = Fr.Calendar;
-		void art(int yBand, Func<DateTime, object> cle, Func<DateTime, string> libelle)
+		void Bande(int yBand, Func<DateTime, object> cle, Func<DateTime, string> libelle)
 		{
 			int i = 0;
 			while (i < (_au - _du).Days)
@@ -285,8 +285,8 @@ public partial class Fen_Demarrage : Form
 					// Today's box is filled only in the lower band (the weeks).
 					if (yBand > 0 && DateTime.Today >= _du.AddDays(i) && DateTime.Today < _du.AddDays(j))
 						using (var fond = new SolidBrush(Look.FondTitre))
-							g.FillRectangle(fond, (float)debut, (float)yBand, (float)(fin - debut - 1), haut - 2);
-					g.DrawRectangle(trait, (float)debut, (float)yBand, (float)(fin - debut - 1), haut - 2);
+							g.FillRectangle(fond, (float)debut, yBand, (float)(fin - debut - 1), haut - 2);
+					g.DrawRectangle(trait, (float)debut, yBand, (float)(fin - debut - 1), haut - 2);
 					var taille = g.MeasureString(libelle(_du.AddDays(i)), police);
 					// The label is drawn only if it fits with 5 px to spare on each side.
 					if (taille.Width + 10 < (fin - debut))
@@ -295,8 +295,8 @@ public partial class Fen_Demarrage : Form
 				i = j;
 			}
 		}
-		art(0, d => d.Year * 100 + d.Month, d => Fr.TextInfo.ToTitleCase(d.ToString("MMMM yyyy", Fr)));
-		art(haut, d => Lundi(d), d =>
+		Bande(0, d => d.Year * 100 + d.Month, d => Fr.TextInfo.ToTitleCase(d.ToString("MMMM yyyy", Fr)));
+		Bande(haut, d => Lundi(d), d =>
 		{
 			// The week number is taken on the Thursday of d's week under the Monday and
 			// first-four-day rule, which gives the ISO number whatever day the band starts on.

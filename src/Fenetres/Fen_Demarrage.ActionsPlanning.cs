@@ -126,14 +126,13 @@ namespace ZalriTix.Fenetres
 
         private bool CaseSous(Point pt, out DateTime date, out long ressource)
         {
-            DateTime exacte;
-            return CaseSous(pt, out date, out ressource, out exacte);   // exacte ignorée : ces appelants soumettent la case
+            return CaseSous(pt, out date, out ressource, out _);   // exacte ignorée : ces appelants soumettent la case
         }
         private bool CaseSous(Point pt, out DateTime date, out long ressource, out DateTime exacte)
         {
             date = DateTime.MinValue; ressource = 0; exacte = DateTime.MinValue;
-            // Points left of 150 px are the resource column and never map to a cell.
-            if (pt.X < 150) return false;                               // colonne des ressources
+            // Points left of LargeurRessources are the resource column and never map to a cell.
+            if (pt.X < LargeurRessources) return false;                               // colonne des ressources
 
             DateTime? position = HeureSousX(pt.X);                      // la position réelle sous la souris
             // _au is exclusive: a 7-day view from 1 March has _au = 8 March 00:00, which is
@@ -374,7 +373,7 @@ namespace ZalriTix.Fenetres
                 if (PL_TACHE.ViewType != SchedulerViewType.TimelineDay)
                     PL_TACHE.ViewType = SchedulerViewType.TimelineDay;
                 PL_TACHE.FirstDayOfWeek = _du.DayOfWeek;
-                // Ancrage (Piège 6) : aller loin d'abord, puis sur la date voulue, pour que la valeur
+                // Ancrage : aller loin d'abord, puis sur la date voulue, pour que la valeur
                 // soit effectivement appliquée
                 PL_TACHE.DisplayDate = _du.AddYears(-2);
                 PL_TACHE.DisplayDate = _du;
@@ -394,7 +393,7 @@ namespace ZalriTix.Fenetres
             {
                 if (_du == voulu)
                 {
-                    // Le scheduler n'a pas retenu la date voulue (Piège 6) : on la redemande dans un passage plus tard
+                    // Le scheduler n'a pas retenu la date voulue : on la redemande dans un passage plus tard
                     if (PL_TACHE.DisplayDate.Date != voulu)
                         Protege(() => { _bascule = true; try { PL_TACHE.DisplayDate = voulu; } finally { _bascule = false; } });
                 }
@@ -413,7 +412,7 @@ namespace ZalriTix.Fenetres
             }
             catch { }
         }
-        // Slot de construction (Piège 7) : repousse le parcours d'état à la prochaine inactivité de la boucle
+        // Repousse le parcours d'état à la prochaine inactivité de la boucle
         private void ProgrammeVerification()
         {
             // Only one check pending at a time; further calls merge into it.
@@ -445,13 +444,13 @@ namespace ZalriTix.Fenetres
 
             _bascule = true;
             try {
-                PL_TACHE.FirstDayOfWeek = voulue.DayOfWeek;          // appliqué AVANT le recalage, sinon il retombe sur le lundi (Piège 6)
+                PL_TACHE.FirstDayOfWeek = voulue.DayOfWeek;          // appliqué AVANT le recalage, sinon il retombe sur le lundi
                 PL_TACHE.DisplayDate = voulue.AddYears(-2);
                 PL_TACHE.DisplayDate = voulue;
             }
             finally { _bascule = false; }
 
-            // Piège 7, variante : si la vue n'encadre pas encore la bonne période, les éléments placés sur
+            // Si la vue n'encadre pas encore la bonne période, les éléments placés sur
             // une période qui n'existait pas peuvent s'afficher en doublons décalés.
             // On redemande l'affichage une fois le recalage passé.
             if (PL_TACHE.ItemsSource is System.Collections.ObjectModel.ObservableCollection<TacheRdv> src)
@@ -522,7 +521,7 @@ namespace ZalriTix.Fenetres
             hhmm == null ? defaut : hhmm == "2359" ? 24 : int.Parse(hhmm[..2]) + int.Parse(hhmm[2..]) / 60.0;
         private void AppliqueHeures(bool redessine)
         {
-            var tvs = (Syncfusion.UI.Xaml.Scheduler.TimeSlotViewSettings)PL_TACHE.TimelineViewSettings;
+            var tvs = PL_TACHE.TimelineViewSettings;
             double debut = HeureDecimale(HeureSaisie(Sai_HeureDeb), 0), fin = HeureDecimale(HeureSaisie(Sai_HeureFIN), 24);
             // An end at or before the start, such as "0000", falls back to the full day.
             if (fin <= debut) { debut = 0; fin = 24; }              // case sans plage valide → plage complète
@@ -543,10 +542,10 @@ namespace ZalriTix.Fenetres
         private void ChangeLargeur(int pas)
         {
             // Starts from the custom width, else the current one, else 150, then clamps to
-            // 40–2000: 150.4 + 10 gives 160.
+            // LargeurMini–LargeurMaxi: 150.4 + 10 gives 160.
             double depart = _largeurJour > 0 ? _largeurJour : LargeurJour;
             if (depart <= 0) depart = 150;
-            _largeurJour = (int)Math.Clamp(Math.Round(depart) + pas, 40, 2000);
+            _largeurJour = (int)Math.Clamp(Math.Round(depart) + pas, LargeurMini, LargeurMaxi);
             ReglesLargeur(PL_TACHE.ViewType, (_au - _du).Days);
             _entetePlanning.Invalidate();
             Reconstruit();

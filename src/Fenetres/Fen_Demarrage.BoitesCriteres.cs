@@ -61,9 +61,9 @@ namespace ZalriTix.Fenetres
             // If no image is found, the button keeps its text.
             if (source == null) return;
             // The rotation works on a copy, so the loaded image stays as it was.
-            Bitmap miroir = new Bitmap(source);
-            miroir.RotateFlip(RotateFlipType.Rotate90FlipNone);
-            b.Image = miroir;
+            Bitmap tournee = new Bitmap(source);
+            tournee.RotateFlip(RotateFlipType.Rotate90FlipNone);
+            b.Image = tournee;
             b.Text = "";
         }
 
@@ -137,26 +137,26 @@ namespace ZalriTix.Fenetres
             split.Panel1.Padding = new Padding(0, 0, 0, EchelleEcran.Px(12));
             split.Panel2.Padding = new Padding(0, EchelleEcran.Px(12), 0, 0);
 
-            Panel l1 = new Panel { Dock = DockStyle.Bottom, Height = 22 };
+            Panel barreGroupes = new Panel { Dock = DockStyle.Bottom, Height = 22 };
             TABLE_GROUPE = TableCochable(split.Panel1, "Groupe", "Cliquez pour sélectionner/desélectionner un groupe", bulle);
             TABLE_GROUPE.CellClick += (_, e) => { if (BasculeLigne(TABLE_GROUPE, e.RowIndex)) Protege(GroupeModifie); };
-            Bouton(l1, "Tous", 0, 0, 80, 21, "Sélectionner tous les groupes", bulle).Click +=
+            Bouton(barreGroupes, "Tous", 0, 0, 80, 21, "Sélectionner tous les groupes", bulle).Click +=
                 (_, _) => Protege(() => { Coche(TABLE_GROUPE, true); GroupeModifie(); });
-            Bouton(l1, "Aucun", 82, 0, 80, 21, "Ne pas sélectionner de groupe", bulle).Click +=
+            Bouton(barreGroupes, "Aucun", 82, 0, 80, 21, "Ne pas sélectionner de groupe", bulle).Click +=
                 (_, _) => Protege(() => { Coche(TABLE_GROUPE, false); GroupeModifie(); });
-            split.Panel1.Controls.Add(l1);
+            split.Panel1.Controls.Add(barreGroupes);
             // The Fill table must be in front of the button bar. That way the bar docks first, and
             // the table only takes the space above it.
             TABLE_GROUPE.BringToFront();
 
-            Panel l2 = new Panel { Dock = DockStyle.Bottom, Height = 22 };
+            Panel barreRessources = new Panel { Dock = DockStyle.Bottom, Height = 22 };
             TABLE_RESSOURCE = TableCochable(split.Panel2, "Ressource", "Cliquez pour sélectionner/desélectionner une ressource", bulle);
             TABLE_RESSOURCE.CellClick += (_, e) => { if (BasculeLigne(TABLE_RESSOURCE, e.RowIndex)) Protege(RessourceModifiee); };
-            Bouton(l2, "Tous", 0, 0, 80, 21, "Sélectionner toutes les ressources", bulle).Click +=
+            Bouton(barreRessources, "Tous", 0, 0, 80, 21, "Sélectionner toutes les ressources", bulle).Click +=
                 (_, _) => Protege(() => { Coche(TABLE_RESSOURCE, true); RessourceModifiee(); });
-            Bouton(l2, "Aucun", 82, 0, 80, 21, "Ne pas sélectionner de ressources", bulle).Click +=
+            Bouton(barreRessources, "Aucun", 82, 0, 80, 21, "Ne pas sélectionner de ressources", bulle).Click +=
                 (_, _) => Protege(() => { Coche(TABLE_RESSOURCE, false); RessourceModifiee(); });
-            split.Panel2.Controls.Add(l2);
+            split.Panel2.Controls.Add(barreRessources);
             TABLE_RESSOURCE.BringToFront();
             p.Controls.Add(split);
             // The distance is set once the container sits in its docked parent, so 180 is checked
@@ -252,7 +252,7 @@ namespace ZalriTix.Fenetres
             // The selection colours match the unselected ones, alternating rows included, so a
             // selected row looks unchanged.
             t.AlternatingRowsDefaultCellStyle.SelectionBackColor = Theme.GrisClair;
-            t.DefaultCellStyle.SelectionForeColor = Color.FromArgb(51, 51, 51);
+            t.DefaultCellStyle.SelectionForeColor = Theme.Texte;
             t.CellBorderStyle = DataGridViewCellBorderStyle.SingleHorizontal;
             t.RowTemplate.Height = EchelleEcran.Px(22);
             // The other methods rely on these column positions: 0 for the check box, 1 for the

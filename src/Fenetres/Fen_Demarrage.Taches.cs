@@ -69,7 +69,7 @@ public partial class Fen_Demarrage : Form
     internal static WpfMedia.ImageSource? ImageWpf(string fichier)
     {
         // Failed or missing images are cached as null too, so they are not looked up again.
-        if (_imagesWpf.TryGetValue(fichier, out WpfMedia.ImageSource? ii)) return ii;
+        if (_imagesWpf.TryGetValue(fichier, out WpfMedia.ImageSource? enCache)) return enCache;
         WpfMedia.ImageSource? img = null;
         try
         {
@@ -124,8 +124,8 @@ public partial class Fen_Demarrage : Form
             DataTable dt = Bdd.Requete(sql, ps.ToArray());
 
             // Hashset pour les filtres (comparaison ordinale, case-sensitive comme WinDev)
-            var hesType = new HashSet<string>(ListeType, StringComparer.Ordinal);
-            var hesRes = new HashSet<long>(ListeRessource);
+            var typesRetenus = new HashSet<string>(ListeType, StringComparer.Ordinal);
+            var ressourcesRetenues = new HashSet<long>(ListeRessource);
 
             bool masqueCreation = !Int_icone.Checked;
             bool parJournees = Int_SIMPLE.Checked;
@@ -138,13 +138,13 @@ public partial class Fen_Demarrage : Form
                 long idRes = row["PECLEUNIK"] is DBNull ? 0L : Convert.ToInt64(row["PECLEUNIK"]);
 
                 // Filtre ressource
-                if (!hesRes.Contains(idRes)) continue;
+                if (!ressourcesRetenues.Contains(idRes)) continue;
 
                 // Dates valides
                 if (row["DATEDEBUT"] is DBNull || row["DATEFIN"] is DBNull) continue;
 
                 string libTypeTache = Convert.ToString(row["LIBTACHE_TY"])!;
-                if (!hesType.Contains(libTypeTache)) continue;
+                if (!typesRetenus.Contains(libTypeTache)) continue;
 
                 // Champs tâche
                 long idTache = Convert.ToInt64(row["IDTACHE"]);
@@ -402,14 +402,14 @@ public partial class Fen_Demarrage : Form
         // Nouveau début : décalage entre l'heure sous la souris au lâcher et l'heure enfoncée au début de la glisse
         //  - mode heures : arrondi aux 5 minutes
         //  - mode jours : décalage arrondi en jours, heure d'origine conservée
-        DateTime debutFond = DebutGlisse(t, _xLacher, drop);
+        DateTime nouveauDebut = DebutGlisse(t, _xLacher, drop);
         // The duration is kept unchanged.
-        DateTime nouvelFin = debutFond + (t.VraiFin - t.VraiDebut);
+        DateTime nouvelleFin = nouveauDebut + (t.VraiFin - t.VraiDebut);
 
         // Ressource d'arrivée : nouvelle ligne, sinon l'actuelle
         long idRessourceArrivee = IdRessource(e.TargetResource?.Id ?? t.Ressources.FirstOrDefault());
 
-        TachesSP.Modifie(t.Id, new() { ["DATEDEBUT"] = debutFond, ["DATEFIN"] = nouvelFin, ["PECLEUNIK"] = idRessourceArrivee }, true);
+        TachesSP.Modifie(t.Id, new() { ["DATEDEBUT"] = nouveauDebut, ["DATEFIN"] = nouvelleFin, ["PECLEUNIK"] = idRessourceArrivee }, true);
         SuiteDupliquees(t.Id, Convert.ToString(tt["NUMTACHELIAISON"])!.Trim());
         // The reload is deferred through the dispatcher so ItemsSource is not replaced while the
         // drop event is still running.
@@ -425,7 +425,7 @@ public partial class Fen_Demarrage : Form
         // either time is unknown, the drop time is used instead. In day mode the shift is rounded
         // to whole days and the original time of day is kept. Math.Round rounds half to even, so
         // 1.6 days moves 2 days and 0.5 day moves none.
-        TimeSpan? delta = _heureAppui is DateTime a && xLacher is double x0 && HeureSousX(x0) is DateTime b2 ? b2 - a : null;
+        TimeSpan? delta = _heureAppui is DateTime a && xLacher is double x0 && HeureSousX(x0) is DateTime lacher ? lacher - a : null;
         if (ParJournees) return delta is null ? depot.Date + t.VraiDebut.TimeOfDay : t.VraiDebut.AddDays(Math.Round(delta.Value.TotalDays));
         return delta is null ? Arrondi(depot) : Arrondi(t.VraiDebut + delta.Value);
     }
@@ -467,7 +467,7 @@ public partial class Fen_Demarrage : Form
         // Worked example with Decalage 0, day width 480, step 0.5 h, TimeIntervalSize 40 and
         // StartHour 8: x = 650 gives rel 500, column 1, remainder 20 px, so 08:15 on the second
         // day. Columns are not bounded, so x past either edge gives dates outside _du.._au.
-        double rel = (x - 150) + Decalage; int col = (int)Math.Floor(rel / l); double reste = rel - col * l;
+        double rel = (x - LargeurRessources) + Decalage; int col = (int)Math.Floor(rel / l); double reste = rel - col * l;
         return _du.AddDays(col).AddHours(r.StartHour + reste * pas / r.TimeIntervalSize);
     }
 
@@ -508,13 +508,13 @@ public partial class Fen_Demarrage : Form
         // A time of exactly midnight is placed at the bottom of the previous day's column. This is
         // the inverse of HeureSousX.
         if (h.TimeOfDay == TimeSpan.Zero && col > 0) { col--; heures = plage; }  // minuit pile = tout en bas de la colonne de la veille (pas la case suivante vide)
-        return 150 + col * l + heures * r.TimeIntervalSize / pas - Decalage;
+        return LargeurRessources + col * l + heures * r.TimeIntervalSize / pas - Decalage;
     }
 
     internal static DateTime Arrondi(DateTime d)
     {
         // Arrondi aux 5 minutes les plus proches (demi vers le haut)
-        const long q = 5 * TimeSpan.TicksPerMinute;
+        const long q = PasMinutes * TimeSpan.TicksPerMinute;
         // Integer division snaps to 5-minute steps after adding half a step. 10:02:30 gives 10:05
         // and 10:02:29 gives 10:00. Kind is kept.
         return new DateTime((d.Ticks + q / 2) / q * q, d.Kind);

@@ -6,7 +6,7 @@ using System.Drawing;
 using System.Windows.Forms;
 using ZalriTix.Commun;
 
-/// <summary>Fenêtre de saisie/modification du mot de passe d'une ressource (FEN_ModifPasse Delphi).</summary>
+/// <summary>Fenêtre de saisie/modification du mot de passe d'une ressource.</summary>
 public class FEN_ModifPasse : FenetreTitre
 {
     private readonly long _id;

@@ -42,7 +42,7 @@ namespace ZalriTix.Fenetres
 
             // Turns layout coordinates into positions inside a tab page. For example, P(23, 120)
             // gives (6, 56).
-            System.Drawing.Point P(int by, int ch) => new(by - 17, ch - 64);
+            System.Drawing.Point P(int x, int y) => new(x - 17, y - 64);
 
             ZalriTix.Commun.OngletTelralor onglets = new() { Location = new System.Drawing.Point(17, 39), Size = new System.Drawing.Size(681, 350) };
             System.Windows.Forms.TabPage regulier = new("Périodicité régulière") { BackColor = System.Drawing.Color.White }, variable = new("Périodicité variable") { BackColor = System.Drawing.Color.White };
@@ -91,24 +91,24 @@ namespace ZalriTix.Fenetres
                 BackColor = System.Drawing.Color.White
             };
             semaine.Controls.Add(Int_Semaine);
-            System.Windows.Forms.Label libelle1 = new()
+            System.Windows.Forms.Label libelleSemaine = new()
             {
                 Text = "Toutes les :",
                 Location = new System.Drawing.Point(10, 49),
                 AutoSize = true,
                 ForeColor = ZalriTix.Commun.Theme.Gris
             };
-            semaine.Controls.Add(libelle1);
+            semaine.Controls.Add(libelleSemaine);
             Combo_FrequenceSemaine = new ZalriTix.Commun.ComboTelralor
             {
                 Location = new System.Drawing.Point(85, 44),
                 Width = 200,
                 Enabled = false
             };
-            Combo_FrequenceSemaine.Items.AddRange(Semaines.Select(n => (object)(n + " semaines")).ToArray());
+            Combo_FrequenceSemaine.Items.AddRange(Semaines.Select(n => n + " semaines").ToArray());
             Combo_FrequenceSemaine.SelectedIndex = 0;
             semaine.Controls.Add(Combo_FrequenceSemaine);
-            ZalriTix.Fenetres.OutilsAnalyse.ApresLibelle(libelle1, Combo_FrequenceSemaine, true, 8);
+            ZalriTix.Fenetres.OutilsAnalyse.ApresLibelle(libelleSemaine, Combo_FrequenceSemaine, true, 8);
             regulier.Controls.Add(semaine);
 
             System.Windows.Forms.GroupBox mois = new()
@@ -126,32 +126,32 @@ namespace ZalriTix.Fenetres
                 BackColor = System.Drawing.Color.White
             };
             mois.Controls.Add(Int_Mois);
-            System.Windows.Forms.Label libelle2 = new()
+            System.Windows.Forms.Label libelleMois = new()
             {
                 Text = "Tous les :",
                 Location = new System.Drawing.Point(10, 49),
                 AutoSize = true,
                 ForeColor = ZalriTix.Commun.Theme.Gris
             };
-            mois.Controls.Add(libelle2);
+            mois.Controls.Add(libelleMois);
             Combo_FrequenceMois = new ZalriTix.Commun.ComboTelralor
             {
                 Location = new System.Drawing.Point(70, 44),
                 Width = 288,
                 Enabled = false
             };
-            Combo_FrequenceMois.Items.AddRange(Mois.Select(n => (object)(n + " mois")).ToArray());
+            Combo_FrequenceMois.Items.AddRange(Mois.Select(n => n + " mois").ToArray());
             Combo_FrequenceMois.SelectedIndex = 0;
             mois.Controls.Add(Combo_FrequenceMois);
-            ZalriTix.Fenetres.OutilsAnalyse.ApresLibelle(libelle2, Combo_FrequenceMois, true, 8);
-            System.Windows.Forms.Label libelle3 = new()
+            ZalriTix.Fenetres.OutilsAnalyse.ApresLibelle(libelleMois, Combo_FrequenceMois, true, 8);
+            System.Windows.Forms.Label libelleJour = new()
             {
                 Text = "Les :",
                 Location = new System.Drawing.Point(10, 81),
                 AutoSize = true,
                 ForeColor = ZalriTix.Commun.Theme.Gris
             };
-            mois.Controls.Add(libelle3);
+            mois.Controls.Add(libelleJour);
             Combo_FrequenceJour = new ZalriTix.Commun.ComboTelralor
             {
                 Location = new System.Drawing.Point(70, 76),

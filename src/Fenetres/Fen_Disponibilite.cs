@@ -42,10 +42,10 @@ namespace ZalriTix.Fenetres
             // the start's date, so the start must be set first.
             jd.Click += (_, _) => { DATEDEBUT.Value = DATEDEBUT.Value.Date; DATEFIN.Value = DATEDEBUT.Value.Date.AddHours(23).AddMinutes(59); };
             jf.Click += (_, _) => { DATEDEBUT.Value = DATEFIN.Value.Date; DATEFIN.Value = DATEFIN.Value.Date.AddHours(23).AddMinutes(59); };
-            periode.Click += (_, _) => PeriodePredefinie.Ouvre(periode, (a, b) =>
+            periode.Click += (_, _) => PeriodePredefinie.Ouvre(periode, (debut, fin) =>
             {
-                DATEDEBUT.Value = a;
-                DATEFIN.Value = b.AddHours(23).AddMinutes(59);
+                DATEDEBUT.Value = debut;
+                DATEFIN.Value = fin.AddHours(23).AddMinutes(59);
             }, false);
             Controls.Add(jd); Controls.Add(jf);
             COMBO_COMPETENCE = new ChampCombo { Libelle = "Compétence", LargeurLibelle = 76, Location = new System.Drawing.Point(660, 43), Size = new System.Drawing.Size(198, 26) };
@@ -89,8 +89,8 @@ namespace ZalriTix.Fenetres
             JE = new CheckBox { Text = "Affichage Journée entière", Location = new System.Drawing.Point(470, 173), AutoSize = true, ForeColor = Theme.Gris };
             Controls.Add(Int_Importance); Controls.Add(JE);
             SAI_DESCRIPTIF = new ChampSaisie { Libelle = "Descriptif", LibelleEnHaut = true, Multiligne = true, Location = new System.Drawing.Point(327, 201), Size = new System.Drawing.Size(532, 350), MaxLength = 2000 };
-            var m2 = new ContextMenuStrip { Font = Theme.Police };
-            m2.Items.Add("Insérer les coordonnées de la fiche sélectionnée (" + TermeAffaire.Min + ")", null, (_, _) => OutilsAnalyse.Protege(() =>
+            var menu = new ContextMenuStrip { Font = Theme.Police };
+            menu.Items.Add("Insérer les coordonnées de la fiche sélectionnée (" + TermeAffaire.Min + ")", null, (_, _) => OutilsAnalyse.Protege(() =>
             {
                 if (Sai_IdClient == 0) return;
                 DataRow? r = Bdd.LitRecherchePremier("CLIENT", "NUMCLIENT", Sai_IdClient);
@@ -101,7 +101,7 @@ namespace ZalriTix.Fenetres
                 // Customer details are appended on a new line so that text already typed is kept.
                 SAI_DESCRIPTIF.Valeur = SAI_DESCRIPTIF.Valeur == "" ? txt : SAI_DESCRIPTIF.Valeur + Environment.NewLine + txt;
             }));
-            SAI_DESCRIPTIF.Saisie.ContextMenuStrip = m2; OutilsAnalyse.MenuAlinea(SAI_DESCRIPTIF, m2);
+            SAI_DESCRIPTIF.Saisie.ContextMenuStrip = menu; OutilsAnalyse.MenuAlinea(SAI_DESCRIPTIF, menu);
             Controls.Add(SAI_DESCRIPTIF);
             var creer = new BoutonCampinGest { Text = "Créer la tâche pour les ressources sélectionnées", Location = new System.Drawing.Point(527, 558), Size = new System.Drawing.Size(332, 28), Principal = true };
             creer.Click += (_, _) => OutilsAnalyse.Protege(Cree);

@@ -2,7 +2,7 @@ namespace ZalriTix.Fenetres;
 
 using ZalriTix.Commun;
 
-/// <summary>Tableau des groupes de ressources SOFTYGEST/SP (Fen_GroupeTableau Delphi).</summary>
+/// <summary>Tableau des groupes de ressources SOFTYGEST/SP.</summary>
 public class Fen_GroupeTableau : TableauSP
 {
     /// <summary>

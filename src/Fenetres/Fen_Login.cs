@@ -21,7 +21,7 @@ public class Fen_Login : FenetreTitre
     private readonly BoutonCampinGest Bt_Confirmer;
 
     private string FichierLoginAuto => Path.Combine(Globales.RepDossier, "LOGINAUTO.ini");
-    private string _idAutoStocké = "";
+    private string _nomAutoStocké = "";
 
     public Fen_Login() : base("Connexion à SoftyGest Planning®", 461, 263, false)
     {
@@ -113,8 +113,8 @@ public class Fen_Login : FenetreTitre
 
     private void Initialisation()
     {
-        _idAutoStocké = Outils.IniLit("LOGINAUTO", "LOGINAUTO", "", FichierLoginAuto).Trim();
-        if (_idAutoStocké != "" && _idAutoStocké != "0")
+        _nomAutoStocké = Outils.IniLit("LOGINAUTO", "LOGINAUTO", "", FichierLoginAuto).Trim();
+        if (_nomAutoStocké != "" && _nomAutoStocké != "0")
         {
             // essaie d'abord avec ce login
             BTN_AUTOIDENT_Clic();
@@ -167,7 +167,7 @@ public class Fen_Login : FenetreTitre
         Outils.IniEcrit("LOGINAUTO", "LOGINAUTO", Selection, FichierLoginAuto);
         // Le jeton lie le nom au mot de passe enregistré : un autre nom écrit dans le fichier ne connecte personne.
         Outils.IniEcrit("LOGINAUTO", "JETON", Jeton(Bdd.LitRecherchePremier("PERSONNE", "NOMPRENOM", Selection)), FichierLoginAuto);
-        _idAutoStocké = Selection;
+        _nomAutoStocké = Selection;
     }
 
     /// <summary>Jeton de la connexion automatique : HMAC du nom par la valeur de LOGIN, que le fichier ne contient pas ; null sans mot de passe.</summary>
@@ -279,7 +279,7 @@ public class Fen_Login : FenetreTitre
 
     private void BTN_AUTOIDENT_Clic()
     {
-        DataRow row = Bdd.LitRecherchePremier("PERSONNE", "NOMPRENOM", _idAutoStocké);
+        DataRow row = Bdd.LitRecherchePremier("PERSONNE", "NOMPRENOM", _nomAutoStocké);
         if (row != null && ProtocoleTelephone.Egal(Jeton(row), Outils.IniLit("LOGINAUTO", "JETON", "", FichierLoginAuto).Trim()))
             Identifie(row);
         else

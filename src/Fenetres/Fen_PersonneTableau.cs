@@ -5,7 +5,7 @@ using System.Data;
 using System.Windows.Forms;
 using ZalriTix.Commun;
 
-/// <summary>Tableau des collaborateurs et ressources matérielles SOFTYGEST/SP (Fen_PersonneTableau Delphi).</summary>
+/// <summary>Tableau des collaborateurs et ressources matérielles SOFTYGEST/SP.</summary>
 public class Fen_PersonneTableau : TableauSP
 {
     /// <summary>
@@ -20,13 +20,12 @@ public class Fen_PersonneTableau : TableauSP
     {
         Action("Saisir/modifier le mot de passe", "IA_ChangerMotDePasse_Bleu_16.png", "*", "Saisir ou modifier le mot de passe de la ressource sélectionnée", MotDePasse);
         // La commande du mot de passe, ajoutée en dernier, est replacée après Supprimer, entre deux séparateurs, avant l'actualisation.
-        ToolStripItem refresh = Menu.Items[Menu.Items.Count - 1];
+        ToolStripItem commandeMotDePasse = Menu.Items[Menu.Items.Count - 1];
         // Before: 0 Nouveau, 1 Modifier, 2 Supprimer, 3 separator, 4 Rafraîchir, 5 password.
-        // After: 3 separator, 4 password, 5 separator, 6 Rafraîchir. The item held in "refresh" is
-        // the password command.
-        Menu.Items.Remove(refresh);
+        // After: 3 separator, 4 password, 5 separator, 6 Rafraîchir.
+        Menu.Items.Remove(commandeMotDePasse);
         Menu.Items.Insert(3, new ToolStripSeparator());
-        Menu.Items.Insert(4, refresh);
+        Menu.Items.Insert(4, commandeMotDePasse);
     }
 
     protected override void Nouveau()

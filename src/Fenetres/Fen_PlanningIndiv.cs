@@ -6,7 +6,6 @@ using SWD = System.Windows.DragDropEffects;
 using SWF = System.Windows.Forms;
 using SWI = System.Windows.Input;
 using SWM = System.Windows.Media;
-using SWU = System.Windows.UIElement;
 using SX = Syncfusion.UI.Xaml.Scheduler;
 using TacheRdv = ZalriTix.Fenetres.Fen_Demarrage.TacheRdv;
 
@@ -66,7 +65,7 @@ namespace ZalriTix.Fenetres
         // listeType : ensemble des libellés des types de tâche à afficher
         // varClient : critère facultatif de filtrage sur le client (null = tous)
         private readonly System.Collections.Generic.ICollection<string> VarListeType;
-        private readonly object VarVarClient;
+        private readonly object VarClient;
         // 5 = semaine de travail, 7 = semaine complète
         private readonly int _nbJoursSemaine;
         // Identifiant de la tâche actuellement sélectionnée, utilisé comme source aux opérations
@@ -90,7 +89,7 @@ namespace ZalriTix.Fenetres
             int nbJoursSemaine = 7, double heureDebut = 0, double heureFin = 24)
             : base("SoftyGest Planning®", 1024, 768, false)
         {
-            VarListeType = listeType; VarVarClient = varClient; _nbJoursSemaine = nbJoursSemaine;
+            VarListeType = listeType; VarClient = varClient; _nbJoursSemaine = nbJoursSemaine;
             BoutonsTitre(true, true);
             StartPosition = SWF.FormStartPosition.CenterParent;
             // Ops gets a getter, not a value, so it always reads the current selection. It also
@@ -119,7 +118,7 @@ namespace ZalriTix.Fenetres
             // Changing the person reloads the tasks and rebuilds the title for the same range.
             Combo_PERSONNE.SelectionLigne += (s, e) => Protege(() => { AjoutEnleveressource(); AfficheRadTitre(); });
             // Types de tâche : un bouton par type, à tirer sur le planning pour créer une tâche
-            var flTypes = new SWF.FlowLayoutPanel
+            ListeTypeTache = new SWF.FlowLayoutPanel
             {
                 Location = new System.Drawing.Point(340, 34),
                 Size = new System.Drawing.Size(556, 74),
@@ -129,7 +128,6 @@ namespace ZalriTix.Fenetres
                 BackColor = System.Drawing.Color.White,
                 Anchor = SWF.AnchorStyles.Top | SWF.AnchorStyles.Left | SWF.AnchorStyles.Right
             };
-            ListeTypeTache = flTypes;
             infobulle.SetToolTip(ListeTypeTache, "Faites glisser un type de tâche sur l'agenda pour créer une tâche");
             RemplitTypes(infobulle);
             Controls.AddRange(new SWF.Control[] { bPrev, bNext, bMois, bSemaine, bJour, Combo_PERSONNE, ListeTypeTache });
@@ -371,9 +369,9 @@ namespace ZalriTix.Fenetres
                 string sql = SQL_TACHE_PLAGE;
                 // The client condition is appended after the parenthesised date group, so it
                 // restricts every date case. The value is passed as a parameter exactly as given.
-                if (VarVarClient != null) { sql += " AND T.NUMCLIENT = @C"; prm.Add(("@C", VarVarClient)); }
+                if (VarClient != null) { sql += " AND T.NUMCLIENT = @C"; prm.Add(("@C", VarClient)); }
                 // Tâches qui ont un compte-rendu, pour afficher l'icône dédiée
-                var repris = new System.Collections.Generic.HashSet<long>(
+                var tachesAvecCrv = new System.Collections.Generic.HashSet<long>(
                     ZalriTix.Commun.Bdd.Requete("SELECT DISTINCT IDTACHE FROM CRV WHERE IDTACHE IS NOT NULL").Rows.Cast<System.Data.DataRow>()
                                           .Select(r => System.Convert.ToInt64(r["IDTACHE"])));
                 var vRdv = SW.Visibility.Visible;
@@ -394,7 +392,7 @@ namespace ZalriTix.Fenetres
                     // NUMTACHEREPETEE : non vide = tâche répétée ; NUMTACHELIAISON : non vide = tâche dupliquée
                     string repetee = System.Convert.ToString(dr["NUMTACHEREPETEE"]).Trim();
                     string liaison = System.Convert.ToString(dr["NUMTACHELIAISON"]).Trim();
-                    bool avecCrv = repris.Contains(idTache);
+                    bool avecCrv = tachesAvecCrv.Contains(idTache);
                     DateTime debut = System.Convert.ToDateTime(dr["DATEDEBUT"]);
                     DateTime fin = System.Convert.ToDateTime(dr["DATEFIN"]);
                     // A zero or negative length is shown as 15 minutes so the scheduler can draw
@@ -513,11 +511,11 @@ namespace ZalriTix.Fenetres
             if (PT_AGENDA.ViewType == SX.SchedulerViewType.Month)
             {
                 // En vue Mois : décalage en jours entre la case d'appui et la case sous le curseur
-                System.DateTime? ap = _appuiEcran != null ? ZalriTix.Commun.GlisseSyncfusion.JourSous(PT_AGENDA, _appuiEcran.Value) : null;
-                System.DateTime? ai = ZalriTix.Commun.GlisseSyncfusion.JourSous(PT_AGENDA, cur);
+                System.DateTime? jourAppui = _appuiEcran != null ? ZalriTix.Commun.GlisseSyncfusion.JourSous(PT_AGENDA, _appuiEcran.Value) : null;
+                System.DateTime? jourCurseur = ZalriTix.Commun.GlisseSyncfusion.JourSous(PT_AGENDA, cur);
                 // In month view only whole days are added, so the time of day is kept. If either
                 // day lookup fails, the drop date is used with the task's original time.
-                return (ap != null && ai != null) ? t.Debut.AddDays((ai.Value - ap.Value).Days) : depot.Date + t.Debut.TimeOfDay;
+                return (jourAppui != null && jourCurseur != null) ? t.Debut.AddDays((jourCurseur.Value - jourAppui.Value).Days) : depot.Date + t.Debut.TimeOfDay;
             }
             // Autres vues : écart d'heure entre le point d'appui et le curseur
             System.DateTime? hAppui = _appuiEcran != null ? ZalriTix.Commun.GlisseSyncfusion.HeureSous(PT_AGENDA, _appuiEcran.Value) : null;
@@ -560,8 +558,7 @@ namespace ZalriTix.Fenetres
         {
             if (e.Action != SX.ResizeAction.Progress || !(e.Appointment?.Data is TacheRdv)) { _bulle.Cache(); return; }
             var (debut, fin) = HeuresEtirement(e);
-            System.Windows.Point pos = SWI.Mouse.GetPosition(PT_AGENDA);
-            _bulle.Montre(pos, ZalriTix.Commun.BulleHeure.Texte(debut, fin, AvecJour));
+            _bulle.Montre(SWI.Mouse.GetPosition(PT_AGENDA), ZalriTix.Commun.BulleHeure.Texte(debut, fin, AvecJour));
         }
         // Bulle pendant un glisser d'un type de tâche vers le planning (date survolée)
         private void BulleCreation(System.Windows.Point pt)
@@ -599,7 +596,7 @@ namespace ZalriTix.Fenetres
             // Returns null when the point is not over a cell. Outside month view, the hour under
             // the pointer is used only if it falls on the cell's own day; otherwise the cell's
             // date is used. Both are rounded by Arrondi.
-            return Fen_Demarrage.Ancetre(((SWU)PT_AGENDA).InputHitTest(pt) as System.Windows.DependencyObject, o => o is SX.ISchedulerCell)
+            return Fen_Demarrage.Ancetre(PT_AGENDA.InputHitTest(pt) as System.Windows.DependencyObject, o => o is SX.ISchedulerCell)
                     is SX.ISchedulerCell c
                     ? (PT_AGENDA.ViewType != SX.SchedulerViewType.Month
                        && ZalriTix.Commun.GlisseSyncfusion.HeureSous(PT_AGENDA, PT_AGENDA.PointToScreen(pt)) is System.DateTime hh
@@ -611,7 +608,7 @@ namespace ZalriTix.Fenetres
         {
             // An appointment element may carry either a ScheduleAppointment or a TacheRdv as
             // DataContext, so both are accepted here and unwrapped below.
-            var el = Fen_Demarrage.Ancetre(((SWU)PT_AGENDA).InputHitTest(pt) as System.Windows.DependencyObject,
+            var el = Fen_Demarrage.Ancetre(PT_AGENDA.InputHitTest(pt) as System.Windows.DependencyObject,
                                    o => o is System.Windows.FrameworkElement fe && (fe.DataContext is SX.ScheduleAppointment || fe.DataContext is TacheRdv)) as System.Windows.FrameworkElement;
             TacheRdv? t = (el?.DataContext as SX.ScheduleAppointment)?.Data as TacheRdv;
             return t ?? (el?.DataContext as TacheRdv);
@@ -628,29 +625,29 @@ namespace ZalriTix.Fenetres
             // Case survolée
             Ops.DateSurvol = DateSous(pt) ?? System.DateTime.MinValue; Ops.RessourceSurvol = Combo_PERSONNE.ValeurId;
             SWF.ContextMenuStrip m = new SWF.ContextMenuStrip { Font = ZalriTix.Commun.Theme.Police };
-            void M(string texte, System.Action a) => m.Items.Add(texte, null, (s, e) => Protege(a));
-            void Std() => m.Items.Add(new SWF.ToolStripSeparator());
-            M("Copier la tâche sélectionnée (Ctrl + C)", Ops.BT_CopierTache); M("Coller la tâche copiée à la date survolée (Ctrl + V)", () => Ops.BT_CollerTache(Ops.DateSurvol, Ops.RessourceSurvol));
-            Std();
-            M("Supprimer la tâche sélectionnée", () => Ops.SupprimeTacheSelectionnee(_idTacheSelectionnee, false));
-            M("Supprimer les tâches de la journée survolée", () => Ops.SupprimerTaches(false));
-            M("Supprimer les tâches de la semaine survolée", () => Ops.SupprimerTaches(true));
-            Std();
-            M("Copier/coller Journée survolée à une nouvelle date", () => Ops.CopierTaches(false));
-            M("Copier/coller Semaine survolée à une nouvelle semaine", () => Ops.CopierTaches(true));
-            Std();
-            M("Décaler la tâche sélectionnée d'un certain nombre de jour", Ops.DecalerTache);
-            M("Décaler les tâches de la journée survolée", () => Ops.DecalerTaches(false));
-            M("Décaler les tâches de la semaine survolée", () => Ops.DecalerTaches(true));
-            Std();
-            M("Répéter la tâche sélectionnée selon une périodicité", Ops.RepeterTache);
-            M("Annuler la périodicité (suppression des tâches répétées)", Ops.AnnulerPeriodicite);
-            M("Sortir la tâche sélectionnée de la périodicité", Ops.SortirPeriodicite);
-            Std();
-            M("Verrouiller la tâche sélectionnée (Ctrl + B)", Ops.Verrouiller); M("Déverrouiller la tâche sélectionnée (Ctrl + D)", Ops.Deverrouiller);
-            Std();
-            M("Créer un compte-rendu lié à la tâche sélectionnée", Ops.CreerCrv);
-            M("Voir les comptes-rendus liés à la tâche sélectionnée", Ops.VoirCrv);
+            void Ajoute(string texte, System.Action a) => m.Items.Add(texte, null, (s, e) => Protege(a));
+            void Separateur() => m.Items.Add(new SWF.ToolStripSeparator());
+            Ajoute("Copier la tâche sélectionnée (Ctrl + C)", Ops.BT_CopierTache); Ajoute("Coller la tâche copiée à la date survolée (Ctrl + V)", () => Ops.BT_CollerTache(Ops.DateSurvol, Ops.RessourceSurvol));
+            Separateur();
+            Ajoute("Supprimer la tâche sélectionnée", () => Ops.SupprimeTacheSelectionnee(_idTacheSelectionnee, false));
+            Ajoute("Supprimer les tâches de la journée survolée", () => Ops.SupprimerTaches(false));
+            Ajoute("Supprimer les tâches de la semaine survolée", () => Ops.SupprimerTaches(true));
+            Separateur();
+            Ajoute("Copier/coller Journée survolée à une nouvelle date", () => Ops.CopierTaches(false));
+            Ajoute("Copier/coller Semaine survolée à une nouvelle semaine", () => Ops.CopierTaches(true));
+            Separateur();
+            Ajoute("Décaler la tâche sélectionnée d'un certain nombre de jour", Ops.DecalerTache);
+            Ajoute("Décaler les tâches de la journée survolée", () => Ops.DecalerTaches(false));
+            Ajoute("Décaler les tâches de la semaine survolée", () => Ops.DecalerTaches(true));
+            Separateur();
+            Ajoute("Répéter la tâche sélectionnée selon une périodicité", Ops.RepeterTache);
+            Ajoute("Annuler la périodicité (suppression des tâches répétées)", Ops.AnnulerPeriodicite);
+            Ajoute("Sortir la tâche sélectionnée de la périodicité", Ops.SortirPeriodicite);
+            Separateur();
+            Ajoute("Verrouiller la tâche sélectionnée (Ctrl + B)", Ops.Verrouiller); Ajoute("Déverrouiller la tâche sélectionnée (Ctrl + D)", Ops.Deverrouiller);
+            Separateur();
+            Ajoute("Créer un compte-rendu lié à la tâche sélectionnée", Ops.CreerCrv);
+            Ajoute("Voir les comptes-rendus liés à la tâche sélectionnée", Ops.VoirCrv);
             // A new menu is built on every right-click. Disposal is queued so it runs after the
             // Closed event returns.
             m.Closed += (s, e) => BeginInvoke(new System.Action(m.Dispose));
@@ -697,10 +694,10 @@ namespace ZalriTix.Fenetres
                 // The dropped type becomes the default for later double-click creation.
                 MaIdTypeTache = idType;
                 // Durée par défaut du type (DUREEPARDEFAUT)
-                var du = ZalriTix.Commun.Bdd.Valeur("SELECT DUREEPARDEFAUT FROM TYPETACHE WHERE IDTYPETACHE = @T", ("@T", idType));
+                var dureeDefaut = ZalriTix.Commun.Bdd.Valeur("SELECT DUREEPARDEFAUT FROM TYPETACHE WHERE IDTYPETACHE = @T", ("@T", idType));
                 // CalculDuree gives hours: 1.5 gives a 90-minute task, and a missing
                 // DUREEPARDEFAUT is passed as 0.
-                double duree = Fen_Demarrage.CalculDuree(du == null || du is System.DBNull ? 0 : System.Convert.ToInt32(du));
+                double duree = Fen_Demarrage.CalculDuree(dureeDefaut == null || dureeDefaut is System.DBNull ? 0 : System.Convert.ToInt32(dureeDefaut));
                 System.DateTime debut = date.Value, fin;
                 // Journée entière : de 00h00 à 23h59
                 if (duree == 24) { debut = debut.Date; fin = debut.AddHours(23).AddMinutes(59); }

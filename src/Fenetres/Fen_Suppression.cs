@@ -39,23 +39,23 @@ namespace ZalriTix.Fenetres
             Controls.Add(Combo_PERSONNE);
             Controls.Add(Combo_TYPE);
 
-            var c = new BoutonCampinGest { Text = "Lancer le Traitement", Location = new Point(592, 56), Size = new Size(167, 24), Principal = true };
-            c.Click += (_, _) => OutilsAnalyse.Protege(Recherche);
-            Controls.Add(c);
+            var lancer = new BoutonCampinGest { Text = "Lancer le Traitement", Location = new Point(592, 56), Size = new Size(167, 24), Principal = true };
+            lancer.Click += (_, _) => OutilsAnalyse.Protege(Recherche);
+            Controls.Add(lancer);
 
             Table_Req_Suppression = new DataGridView { Location = new Point(16, 100), Size = new Size(967, 437), MultiSelect = true, Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right | AnchorStyles.Bottom };
             Theme.StyleTable(Table_Req_Suppression);
             Table_Req_Suppression.MultiSelect = true;
-            oe("", 10); oe("Ressource", 130); oe("Du", 110, "dd/MM/yyyy HH:mm"); oe("au", 110, "dd/MM/yyyy HH:mm");
-            oe("Libellé", 150); oe("Type de Tâche", 120); oe("Descriptif", 0); oe("Importante", 70); oe("Verrouillée par", 120);
+            AjouteColonne("", 10); AjouteColonne("Ressource", 130); AjouteColonne("Du", 110, "dd/MM/yyyy HH:mm"); AjouteColonne("au", 110, "dd/MM/yyyy HH:mm");
+            AjouteColonne("Libellé", 150); AjouteColonne("Type de Tâche", 120); AjouteColonne("Descriptif", 0); AjouteColonne("Importante", 70); AjouteColonne("Verrouillée par", 120);
             Controls.Add(Table_Req_Suppression);
 
             Controls.Add(new Label { Text = "Sélectionnez à l'aide de la touche Ctrl (une par une) ou Shift (plusieurs lignes à la suite) les tâches à traiter.", Location = new Point(14, 543), Size = new Size(270, 48), ForeColor = Theme.Gris, Font = Theme.Police, Anchor = AnchorStyles.Bottom | AnchorStyles.Left });
-            B("Verrouiller les rendez-vous sélectionnés", 290, 230).Click += (_, _) => OutilsAnalyse.Protege(() => Verrou(true));
-            B("Déverrouiller les rendez-vous sélectionnés", 526, 233).Click += (_, _) => OutilsAnalyse.Protege(() => Verrou(false));
-            B("Supprimer les rendez-vous sélectionnés", 764, 220).Click += (_, _) => OutilsAnalyse.Protege(Supprime);
+            BoutonTraitement("Verrouiller les rendez-vous sélectionnés", 290, 230).Click += (_, _) => OutilsAnalyse.Protege(() => Verrou(true));
+            BoutonTraitement("Déverrouiller les rendez-vous sélectionnés", 526, 233).Click += (_, _) => OutilsAnalyse.Protege(() => Verrou(false));
+            BoutonTraitement("Supprimer les rendez-vous sélectionnés", 764, 220).Click += (_, _) => OutilsAnalyse.Protege(Supprime);
 
-            BoutonCampinGest B(string t, int x, int l)
+            BoutonCampinGest BoutonTraitement(string t, int x, int l)
             {
                 var b = new BoutonCampinGest { Text = t, Location = new Point(x, 545), Size = new Size(l, 24), Anchor = AnchorStyles.Bottom | AnchorStyles.Right };
                 Controls.Add(b);
@@ -178,7 +178,7 @@ namespace ZalriTix.Fenetres
             Recherche();
         }
 
-        private void oe(string titre, int l, string? format = null)
+        private void AjouteColonne(string titre, int l, string? format = null)
         {
             Table_Req_Suppression.Columns.Add(new DataGridViewTextBoxColumn
             {

@@ -28,12 +28,12 @@ Sai_PassWord.Saisie.UseSystemPasswordChar = true;
 Controls.Add(Sai_PassWord);
 var ok = new Button { Name = "OK", Text = "OK", Location = new Point(903, 12), Size = new Size(110, 45), TabIndex = 1 };
 Theme.StyleBoutonAction(ok, "IA_ok_gris_24.png", 8);
-var nul = new Button { Name = "Annuler", Text = "Annuler", Location = new Point(903, 63), Size = new Size(110, 45), TabIndex = 2 };
-Theme.StyleBoutonAction(nul, "IA_annuler_gris_24.png", 8);
+var annuler = new Button { Name = "Annuler", Text = "Annuler", Location = new Point(903, 63), Size = new Size(110, 45), TabIndex = 2 };
+Theme.StyleBoutonAction(annuler, "IA_annuler_gris_24.png", 8);
 Controls.Add(ok);
-Controls.Add(nul);
+Controls.Add(annuler);
 AcceptButton = ok;
-CancelButton = nul;
+CancelButton = annuler;
 FI_CLAVIER = new ClavierTactile {
 Name = "FI_CLAVIER", Location = new Point(-1, 129), Size = new Size(1020, 286), TabStop = false
 };
@@ -41,7 +41,7 @@ Controls.Add(FI_CLAVIER);
 Sai_PassWord.Saisie.Enter += (_, _) => FI_CLAVIER.ChampDestination = Sai_PassWord.Saisie;
 FI_CLAVIER.ChampDestination = Sai_PassWord.Saisie;
 ok.Click += (_, _) => OK_Clic();
-nul.Click += (_, _) => { Resultat = false; Close(); };
+annuler.Click += (_, _) => { Resultat = false; Close(); };
 Load += AdapteClavier;
 Shown += (_, _) => Sai_PassWord.Saisie.Focus();
 }

@@ -74,7 +74,7 @@ namespace ZalriTix.Fenetres
         private static Control PremierChamp(Control parent)
         {
             Control meilleur = null;
-            System.Drawing.Point pm = System.Drawing.Point.Empty;
+            System.Drawing.Point posMeilleur = System.Drawing.Point.Empty;
             void Cherche(Control p)
             {
                 foreach (Control c in p.Controls)
@@ -102,8 +102,8 @@ namespace ZalriTix.Fenetres
                         // Fields within 4 pixels vertically count as one row, and the leftmost of
                         // them wins. Example: holding (200, 50), a field at (20, 53) wins because
                         // 3 ≤ 4 and 20 < 200; one at (300, 40) wins because 40 < 50 - 4.
-                        if (meilleur == null || pos.Y < pm.Y - 4 || (Math.Abs(pos.Y - pm.Y) <= 4 && pos.X < pm.X))
-                        { meilleur = c; pm = pos; }
+                        if (meilleur == null || pos.Y < posMeilleur.Y - 4 || (Math.Abs(pos.Y - posMeilleur.Y) <= 4 && pos.X < posMeilleur.X))
+                        { meilleur = c; posMeilleur = pos; }
                     }
                     else if (!(c is ChampSaisie) && !(c is ChampCombo)) Cherche(c);
                 }
@@ -128,7 +128,7 @@ namespace ZalriTix.Fenetres
         /// Blank or whitespace-only text is stored as DBNull; other text is kept untrimmed. v must
         /// not be null.
         /// </summary>
-        protected static object VideEnNull(string v) => v.Trim() == "" ? (object)DBNull.Value : v;
+        protected static object VideEnNull(string v) => v.Trim() == "" ? DBNull.Value : v;
 
         /// <summary>Signale une fonction pas encore disponible.</summary>
         protected static void AFaire(string fenetre)

@@ -25,7 +25,7 @@ public class Fiche_CLIENT : FicheSimple
         Combo_IdATC = Ajoute(new ChampCombo { Libelle = "Suivi par", LargeurLibelle = 80, Location = new Point(14, y), Size = new Size(389, 26) });
         Combo_IdATC.Remplit(Bdd.Requete("SELECT PECLEUNIK, NOMPRENOM FROM PERSONNE ORDER BY NOMPRENOM"), "NOMPRENOM", "PECLEUNIK");
         y += 34;
-        Sai_Code = pf("Code", 389, 50, 26);
+        Sai_Code = SaisieSuivante("Code", 389, 50, 26);
         Sai_Code.Saisie.CharacterCasing = CharacterCasing.Upper;
 
         Combo_Civilite = Ajoute(new ChampCombo { Libelle = "Civilité", LargeurLibelle = 80, Location = new Point(14, y), Size = new Size(389, 26) });
@@ -36,23 +36,23 @@ public class Fiche_CLIENT : FicheSimple
         Combo_Civilite.Remplit(civ, "LIB", "ID", null);
         y += 34;
 
-        Sai_Nom = pf("Nom", 389, 250, 26);
+        Sai_Nom = SaisieSuivante("Nom", 389, 250, 26);
         Sai_Nom.Saisie.CharacterCasing = CharacterCasing.Upper;
-        Sai_Adresse = pf("Adresse", 389, 250, 60);
+        Sai_Adresse = SaisieSuivante("Adresse", 389, 250, 60);
         Sai_Adresse.Multiligne = true;
-        // Rows are captured before pf advances y, so the arrow buttons line up with their fields.
+        // Rows are captured before SaisieSuivante advances y, so the arrow buttons line up with their fields.
         int yCp = y;
-        SAI_CP = pf("CP", 357, 10, 26);
+        SAI_CP = SaisieSuivante("CP", 357, 10, 26);
         int yVille = y;
-        SAI_Ville = pf("Ville", 357, 100, 26);
+        SAI_Ville = SaisieSuivante("Ville", 357, 100, 26);
         SAI_Ville.Saisie.CharacterCasing = CharacterCasing.Upper;
-        Sai_Pays = pf("Pays", 389, 100, 26);
+        Sai_Pays = SaisieSuivante("Pays", 389, 100, 26);
         Sai_Pays.Saisie.CharacterCasing = CharacterCasing.Upper;
-        Sai_Email = pf("Email", 389, 250, 26);
-        Telephone = pf("Téléphone", 389, 20, 26);
-        Mobile = pf("Mobile", 389, 20, 26);
+        Sai_Email = SaisieSuivante("Email", 389, 250, 26);
+        Telephone = SaisieSuivante("Téléphone", 389, 20, 26);
+        Mobile = SaisieSuivante("Mobile", 389, 20, 26);
         int yWeb = y;
-        Sai_Web = pf("Web", 357, 250, 26);
+        Sai_Web = SaisieSuivante("Web", 357, 250, 26);
 
         // Height yWeb + 26 - 38 makes the notes end level with the Web field. Web sits at 466, so
         // the height is 454 and the bottom is 492.
@@ -76,7 +76,7 @@ public class Fiche_CLIENT : FicheSimple
             TablesSP.LanceAppliAssociee(cible);
         }), "IA_Voir_Bleu_16.png");
 
-        ChampSaisie pf(string lib, int l, int max, int h = 26)
+        ChampSaisie SaisieSuivante(string lib, int l, int max, int h = 26)
         {
             var c = Ajoute(new ChampSaisie { Libelle = lib, LargeurLibelle = 80, Location = new Point(14, y), Size = new Size(l, h), MaxLength = max });
             // Each field moves y by its height plus an 8-pixel gap. A 26-high field adds 34, and

@@ -64,7 +64,7 @@ public class Fiche_CRV : FicheSimple
             ["PECLEUNIK"] = COMBO_PECLEUNIK.ValeurId == 0 ? DBNull.Value : COMBO_PECLEUNIK.ValeurId,
             ["COMMENTAIRE"] = SAI_SUIVI.Valeur,
             ["IDTACHE"] = _idTache == 0 ? DBNull.Value : _idTache,
-            ["NUMCLIENT"] = _numClient == 0 ? DBNull.Value : (object)_numClient,
+            ["NUMCLIENT"] = _numClient == 0 ? DBNull.Value : _numClient,
         };
         if (ModeOuverture == "Création") Id = Bdd.AjouteId("CRV", v, "IDCRV");
         else Bdd.Modifie("CRV", v, "IDCRV", Id);

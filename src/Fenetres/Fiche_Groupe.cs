@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Data;
 using ZalriTix.Commun;
 
-/// <summary>Fiche de création / modification d'un groupe SOFTYGEST/SP (Fiche_Groupe Delphi).</summary>
+/// <summary>Fiche de création / modification d'un groupe SOFTYGEST/SP.</summary>
 public class Fiche_Groupe : FicheSimple
 {
     private readonly ChampSaisie SAI_GROUPE_RESSOURCE;

@@ -117,7 +117,7 @@ public class Fiche_NumeroPiece : Commun.FenetreTitre
 
         // MaxLength 10 still allows 9999999999, which is above the 2147483647 limit, so the size
         // is checked here.
-        if (nDev > 2147483647 || nFact > 2147483647)
+        if (nDev > int.MaxValue || nFact > int.MaxValue)
         {
             Info("Le numéro saisi est trop grand (2147483647 au maximum).");
             return;

@@ -17,7 +17,7 @@ namespace ZalriTix.Fenetres
 
         readonly System.Windows.Forms.CheckBox JE, Int_Importance, Int_Fait;
         readonly ChampSaisie LIBTACHE, Sai_Client, SAI_DESCRIPTIF, Auteur;
-        readonly System.Windows.Forms.DateTimePicker SAI_DATEDEBUT, SAi_DATEFIN;
+        readonly System.Windows.Forms.DateTimePicker SAI_DATEDEBUT, SAI_DATEFIN;
         readonly ChampCombo Combo_TYPETACHE, Combo_PERSONNE;
         long SAI_IdClient = 0;
         long _clientEnregistre = 0;
@@ -67,20 +67,20 @@ namespace ZalriTix.Fenetres
             OutilsAnalyse.Habille(SAI_DATEDEBUT, 150);
             var btnDateDebutJ = Ajoute(new BoutonCampinGest { Text = "J", Location = new System.Drawing.Point(240, 131), Size = new System.Drawing.Size(24, 24) });
             Ajoute(new System.Windows.Forms.Label { Text = "Date fin", Location = new System.Drawing.Point(274, 131), Size = new System.Drawing.Size(56, 24), TextAlign = System.Drawing.ContentAlignment.MiddleRight, ForeColor = Theme.Gris });
-            SAi_DATEFIN = Ajoute(new System.Windows.Forms.DateTimePicker
+            SAI_DATEFIN = Ajoute(new System.Windows.Forms.DateTimePicker
             { Format = System.Windows.Forms.DateTimePickerFormat.Custom, CustomFormat = "dd/MM/yyyy HH:mm", Location = new System.Drawing.Point(330, 130) });
-            OutilsAnalyse.Habille(SAi_DATEFIN, 150);
+            OutilsAnalyse.Habille(SAI_DATEFIN, 150);
             var btnDateFinJ = Ajoute(new BoutonCampinGest { Text = "J", Location = new System.Drawing.Point(484, 131), Size = new System.Drawing.Size(24, 24) });
             bulle.SetToolTip(btnDateDebutJ, "Appliquer la journée entière en fonction de la date de début");
             bulle.SetToolTip(btnDateFinJ, "Appliquer la journée entière en fonction de la date de fin");
             // For example, a start at 14:30 becomes 00:00, and the end becomes 23:59 on the same
             // day. The fin button does the same from the end date.
-            btnDateDebutJ.Click += (s, e) => { SAI_DATEDEBUT.Value = SAI_DATEDEBUT.Value.Date; SAi_DATEFIN.Value = SAI_DATEDEBUT.Value.Date.AddHours(23).AddMinutes(59); _modifie = true; };
-            btnDateFinJ.Click += (s, e) => { SAI_DATEDEBUT.Value = SAi_DATEFIN.Value.Date; SAi_DATEFIN.Value = SAi_DATEFIN.Value.Date.AddHours(23).AddMinutes(59); _modifie = true; };
+            btnDateDebutJ.Click += (s, e) => { SAI_DATEDEBUT.Value = SAI_DATEDEBUT.Value.Date; SAI_DATEFIN.Value = SAI_DATEDEBUT.Value.Date.AddHours(23).AddMinutes(59); _modifie = true; };
+            btnDateFinJ.Click += (s, e) => { SAI_DATEDEBUT.Value = SAI_DATEFIN.Value.Date; SAI_DATEFIN.Value = SAI_DATEFIN.Value.Date.AddHours(23).AddMinutes(59); _modifie = true; };
 
             SAI_DATEDEBUT.ValueChanged += (s, e) => _modifie = true;
-            SAi_DATEFIN.ValueChanged += (s, e) => _modifie = true;
-            var calDecalages = new (string Grand, string Aide, Func<DateTime, int, DateTime> Shift)[] {
+            SAI_DATEFIN.ValueChanged += (s, e) => _modifie = true;
+            var calDecalages = new (string Libelle, string Aide, Func<DateTime, int, DateTime> Decale)[] {
                 ("Sem","Augmenter ou diminuer d'une semaine le rendez-vous",(d,n)=>d.AddDays(7*n)),
                 ("Jour","Augmenter ou diminuer d'un jour le rendez-vous",(d,n)=>d.AddDays(n)),
                 ("Heure","Augmenter ou diminuer d'une heure le rendez-vous",(d,n)=>d.AddHours(n)),
@@ -90,14 +90,14 @@ namespace ZalriTix.Fenetres
                 var decalage = calDecalages[i];
                 // Shift columns sit at x 232, 262, 292 and 322, one column per unit.
                 int x0 = 232 + i * 30;
-                Ajoute(new System.Windows.Forms.Label { Text = decalage.Grand, Location = new System.Drawing.Point(x0 - 4, 158), Size = new System.Drawing.Size(34, 15), TextAlign = System.Drawing.ContentAlignment.BottomCenter, Font = new System.Drawing.Font("Segoe UI", 7.5f, System.Drawing.FontStyle.Bold) });
+                Ajoute(new System.Windows.Forms.Label { Text = decalage.Libelle, Location = new System.Drawing.Point(x0 - 4, 158), Size = new System.Drawing.Size(34, 15), TextAlign = System.Drawing.ContentAlignment.BottomCenter, Font = new System.Drawing.Font("Segoe UI", 7.5f, System.Drawing.FontStyle.Bold) });
                 var up = Ajoute(new BoutonCampinGest { Text = "▲", Location = new System.Drawing.Point(x0, 174), Size = new System.Drawing.Size(26, 13), Font = new System.Drawing.Font("Segoe UI", 6f) });
                 var down = Ajoute(new BoutonCampinGest { Text = "▼", Location = new System.Drawing.Point(x0, 188), Size = new System.Drawing.Size(26, 13), Font = new System.Drawing.Font("Segoe UI", 6f) });
                 bulle.SetToolTip(up, decalage.Aide); bulle.SetToolTip(down, decalage.Aide);
                 // Both ends move by the same step, so the duration is kept. The pickers'
                 // ValueChanged handlers set _modifie, so the click does not need to.
-                up.Click += (s, e) => { SAI_DATEDEBUT.Value = decalage.Shift(SAI_DATEDEBUT.Value, 1); SAi_DATEFIN.Value = decalage.Shift(SAi_DATEFIN.Value, 1); };
-                down.Click += (s, e) => { SAI_DATEDEBUT.Value = decalage.Shift(SAI_DATEDEBUT.Value, -1); SAi_DATEFIN.Value = decalage.Shift(SAi_DATEFIN.Value, -1); };
+                up.Click += (s, e) => { SAI_DATEDEBUT.Value = decalage.Decale(SAI_DATEDEBUT.Value, 1); SAI_DATEFIN.Value = decalage.Decale(SAI_DATEFIN.Value, 1); };
+                down.Click += (s, e) => { SAI_DATEDEBUT.Value = decalage.Decale(SAI_DATEDEBUT.Value, -1); SAI_DATEFIN.Value = decalage.Decale(SAI_DATEFIN.Value, -1); };
             }
 
             Combo_TYPETACHE = Ajoute(new ChampCombo { Libelle = "Type tâche", LargeurLibelle = 68, Location = new System.Drawing.Point(14, 207), Size = new System.Drawing.Size(246, 26) });
@@ -219,7 +219,7 @@ namespace ZalriTix.Fenetres
         {
             if (_mode == "Création")
             {
-                SAI_DATEDEBUT.Value = _maDate; SAi_DATEFIN.Value = _maDateFin;
+                SAI_DATEDEBUT.Value = _maDate; SAI_DATEFIN.Value = _maDateFin;
                 Combo_PERSONNE.Valeur = _maRessource;
                 Combo_TYPETACHE.Valeur = _maIdTypeTache;
                 // Libellé proposé : celui du type de tâche.
@@ -245,7 +245,7 @@ namespace ZalriTix.Fenetres
 
             LIBTACHE.Valeur = Txt(a["LIBTACHE"]);
             SAI_DATEDEBUT.Value = Convert.ToDateTime(a["DATEDEBUT"]);
-            SAi_DATEFIN.Value = Convert.ToDateTime(a["DATEFIN"]);
+            SAI_DATEFIN.Value = Convert.ToDateTime(a["DATEFIN"]);
             // A missing type reads as 0, which OK refuses until a type is chosen.
             Combo_TYPETACHE.Valeur = a["IDTYPETACHE"] is DBNull ? 0 : Convert.ToInt64(a["IDTYPETACHE"]);
             Combo_PERSONNE.Valeur = a["PECLEUNIK"] is DBNull ? 0 : Convert.ToInt64(a["PECLEUNIK"]);
@@ -334,7 +334,7 @@ namespace ZalriTix.Fenetres
                 Combo_TYPETACHE.Combo.Focus(); return;
             }
             // Les dates stockées ont leurs secondes/ms à zéro.
-            DateTime dd = SAI_DATEDEBUT.Value, df = SAi_DATEFIN.Value;
+            DateTime dd = SAI_DATEDEBUT.Value, df = SAI_DATEFIN.Value;
             // Truncation happens before the order check. For example, 14:30:45.250 becomes
             // 14:30:00.000, so a start of 14:30:10 and an end of 14:30:50 become equal and are
             // rejected.
@@ -386,15 +386,15 @@ namespace ZalriTix.Fenetres
 
             // Libellé du type choisi (bulle et contrôle des types affichés).
             string nom = Combo_TYPETACHE.Combo.Text;
-            bool bTache = false;
+            bool modifierDupliquees = false;
             if (_mode == "Modif" && _liaison != "")
             {
-                bTache = Outils.OuiNon("Voulez-vous modifier également les autres tâches dupliquées ?"
+                modifierDupliquees = Outils.OuiNon("Voulez-vous modifier également les autres tâches dupliquées ?"
                     + System.Environment.NewLine + System.Environment.NewLine
                     + "ATTENTION : si vous répondez NON, la tâche sélectionnée ne sera plus liée aux autres tâches dupliquées.");
                 // Answering no empties _liaison, which is written to NUMTACHELIAISON below. This
                 // detaches this appointment from its duplicates.
-                if (!bTache) _liaison = "";
+                if (!modifierDupliquees) _liaison = "";
             }
 
             // Changement de fiche sur un rendez-vous qui a des documents :
@@ -408,12 +408,12 @@ namespace ZalriTix.Fenetres
                 int nDoc = Convert.ToInt32(Bdd.Valeur("SELECT COUNT(*) FROM DOCUMENT WHERE IDTACHE = @T", ("@T", _id)));
                 if (nDoc > 0)
                 {
-                    string src = nDoc == 1 ? "Ce rendez-vous a 1 document joint." : "Ce rendez-vous a " + nDoc + " documents joints.";
+                    string texteDocuments = nDoc == 1 ? "Ce rendez-vous a 1 document joint." : "Ce rendez-vous a " + nDoc + " documents joints.";
                     if (SAI_IdClient == 0)
                     {
                         // Any answer other than "Continuer" stops the save and keeps the form
                         // open.
-                        if (Outils.Choix(src + System.Environment.NewLine + System.Environment.NewLine
+                        if (Outils.Choix(texteDocuments + System.Environment.NewLine + System.Environment.NewLine
                             + "Sans fiche (" + TermeAffaire.Min + "), ils restent à l'ancienne fiche et ne seront plus rattachés au rendez-vous.",
                             "Continuer", "Annuler") != 0) return;
                         // LAISSER clears IDTACHE on the documents. They keep the NUMCLIENT of the
@@ -422,13 +422,13 @@ namespace ZalriTix.Fenetres
                     }
                     else
                     {
-                        int t = Outils.Choix(src + System.Environment.NewLine + System.Environment.NewLine
+                        int choix = Outils.Choix(texteDocuments + System.Environment.NewLine + System.Environment.NewLine
                             + "Vous changez de fiche (" + TermeAffaire.Min + "). Que faire des documents ?",
                             "Les laisser à l'ancienne fiche (plus rattachés au rendez-vous)", "Les déplacer vers la nouvelle", "Annuler");
                         // Choice 2 ("Annuler") or closing the dialog returns before anything is
                         // written, and the form stays open.
-                        if (t != 0 && t != 1) return;
-                        reponseDoc = t == 0 ? "LAISSER" : "DEPLACER";
+                        if (choix != 0 && choix != 1) return;
+                        reponseDoc = choix == 0 ? "LAISSER" : "DEPLACER";
                     }
                 }
             }
@@ -445,7 +445,7 @@ namespace ZalriTix.Fenetres
                 ["JE"] = JE.Checked ? 1 : 0,
                 ["IMPORTANCE"] = Int_Importance.Checked ? 1 : 0,
                 ["IMAGES"] = Int_Fait.Checked ? "Coche16.png" : "",
-                ["NUMCLIENT"] = SAI_IdClient == 0 ? (object)System.DBNull.Value : SAI_IdClient,
+                ["NUMCLIENT"] = SAI_IdClient == 0 ? System.DBNull.Value : SAI_IdClient,
                 ["DATEMODIF"] = DateTime.Now,
                 ["BULLE"] = TachesSP.Bulle(dd, df, Auteur.Valeur, LIBTACHE.Valeur.Trim(), nom, SAI_DESCRIPTIF.Valeur, SAI_IdClient),
             };
@@ -470,7 +470,7 @@ namespace ZalriTix.Fenetres
                 valeurs["NUMTACHELIAISON"] = _liaison;
                 Bdd.Modifie("TACHE", valeurs, "IDTACHE", _id);
                 // The duplicates are updated only after this row has been saved.
-                if (bTache) TachesSP.ModificationdesTachesDupliquees(_id, _liaison);
+                if (modifierDupliquees) TachesSP.ModificationdesTachesDupliquees(_id, _liaison);
                 // Changement de fiche sur un rendez-vous à documents :
                 // on applique le choix — les laisser à l'ancienne fiche, ou les
                 // rattacher à la nouvelle.

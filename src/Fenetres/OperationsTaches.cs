@@ -15,7 +15,7 @@ namespace ZalriTix.Fenetres
     /// </summary>
     public sealed class OperationsTaches
     {
-        private readonly IWin32Window _f;
+        private readonly IWin32Window _fenetre;
         private readonly Func<long> _selection;   // tâche sélectionnée
         private readonly Action _rafraichit;      // rafraîchit le planning ouvert
         public long RessourceSurvol;              // ressource survolée par la souris
@@ -34,7 +34,7 @@ namespace ZalriTix.Fenetres
 
         public OperationsTaches(IWin32Window fenetre, Func<long> tacheSelectionnee, Action rafraichit)
         {
-            _f = fenetre;
+            _fenetre = fenetre;
             _selection = tacheSelectionnee;
             _rafraichit = rafraichit;
         }
@@ -181,7 +181,7 @@ namespace ZalriTix.Fenetres
             if (!Droits.Autorise("A_TACHE") || !Droits.Autorise("M_TACHE")) return;
             long id = TacheChoisie("Vous devez d'abord sélectionner une tâche pour pouvoir la dupliquer.");
             if (id == 0) return;
-            using (Popup_Collaborateur f = new(id)) f.ShowDialog(_f);
+            using (Popup_Collaborateur f = new(id)) f.ShowDialog(_fenetre);
             _rafraichit();
         }
 
@@ -191,7 +191,7 @@ namespace ZalriTix.Fenetres
             long id = TacheChoisie("Vous devez d'abord sélectionner une tâche pour pouvoir la décaler.");
             if (id == 0) return;
 
-            int jours = Popup_JourDecalage.Demande(_f);
+            int jours = Popup_JourDecalage.Demande(_fenetre);
             // 0 days is taken as a cancel, and the task is not even read.
             if (jours == 0) return;
 
@@ -258,7 +258,7 @@ namespace ZalriTix.Fenetres
                     Environment.NewLine + Environment.NewLine +
                     "ATTENTION : si vous répondez NON, les tâches dupliquées ne seront plus liées aux autres tâches dupliquées.");
 
-            int jours = Popup_JourDecalage.Demande(_f);
+            int jours = Popup_JourDecalage.Demande(_fenetre);
             if (jours == 0) return;
 
             foreach (DataRow ligne in t.Rows)
@@ -285,7 +285,7 @@ namespace ZalriTix.Fenetres
             if (!Droits.Autorise("M_TACHE")) return;
             long id = TacheChoisie("Vous devez d'abord sélectionner une tâche pour pouvoir la déplacer.");
             if (id == 0) return;
-            long nouv = Popup_Ressource.Demande(_f);
+            long nouv = Popup_Ressource.Demande(_fenetre);
             if (nouv == 0) return;
 
             DataRow t = Bdd.LitRecherchePremier("TACHE", "IDTACHE", id);
@@ -301,7 +301,7 @@ namespace ZalriTix.Fenetres
             if (RessourceSurvol == 0) return;
             DataTable t = TachesSurvolees(semaine);
             if (t.Rows.Count == 0) { Outils.Info("Aucune tâche concernée par ce déplacement."); return; }
-            long nouv = Popup_Ressource.Demande(_f);
+            long nouv = Popup_Ressource.Demande(_fenetre);
             if (nouv == 0) return;
 
             foreach (DataRow ligne in t.Rows)
@@ -319,7 +319,7 @@ namespace ZalriTix.Fenetres
             if (DemoAtteinte()) return;
             DataTable t = TachesSurvolees(semaine);
             if (t.Rows.Count == 0) { Outils.Info("Aucune tâche concernée par cette copie."); return; }
-            DateTime? cible = Popup_Calendrier.Choisit(_f, DateSurvol.Date);
+            DateTime? cible = Popup_Calendrier.Choisit(_fenetre, DateSurvol.Date);
             if (cible == null) return;
             // In week mode the shift is the distance between the two Mondays, so each task keeps
             // its weekday and time. Hovering in the week of Monday 1 and choosing any day in the
@@ -464,7 +464,7 @@ namespace ZalriTix.Fenetres
                 Outils.Info("Cette tâche est déjà liée à une périodicité. Vous ne pouvez pas en générer plusieurs.");
                 return;
             }
-            using (FEN_Periodicite f = new(id)) f.ShowDialog(_f);
+            using (FEN_Periodicite f = new(id)) f.ShowDialog(_fenetre);
             _rafraichit();
         }
 
@@ -486,11 +486,11 @@ namespace ZalriTix.Fenetres
             long original = long.TryParse(numRep.Split(';')[0], out long o) ? o : 0;
 
             // Yes also deletes the original task. No keeps it.
-            bool identique = Outils.OuiNon("Etes vous certain de vouloir supprimer toutes les tâches répétées (même la première) ?" +
+            bool casPremiere = Outils.OuiNon("Etes vous certain de vouloir supprimer toutes les tâches répétées (même la première) ?" +
                 Environment.NewLine + Environment.NewLine +
                 "Si vous répondez NON, toutes les tâches répétées seront supprimées hormis celle à l'origine de la répétition.");
 
-            SuppressionTachesRepetees(numRep, identique, original);
+            SuppressionTachesRepetees(numRep, casPremiere, original);
             VarIdTacheCopiee = 0;
             _rafraichit();
         }
@@ -596,7 +596,7 @@ namespace ZalriTix.Fenetres
             if (t == null) return;
             long client = t["NUMCLIENT"] is DBNull ? 0 : Convert.ToInt64(t["NUMCLIENT"]);
             // The report dialog is given the task's client, or 0 when the task has none.
-            using (Fiche_CRV f = new("Création", 0, id, client)) f.ShowDialog(_f);
+            using (Fiche_CRV f = new("Création", 0, id, client)) f.ShowDialog(_fenetre);
             VarIdTacheCopiee = 0;
             _rafraichit();
         }
@@ -613,7 +613,7 @@ namespace ZalriTix.Fenetres
             }
             else
             {
-                using (Fen_compte_rendu f = new(id, 0, "Tâche")) f.ShowDialog(_f);
+                using (Fen_compte_rendu f = new(id, 0, "Tâche")) f.ShowDialog(_fenetre);
             }
             VarIdTacheCopiee = 0;
             _rafraichit();
@@ -633,7 +633,7 @@ namespace ZalriTix.Fenetres
             }
             else
             {
-                using (Fen_RDVClient f = new(client)) f.ShowDialog(_f);
+                using (Fen_RDVClient f = new(client)) f.ShowDialog(_fenetre);
             }
             VarIdTacheCopiee = 0;
         }

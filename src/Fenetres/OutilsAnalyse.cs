@@ -96,12 +96,12 @@ return hote;
 public static void ApresLibelle(Control libelle, Control zone, bool garderDroite, int ecart = 8) {
 void Aligne() {
 if (EchelleEcran.EnCours) return;
-bool precedente = EchelleEcran.EstFaite(libelle.FindForm());
-float facteurLibelle = precedente
+bool echelleFaite = EchelleEcran.EstFaite(libelle.FindForm());
+float facteurLibelle = echelleFaite
 ? 1
-: (libelle is Label l0 && l0.AutoSize ? EchelleEcran.Facteur : 1);
+: (libelle is Label etiquette && etiquette.AutoSize ? EchelleEcran.Facteur : 1);
 int fin = libelle.Left + (int)Math.Ceiling(libelle.Width / facteurLibelle)
-+ (precedente ? EchelleEcran.Px(ecart) : ecart);
++ (echelleFaite ? EchelleEcran.Px(ecart) : ecart);
 if (fin <= zone.Left) return;
 if (garderDroite) {
 int droit = zone.Right;

@@ -176,7 +176,7 @@ namespace ZalriTix.Fenetres
         {
             var selection = Table_RechercheCollaborateur.Rows.Cast<DataGridViewRow>()
                 .Where(r => r.Cells[0].Value is true)
-                .Select(r => ((long)Convert.ToInt64(r.Cells[1].Value), Convert.ToString(r.Cells[2].Value)))
+                .Select(r => (Convert.ToInt64(r.Cells[1].Value), Convert.ToString(r.Cells[2].Value)))
                 .ToList();
             if (selection.Count == 0)
             {
@@ -247,7 +247,7 @@ namespace ZalriTix.Fenetres
                     ["DESCRIPTIF"] = descriptif, ["PECLEUNIK"] = idPersonne, ["IDTYPETACHE"] = idType,
                     ["IMAGES"] = "", ["IMPORTANCE"] = tache["IMPORTANCE"], ["LIBTACHE"] = tache["LIBTACHE"],
                     ["NUMTACHELIAISON"] = numLiaison,
-                    ["NUMCLIENT"] = idClient == 0L ? null : (object)idClient,
+                    ["NUMCLIENT"] = idClient == 0L ? null : idClient,
                     ["NUMTACHEREPETEE"] = numRepetee, ["JE"] = tache["JE"], ["DATEMODIF"] = DateTime.Now,
                 });
                 if (numRepetee != "")

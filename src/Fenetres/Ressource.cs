@@ -35,27 +35,27 @@ namespace ZalriTix.Fenetres
 
             // ---------- onglets ----------
             ONG_Onglet1 = Ajoute(new OngletTelralor { Location = new System.Drawing.Point(15, 86), Size = new System.Drawing.Size(586, 477) });
-            var v1 = new System.Windows.Forms.TabPage("Coordonnées") { BackColor = System.Drawing.Color.White };
+            var vCoord = new System.Windows.Forms.TabPage("Coordonnées") { BackColor = System.Drawing.Color.White };
             var vComm = new System.Windows.Forms.TabPage("Commentaire") { BackColor = System.Drawing.Color.White };
             _voletCompetence = new System.Windows.Forms.TabPage("Compétence") { BackColor = System.Drawing.Color.White };
-            ONG_Onglet1.TabPages.AddRange(new[] { v1, vComm, _voletCompetence });
+            ONG_Onglet1.TabPages.AddRange(new[] { vCoord, vComm, _voletCompetence });
 
             // ===== volet Coordonnées =====
-            Pousse(v1, new Label { Text = "Civilité", Location = P(21, 128), AutoSize = true, ForeColor = Theme.Gris, Font = Theme.Police });
+            Pousse(vCoord, new Label { Text = "Civilité", Location = P(21, 128), AutoSize = true, ForeColor = Theme.Gris, Font = Theme.Police });
             // P converts window coordinates to page coordinates by subtracting (15, 112): P(91,
             // 123) gives (76, 11) inside the tab.
-            Combo_Civilite = Pousse(v1, new ComboTelralor { Location = P(91, 123), Width = 195 });
+            Combo_Civilite = Pousse(vCoord, new ComboTelralor { Location = P(91, 123), Width = 195 });
             Combo_Civilite.Items.AddRange(Civilites);
 
-            Materielle1 = Pousse(v1, new System.Windows.Forms.CheckBox { Text = "Ressource matérielle (non listée au démarrage)", Location = P(297, 119), Size = new System.Drawing.Size(296, 34), ForeColor = Theme.Gris });
+            Materielle1 = Pousse(vCoord, new System.Windows.Forms.CheckBox { Text = "Ressource matérielle (non listée au démarrage)", Location = P(297, 119), Size = new System.Drawing.Size(296, 34), ForeColor = Theme.Gris });
 
             SAI_NOMPRENOM = Saisie("Ressource", 21, 153, 572, 32, 50);
             Bulle.SetToolTip(SAI_NOMPRENOM, "Nom + prénom ou libellé ressource matérielle");
 
-            Combo_GROUPE = Pousse(v1, new ChampCombo { Libelle = "Groupe", LargeurLibelle = 70, Location = P(21, 187), Size = new System.Drawing.Size(265, 24) });
+            Combo_GROUPE = Pousse(vCoord, new ChampCombo { Libelle = "Groupe", LargeurLibelle = 70, Location = P(21, 187), Size = new System.Drawing.Size(265, 24) });
             RemplitGroupes();
             // bouton + d'ajout rapide d'un groupe
-            var btnGrp = Pousse(v1, new BoutonCampinGest { Location = P(290, 187), Size = new System.Drawing.Size(26, 24), Image = ImagesCampinGest.Charge("IA_Nouveau_Bleu_16.png") });
+            var btnGrp = Pousse(vCoord, new BoutonCampinGest { Location = P(290, 187), Size = new System.Drawing.Size(26, 24), Image = ImagesCampinGest.Charge("IA_Nouveau_Bleu_16.png") });
             if (btnGrp.Image == null) btnGrp.Text = "+";
             Bulle.SetToolTip(btnGrp, "Créer un nouveau groupe de ressources");
             btnGrp.Click += (s, e) => Protege(() =>
@@ -70,18 +70,18 @@ namespace ZalriTix.Fenetres
             Adresse = Saisie("Adresse", 21, 244, 572, 90, 250);
             Adresse.Multiligne = true;
             CodePostal = Saisie("CP", 21, 334, 163, 32, 10);
-            Ville = Pousse(v1, new ChampSaisie { Libelle = "Ville", LargeurLibelle = 40, Location = P(184, 334), Size = new System.Drawing.Size(409, 32), MaxLength = 100 });
+            Ville = Pousse(vCoord, new ChampSaisie { Libelle = "Ville", LargeurLibelle = 40, Location = P(184, 334), Size = new System.Drawing.Size(409, 32), MaxLength = 100 });
             Pays = Saisie("Pays", 21, 364, 572, 32, 100);
             Telephone1 = Saisie("Tél. (1)", 21, 394, 279, 32, 20);
-            Telephone2 = Pousse(v1, new ChampSaisie { Libelle = "Tél. (2)", LargeurLibelle = 70, Location = P(301, 394), Size = new System.Drawing.Size(292, 32), MaxLength = 20 });
+            Telephone2 = Pousse(vCoord, new ChampSaisie { Libelle = "Tél. (2)", LargeurLibelle = 70, Location = P(301, 394), Size = new System.Drawing.Size(292, 32), MaxLength = 20 });
             Mobile = Saisie("Mobile", 21, 424, 279, 32, 20);
-            Telecopie = Pousse(v1, new ChampSaisie { Libelle = "Télécopie", LargeurLibelle = 70, Location = P(301, 424), Size = new System.Drawing.Size(292, 32), MaxLength = 20 });
+            Telecopie = Pousse(vCoord, new ChampSaisie { Libelle = "Télécopie", LargeurLibelle = 70, Location = P(301, 424), Size = new System.Drawing.Size(292, 32), MaxLength = 20 });
 
-            Pousse(v1, new Label { Text = "Droits utilisateur - Sélectionnez un profil de groupware" + Environment.NewLine + "Par défaut, toutes les ressources créées ont un profil \"Superviseur\", " +
+            Pousse(vCoord, new Label { Text = "Droits utilisateur - Sélectionnez un profil de groupware" + Environment.NewLine + "Par défaut, toutes les ressources créées ont un profil \"Superviseur\", " +
                                           "c'est à dire avec accès à tout le logiciel.", Location = P(20, 470), Size = new System.Drawing.Size(573, 36), Font = Theme.Police, ForeColor = Theme.Texte });
-            Combo_Groupware = Pousse(v1, new ChampCombo { Libelle = "Groupware", LargeurLibelle = 80, Location = P(21, 509), Size = new System.Drawing.Size(265, 24) });
+            Combo_Groupware = Pousse(vCoord, new ChampCombo { Libelle = "Groupware", LargeurLibelle = 80, Location = P(21, 509), Size = new System.Drawing.Size(265, 24) });
             RemplitGroupwares();
-            var btnGw = Pousse(v1, new BoutonCampinGest { Location = P(290, 509), Size = new System.Drawing.Size(26, 24), Image = ImagesCampinGest.Charge("IA_Modifier_Bleu_16.png") });
+            var btnGw = Pousse(vCoord, new BoutonCampinGest { Location = P(290, 509), Size = new System.Drawing.Size(26, 24), Image = ImagesCampinGest.Charge("IA_Modifier_Bleu_16.png") });
             if (btnGw.Image == null) btnGw.Text = "...";
             Bulle.SetToolTip(btnGw, "Gérer les Groupwares");
             btnGw.Click += (s, e) => Protege(() =>
@@ -100,7 +100,7 @@ namespace ZalriTix.Fenetres
 
             // ===== volet Compétence =====
             COMBO_COMPETENCE = Pousse(_voletCompetence, new ChampCombo { Libelle = "Sélectionnez les compétences de la ressource", LargeurLibelle = 250, Location = P(21, 120), Size = new System.Drawing.Size(540, 24) });
-            COMBO_COMPETENCE.SelectionLigne += (s, e) => Protege((System.Action)AjouteCompetence);
+            COMBO_COMPETENCE.SelectionLigne += (s, e) => Protege(AjouteCompetence);
             TABLE_REQ_Competence = Pousse(_voletCompetence, new System.Windows.Forms.DataGridView { Location = P(21, 151), Size = new System.Drawing.Size(540, 290) });
             Theme.StyleTable(TABLE_REQ_Competence);
             // COL_ID must stay the first column, since SupprimeCompetence reads the key through
@@ -108,13 +108,13 @@ namespace ZalriTix.Fenetres
             TABLE_REQ_Competence.Columns.Add(new System.Windows.Forms.DataGridViewTextBoxColumn { Name = "COL_ID", Visible = false });
             TABLE_REQ_Competence.Columns.Add(new System.Windows.Forms.DataGridViewTextBoxColumn { Name = "COL_COMPETENCE", HeaderText = "Compétence", AutoSizeMode = System.Windows.Forms.DataGridViewAutoSizeColumnMode.Fill });
             var menu = new System.Windows.Forms.ContextMenuStrip { Font = Theme.Police };
-            menu.Items.Add("Supprimer la compétence", ImagesCampinGest.Charge("IA_Supprimer_Rouge_16.png"), (s, e) => Protege((System.Action)SupprimeCompetence));
+            menu.Items.Add("Supprimer la compétence", ImagesCampinGest.Charge("IA_Supprimer_Rouge_16.png"), (s, e) => Protege(SupprimeCompetence));
             TABLE_REQ_Competence.ContextMenuStrip = menu;
 
             // positions exprimées par rapport à la fenêtre, ramenées à l'intérieur des volets
             static System.Drawing.Point P(int x, int y) => new System.Drawing.Point(x - 15, y - 112);
             static T Pousse<T>(System.Windows.Forms.TabPage v, T c) where T : System.Windows.Forms.Control { v.Controls.Add(c); return c; }
-            ChampSaisie Saisie(string lib, int x, int y, int l, int h, int max) => Pousse(v1, new ChampSaisie { Libelle = lib, LargeurLibelle = 70, Location = P(x, y), Size = new System.Drawing.Size(l, h), MaxLength = max });
+            ChampSaisie Saisie(string lib, int x, int y, int l, int h, int max) => Pousse(vCoord, new ChampSaisie { Libelle = lib, LargeurLibelle = 70, Location = P(x, y), Size = new System.Drawing.Size(l, h), MaxLength = max });
         }
 
         private void RemplitGroupes() => Combo_GROUPE.Remplit(Bdd.Requete("SELECT GRCLEUNIK, GROUPE_RESSOURCE FROM GROUPE ORDER BY GROUPE_RESSOURCE"), "GROUPE_RESSOURCE", "GRCLEUNIK");
@@ -138,10 +138,10 @@ namespace ZalriTix.Fenetres
             // Only codes 1 to 4 map to an entry. NULL (read as 0) or any other value leaves the
             // combo empty. Since Valide saves SelectedIndex + 1, an empty combo is written back as
             // 0.
-            Combo_Civilite.SelectedIndex = civ >= 1 && civ <= 4 ? civ - 1 : -1;
+            Combo_Civilite.SelectedIndex = civ >= 1 && civ <= Civilites.Length ? civ - 1 : -1;
             SAI_NOMPRENOM.Valeur = Txt(l["NOMPRENOM"]);
-            Combo_GROUPE.Valeur = l["GRCLEUNIK"] is DBNull ? (object)0L : (object)Convert.ToInt64(l["GRCLEUNIK"]);
-            Combo_Groupware.Valeur = l["IDGROUPWARE"] is DBNull ? (object)0L : (object)Convert.ToInt64(l["IDGROUPWARE"]);
+            Combo_GROUPE.Valeur = l["GRCLEUNIK"] is DBNull ? 0L : Convert.ToInt64(l["GRCLEUNIK"]);
+            Combo_Groupware.Valeur = l["IDGROUPWARE"] is DBNull ? 0L : Convert.ToInt64(l["IDGROUPWARE"]);
             // Only a stored 1 marks the resource as material; NULL or any other value leaves it
             // unchecked.
             Materielle1.Checked = !(l["MATERIELLE"] is DBNull) && Convert.ToInt32(l["MATERIELLE"]) == 1;
@@ -206,7 +206,7 @@ namespace ZalriTix.Fenetres
                 ["NOMPRENOM"] = SAI_NOMPRENOM.Valeur.Trim(),
                 ["CIVILITE"] = Combo_Civilite.SelectedIndex + 1,
                 ["GRCLEUNIK"] = Combo_GROUPE.ValeurId,
-                ["IDGROUPWARE"] = gw == 0 ? (object)DBNull.Value : gw,
+                ["IDGROUPWARE"] = gw == 0 ? DBNull.Value : gw,
                 ["MATERIELLE"] = Materielle1.Checked ? 1 : 0,
                 ["EMAIL"] = EMail.Valeur, ["ADRESSE"] = Adresse.Valeur, ["CODEPOSTAL"] = CodePostal.Valeur,
                 ["VILLE"] = Ville.Valeur, ["PAYS"] = Pays.Valeur, ["TELEPHONE1"] = Telephone1.Valeur,

@@ -17,7 +17,7 @@ namespace ZalriTix.Fenetres;
 internal static class DocumentsSP
 {
     /// <summary>Taille maximale d'un document (50 Mo) : au-delà, pas d'ajout.</summary>
-    public const long TailleMaxi = 52428800L;
+    public const long TailleMaxi = DocumentsDistants.TailleMaxi;
 
     /// <summary>Le dossier de travail temporaire d'un document — un par document.</summary>
     internal static string DossierTemporaire(long id) =>
@@ -271,23 +271,23 @@ internal static class DocumentsSP
     {
         if (id == 0)
             return false;
-        var donnees0 = Bdd.Requete("SELECT NOMFICHIER, AJOUTPAR FROM DOCUMENT WHERE IDDOCUMENT = @I", ("@I", id));
-        if (donnees0.Rows.Count == 0)
+        var existant = Bdd.Requete("SELECT NOMFICHIER, AJOUTPAR FROM DOCUMENT WHERE IDDOCUMENT = @I", ("@I", id));
+        if (existant.Rows.Count == 0)
         {
             Outils.Info("Ce document n'existe plus : il a dû être supprimé sur un autre poste.");
             return false;
         }
         // Replacing one's own document needs M_DOC. A document added by someone else, or with no
         // recorded author, needs M_DOCAUTRE.
-        if (!Droits.Autorise(!(donnees0.Rows[0]["AJOUTPAR"] is DBNull) && Convert.ToInt64(donnees0.Rows[0]["AJOUTPAR"]) == Globales.gnUtilisateur ? "M_DOC" : "M_DOCAUTRE"))
+        if (!Droits.Autorise(!(existant.Rows[0]["AJOUTPAR"] is DBNull) && Convert.ToInt64(existant.Rows[0]["AJOUTPAR"]) == Globales.gnUtilisateur ? "M_DOC" : "M_DOCAUTRE"))
             return false;
-        var ancienNom = Convert.ToString(donnees0.Rows[0]["NOMFICHIER"]);
+        var ancienNom = Convert.ToString(existant.Rows[0]["NOMFICHIER"]);
 
         // Le sélecteur s'ouvre dans le dossier temporaire du document, s'il existe.
-        var copie = DossierTemporaire(id);
+        var dossier = DossierTemporaire(id);
         using var choix = new OpenFileDialog { Title = "Remplacer « " + ancienNom + " » par...", Filter = "Tous les fichiers (*.*)|*.*" };
-        if (Directory.Exists(copie))
-            choix.InitialDirectory = copie;
+        if (Directory.Exists(dossier))
+            choix.InitialDirectory = dossier;
         if (choix.ShowDialog(parent) != DialogResult.OK)
             return false;
         if (DocumentsDistants.TypeInterdit(choix.FileName))

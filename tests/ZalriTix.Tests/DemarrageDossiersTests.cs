@@ -28,7 +28,8 @@ public partial class DemarrageDossiersTests : BaseDeTest
         {
             Globales.ModeFonctionnement = "MN";
             Globales.gsCheminBaseServeur = Dossiers.BaseSurServeur(nom);
-            try { FbConnection.ClearAllPools(); FbConnection.DropDatabase(Bdd.ChaineConnexion()); } catch (Exception) { }
+            try { FbConnection.ClearAllPools(); FbConnection.DropDatabase(Bdd.ChaineConnexion()); }
+            catch (Exception) { try { File.Delete(Globales.gsCheminBaseServeur); } catch (Exception) { } } // base abîmée d'un essai interrompu
         }
         if (Directory.Exists(Dossiers.Racine)) Directory.Delete(Dossiers.Racine, true);
         (Globales.ModeFonctionnement, Globales.gsCheminBaseServeur, Globales.gsAdresseServeur, Globales.gnPort) = ("MN", baseDeTest, "localhost", Parametres.Port);

@@ -29,7 +29,7 @@ public partial class DemarrageDossiersTests : BaseDeTest
             Globales.ModeFonctionnement = "MN";
             Globales.gsCheminBaseServeur = Dossiers.BaseSurServeur(nom);
             try { FbConnection.ClearAllPools(); FbConnection.DropDatabase(Bdd.ChaineConnexion()); }
-            catch (Exception) { try { File.Delete(Globales.gsCheminBaseServeur); } catch (Exception) { } } // base abîmée d'un essai interrompu
+            catch (Exception) { try { File.Delete(Globales.gsCheminBaseServeur); } catch (Exception) { } } // base abîmée d'un essai interrompu, ou encore ouverte par le service de licence
         }
         if (Directory.Exists(Dossiers.Racine)) Directory.Delete(Dossiers.Racine, true);
         (Globales.ModeFonctionnement, Globales.gsCheminBaseServeur, Globales.gsAdresseServeur, Globales.gnPort) = ("MN", baseDeTest, "localhost", Parametres.Port);
